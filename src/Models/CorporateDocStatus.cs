@@ -1,0 +1,13 @@
+namespace DorviNor.Desktop.Models;
+
+/// <summary>
+/// Stages of a corporate billing document.
+/// </summary>
+public enum CorporateDocStatus
+{
+    Estimate,
+    Approved,
+    Invoiced,
+    Paid,
+    Cancelled,
+}

@@ -1,0 +1,10 @@
+namespace DorviNor.Desktop.Models;
+
+/// <summary>
+/// Continuous keeps reading the scale; AskForWeight asks for one reading.
+/// </summary>
+public enum ScaleMode
+{
+    Continuous,
+    AskForWeight,
+}

@@ -1,0 +1,10 @@
+namespace DorviNor.Desktop.Models;
+
+/// <summary>
+/// Colour scheme used for the screen.
+/// </summary>
+public enum ScreenTheme
+{
+    Light,
+    Dark,
+}

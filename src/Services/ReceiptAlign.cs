@@ -1,0 +1,11 @@
+namespace DorviNor.Desktop.Services;
+
+/// <summary>
+/// Horizontal alignment of a printed receipt line.
+/// </summary>
+public enum ReceiptAlign
+{
+    Left,
+    Center,
+    Right,
+}

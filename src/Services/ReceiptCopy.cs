@@ -1,0 +1,10 @@
+namespace DorviNor.Desktop.Services;
+
+/// <summary>
+/// Which copy of a receipt is being printed.
+/// </summary>
+public enum ReceiptCopy
+{
+    Customer,
+    Shop,
+}

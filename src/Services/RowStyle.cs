@@ -1,0 +1,12 @@
+namespace DorviNor.Desktop.Services;
+
+/// <summary>
+/// Visual treatment for a displayed summary row.
+/// </summary>
+public enum RowStyle
+{
+    Normal,
+    Total,
+    Muted,
+    Struck,
+}
