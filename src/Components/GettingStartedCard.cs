@@ -36,7 +36,7 @@ public class GettingStartedCard : ComponentBase, IDisposable
     /// the order counts (loaded when the card appears); the settings checks re-run
     /// on every render.
     /// </summary>
-    private List<Step> Steps => [
+    private List<Step> Steps => WithPlan([
         new("prices", "💰", Lang.T("Check your prices"),
             Lang.T("Change any price you charge differently. Every item and service is in Items & Pricing."),
             GettingStarted.IsDone("prices"), "/settings/items", ".ip-items .ip-tile",
@@ -57,7 +57,9 @@ public class GettingStartedCard : ComponentBase, IDisposable
             Lang.T("At Collection, scan the ticket's barcode (or type the order number) and tap Collect."),
             collected > 0, "/ready", ".rc-search",
             Lang.T("Scan the ticket's barcode here, or type the order number.")),
-    ] is { } baseSteps && Licence.IsTrial && Licence.Info is { } info
+    ]);
+
+    private List<Step> WithPlan(List<Step> baseSteps) => Licence.IsTrial && Licence.Info is { } info
         ? [.. baseSteps, new Step("plan", "🛒", Lang.T("Choose your plan"),
             Lang.T("Your free trial ends on {0}. Buy a plan before then and DorviNor keeps working without a break.",
                 info.ExpiresAt.ToLocalTime().ToString(Dates.F("dd MMM yyyy"), System.Globalization.CultureInfo.InvariantCulture)),

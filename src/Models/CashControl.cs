@@ -53,6 +53,7 @@ public sealed class ExpenseRecord
     public DateTime? VoidedAt { get; set; }
     public string VoidedBy { get; set; } = "";
     public string VoidReason { get; set; } = "";
+    public bool IsVoid => VoidedAt != null;
 }
 
 /// <summary>

@@ -24,9 +24,6 @@ public sealed class CorporateAccount
     public bool Active { get; set; } = true;
 }
 
-/// <summary>Estimate → approved → invoiced → paid, or cancelled.</summary>
-public enum CorporateDocStatus { Estimate, Approved, Invoiced, Paid, Cancelled }
-
 /// <summary>
 /// One corporate estimate or invoice.
 /// </summary>

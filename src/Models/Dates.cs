@@ -29,7 +29,7 @@ public static class Dates
     /// formats say hh/tt (12-hour with AM/PM); in 24-hour mode those become HH
     /// and drop the suffix. "hh:mm:ss tt" → "HH:mm:ss".
     /// </summary>
-    public static string F(string format)
+    public static string F(string format = "")
     {
         var f = format;
         if (Use24Hour) f = f.Replace("hh:mm:ss tt", "HH:mm:ss")

@@ -26,8 +26,6 @@ public sealed class ScannerSettings
     public int MaxGapMs { get; set; } = 50;
 }
 
-public enum ScaleMode { Continuous, AskOnDemand }
-
 /// <summary>
 /// Weighing-scale settings. A paired Bluetooth scale reads through the standard
 /// Bluetooth serial SPP — COM port, same as a USB/serial scale.
@@ -58,13 +56,6 @@ public sealed class ScaleSettings
     /// <summary>How long to wait for a stable reading before giving up.</summary>
     public int TimeoutMs { get; set; } = 2000;
 }
-
-/// <summary>
-/// Cash drawer — it has no port of its own; it plugs into one the cashier's
-/// kiosk PC already sends through: the receipt printer, or an Arduino wired to
-/// the computer's serial port.
-/// </summary>
-public enum DrawerConnection { None, ViaPrinter, Arduino }
 
 public sealed class DrawerSettings
 {

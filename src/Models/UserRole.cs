@@ -12,4 +12,5 @@ public enum UserRole
     Manager,
     Cashier,
     Developer,
+    TopAdmin,
 }

@@ -390,7 +390,7 @@ public sealed class AuthService
                 if (cashier) d.CashierPermissions.Add(permission);
             }
         }
-        d.PermissionsVersion = Math.Max(d.PermissionsVersion, Permissions.AddedLater.Max(x => x.Version));
+        d.PermissionsVersion = Math.Max(d.PermissionsVersion, Permissions.AddedLater.Max(x => x.Level));
 
         d.ManagerPermissions = d.ManagerPermissions.Distinct().ToList();
         d.CashierPermissions = d.CashierPermissions.Distinct().ToList();

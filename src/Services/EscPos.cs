@@ -53,7 +53,9 @@ public static class EscPos
                     bytes.Add((byte)'\n');
                     break;
 
+                // a text printer has no finer step than a line, so a blank space is one empty line
                 case ReceiptLineKind.Feed:
+                case ReceiptLineKind.Space:
                     bytes.Add((byte)'\n');
                     break;
 

@@ -5,7 +5,7 @@ namespace DorviNor.Desktop.Services;
 /// </summary>
 public interface IDisplayHost
 {
-    (double, double) WindowSize { get; }
+    (double Width, double Height) WindowSize { get; }
 
     event Action WindowSizeChanged;
 

@@ -9,4 +9,5 @@ public enum ReceiptLineKind
     Separator,
     Barcode,
     Feed,
+    Space,
 }

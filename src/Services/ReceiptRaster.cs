@@ -256,6 +256,9 @@ public static class ReceiptRaster
             }
             case ReceiptLineKind.Feed:
                 return y + Math.Round(Dots(ReceiptSize.Normal) * k);
+            case ReceiptLineKind.Space:
+                return y; // the space is the line's Gap, already added
+
             case ReceiptLineKind.Barcode:
                 return DrawBarcode(dc, line.Text ?? "", y, width, k, family);
         }

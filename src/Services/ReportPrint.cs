@@ -26,12 +26,12 @@ public static class ReportPrint
         Pair(lines, width, "Still to pay (new)", ReceiptBuilder.Money(d.UnpaidNew));
 
         Sep(lines);
-        lines.Add(new ReceiptLine("PAYMENTS RECEIVED", ReceiptLineKind.Text, ReceiptAlign.Left, bold: true));
+        lines.Add(new ReceiptLine("PAYMENTS RECEIVED", ReceiptLineKind.Text, ReceiptAlign.Left, Bold: true));
         foreach (var pm in d.ByMethod) Pair(lines, width, $"{pm.Name} ({pm.Count})", ReceiptBuilder.Money(pm.Amount));
         Pair(lines, width, "TOTAL RECEIVED", ReceiptBuilder.Money(d.Received), true);
 
         Sep(lines);
-        lines.Add(new ReceiptLine("EXPENSES", ReceiptLineKind.Text, ReceiptAlign.Left, bold: true));
+        lines.Add(new ReceiptLine("EXPENSES", ReceiptLineKind.Text, ReceiptAlign.Left, Bold: true));
         if (d.ByExpense.Count == 0) lines.Add(new ReceiptLine("None"));
         foreach (var e in d.ByExpense) Pair(lines, width, $"{e.Name} ({e.Count})", ReceiptBuilder.Money(e.Amount));
         Pair(lines, width, "From cash drawer", ReceiptBuilder.Money(d.CashExpenses));
@@ -45,13 +45,13 @@ public static class ReportPrint
         if (d.ByService.Count > 0)
         {
             Sep(lines);
-            lines.Add(new ReceiptLine("BY SERVICE", ReceiptLineKind.Text, ReceiptAlign.Left, bold: true));
+            lines.Add(new ReceiptLine("BY SERVICE", ReceiptLineKind.Text, ReceiptAlign.Left, Bold: true));
             foreach (var x in d.ByService.Take(15)) Pair(lines, width, Cut(Plain(x.Name), width - 12), ReceiptBuilder.Money(x.Amount));
         }
         if (d.ByStaff.Count > 0)
         {
             Sep(lines);
-            lines.Add(new ReceiptLine("BY STAFF (sales / received)", ReceiptLineKind.Text, ReceiptAlign.Left, bold: true));
+            lines.Add(new ReceiptLine("BY STAFF (sales / received)", ReceiptLineKind.Text, ReceiptAlign.Left, Bold: true));
             foreach (var s in d.ByStaff)
                 Pair(lines, width, Cut(string.IsNullOrWhiteSpace(s.Name) ? "-" : s.Name, width - 22), ReceiptBuilder.Money(s.Sales) + " / " + ReceiptBuilder.Money(s.Received));
         }
@@ -70,13 +70,13 @@ public static class ReportPrint
         if (doc.Tiles.Count > 0)
         {
             Sep(lines);
-            foreach (var t in doc.Tiles) Pair(lines, width, Plain(t.Label), Plain(t.Value), bold: true);
+            foreach (var t in doc.Tiles) Pair(lines, width, Plain(t.Label), Plain(t.Value), Bold: true);
         }
 
         foreach (var section in doc.Sections)
         {
             Sep(lines);
-            if (section.Title.Length > 0) lines.Add(new ReceiptLine(section.Title.ToUpperInvariant(), ReceiptLineKind.Text, ReceiptAlign.Left, bold: true));
+            if (section.Title.Length > 0) lines.Add(new ReceiptLine(section.Title.ToUpperInvariant(), ReceiptLineKind.Text, ReceiptAlign.Left, Bold: true));
             if (section.Rows.Count == 0 && section.Empty.Length > 0) lines.Add(new ReceiptLine(section.Empty));
 
             foreach (var row in section.Rows)
@@ -126,18 +126,18 @@ public static class ReportPrint
         Pair(lines, width, "Still to pay (new)", ReceiptBuilder.Money(r.Details.UnpaidNew));
 
         Sep(lines);
-        lines.Add(new ReceiptLine("PAYMENTS RECEIVED", ReceiptLineKind.Text, ReceiptAlign.Left, bold: true));
+        lines.Add(new ReceiptLine("PAYMENTS RECEIVED", ReceiptLineKind.Text, ReceiptAlign.Left, Bold: true));
         foreach (var pm in r.Details.Payments) Pair(lines, width, $"{pm.Name} ({pm.Count})", ReceiptBuilder.Money(pm.Amount));
         Pair(lines, width, "TOTAL RECEIVED", ReceiptBuilder.Money(r.ReceivedTotal), true);
 
         Sep(lines);
-        lines.Add(new ReceiptLine("EXPENSES", ReceiptLineKind.Text, ReceiptAlign.Left, bold: true));
+        lines.Add(new ReceiptLine("EXPENSES", ReceiptLineKind.Text, ReceiptAlign.Left, Bold: true));
         if (r.Details.Expenses.Count == 0) lines.Add(new ReceiptLine("None"));
         foreach (var e in r.Details.Expenses) Pair(lines, width, $"{e.Name} ({e.Count})", ReceiptBuilder.Money(e.Amount));
         if (r.Details.OtherExpenses > 0) Pair(lines, width, "(not from drawer)", ReceiptBuilder.Money(r.Details.OtherExpenses));
 
         Sep(lines);
-        lines.Add(new ReceiptLine("CASH DRAWER", ReceiptLineKind.Text, ReceiptAlign.Left, bold: true));
+        lines.Add(new ReceiptLine("CASH DRAWER", ReceiptLineKind.Text, ReceiptAlign.Left, Bold: true));
         Pair(lines, width, "Opening float", ReceiptBuilder.Money(r.OpeningFloat));
         Pair(lines, width, "+ Cash received", ReceiptBuilder.Money(r.CashSales));
         Pair(lines, width, "- Cash expenses", ReceiptBuilder.Money(r.CashExpenses));
@@ -151,7 +151,7 @@ public static class ReportPrint
         if (r.Details.Counted.Any(n => n.Count > 0))
         {
             Sep(lines);
-            lines.Add(new ReceiptLine("NOTES & COINS", ReceiptLineKind.Text, ReceiptAlign.Left, bold: true));
+            lines.Add(new ReceiptLine("NOTES & COINS", ReceiptLineKind.Text, ReceiptAlign.Left, Bold: true));
             foreach (var n in r.Details.Counted.Where(n => n.Count > 0))
                 Pair(lines, width, $"{n.Value.ToString(n.Value % 1 == 0 ? "0" : "0.00", Inv)} x {n.Count}", ReceiptBuilder.Money(n.Value * n.Count));
         }
@@ -169,9 +169,9 @@ public static class ReportPrint
     {
         return
         [
-            new(store.DisplayName ?? "", ReceiptLineKind.Text, ReceiptAlign.Center, ReceiptSize.Tall, bold: true),
+            new(store.DisplayName ?? "", ReceiptLineKind.Text, ReceiptAlign.Center, ReceiptSize.Tall, Bold: true),
             new(string.IsNullOrWhiteSpace(store.BranchCode) ? "" : "Branch " + store.BranchCode, ReceiptLineKind.Text, ReceiptAlign.Center),
-            new(title, ReceiptLineKind.Text, ReceiptAlign.Center, ReceiptSize.Wide, bold: true),
+            new(title, ReceiptLineKind.Text, ReceiptAlign.Center, ReceiptSize.Wide, Bold: true),
         ];
     }
 

@@ -9,4 +9,6 @@ public enum RowStyle
     Total,
     Muted,
     Struck,
+    Highlight,
+    Warning,
 }

@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using DorviNor.Desktop.Models;
 using DorviNor.Desktop.Services;
-using DorviNor.Desktop.Components.Common;
 
 namespace DorviNor.Desktop.Components.Layout;
 

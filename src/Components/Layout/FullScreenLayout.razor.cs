@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
-using DorviNor.Desktop.Components.Common;
 
 namespace DorviNor.Desktop.Components.Layout;
 

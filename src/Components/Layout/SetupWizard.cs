@@ -586,7 +586,7 @@ public class SetupWizard : ComponentBase, IDisposable
 
     private void ApplyPrinterMode()
     {
-        receipt.Connection = printerMode == "network" ? PrinterConnection.Network : PrinterConnection.WindowsPrinter;
+        receipt.Connection = printerMode == "network" ? PrinterConnection.Network : PrinterConnection.Usb;
         if (printerMode == "none")
         {
             receipt.PrinterName = "";

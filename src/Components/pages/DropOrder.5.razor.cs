@@ -10,8 +10,6 @@ namespace DorviNor.Desktop.Components.Pages;
 /// The drop-order POS screen - drop-off intake: customer, catalog (clothing items → services),
 /// order lines and payment.
 /// </summary>
-[Route("/drop")]
-[Layout(typeof(Layout.FullScreenLayout))]
 public partial class DropOrder : ComponentBase
 {
     /// <summary>

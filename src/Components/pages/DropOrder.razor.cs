@@ -7,8 +7,6 @@ using DorviNor.Desktop.Services;
 
 namespace DorviNor.Desktop.Components.Pages;
 
-[Layout(typeof(Components.Layout.FullScreenLayout))]
-[Route("/drop")]
 public partial class DropOrder : ComponentBase
 {
     private bool migrationMode;

@@ -1,0 +1,23 @@
+using System.Runtime.CompilerServices;
+
+namespace DorviNor.Desktop.Tests;
+
+/// <summary>
+/// JsonFileStore.DataFolder is fixed on first use, so before anything touches it the run is
+/// pointed at a fresh folder of its own, never the user's own till data.
+/// </summary>
+public static class TestData
+{
+    public static readonly string Root = Path.Combine(Path.GetTempPath(), "dorvinor-tests-" + Guid.NewGuid().ToString("N"));
+
+    [ModuleInitializer]
+    public static void UseFreshDataFolder()
+    {
+        Directory.CreateDirectory(Root);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Root);
+    }
+}
+
+/// <summary>Tests that read or write the data folder's files run one at a time.</summary>
+[CollectionDefinition("data folder", DisableParallelization = true)]
+public sealed class DataFolderCollection;
