@@ -44,30 +44,7 @@ namespace DorviNor.Desktop
 
             var services = new ServiceCollection();
             services.AddWpfBlazorWebView();
-            services.AddSingleton<StoreSettingsService>();
-            services.AddSingleton<CatalogueService>();
-            services.AddSingleton<ConnectivityService>();
-            services.AddSingleton<PowerService>();
-            services.AddSingleton<PosSettingsService>();
-            services.AddSingleton<PresetService>();
-            services.AddSingleton<WhatsAppService>();
-            services.AddSingleton<AuthService>();
-            services.AddSingleton<PrinterService>();
-            services.AddSingleton<ScaleService>();
-            services.AddSingleton<ScannerService>();
-            services.AddSingleton<CorporateService>();
-            services.AddSingleton<PdfService>();
-            services.AddSingleton<BackupService>();
-            services.AddSingleton<HoldService>();
-            services.AddSingleton<DisplayService>();
-            services.AddSingleton<TemplateService>();
-            services.AddSingleton<OrderService>();
-            services.AddSingleton<CashService>();
-            services.AddSingleton<ReportService>();
-            services.AddSingleton<LicenceService>();
-            services.AddSingleton<SyncService>();
-            services.AddSingleton<CloudBackupService>();
-            services.AddSingleton<UpdateService>();
+            services.AddDorviNorServices();
             var provider = services.BuildServiceProvider();
             // Stored as an application resource so the Blazor root can resolve these singletons.
             Resources.Add("services", provider);
