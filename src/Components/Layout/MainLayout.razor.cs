@@ -24,7 +24,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
 
     // The screens a signed-in user might open from the address bar that are behind a
     // permission. Dashboard and drop stay open to everyone.
-    private static readonly (string Path, Permission Needed)[] Guards =
+    internal static readonly (string Path, Permission Needed)[] Guards =
     {
         ("settings/users",     Permission.ManageUsers),
         ("settings/items",     Permission.EditPrices),
