@@ -216,7 +216,7 @@ public class SetupWizard : ComponentBase, IDisposable
             else
             {
                 Updates.RestartWhenReady = true;
-                Updates.CheckAsync(silent: true);   // installs the moment the download ends
+                Updates.CheckAsync();   // installs the moment the download ends
             }
         }
     }
@@ -342,7 +342,7 @@ public class SetupWizard : ComponentBase, IDisposable
 
             restoreStatus = Lang.T("Restoring the shop…");
             StateHasChanged();
-            var (ok, message) = await Backup.RestoreAsync(path, createCurrentFirst: false, restart: false);
+            var (ok, message) = await Backup.RestoreAsync(path, settingsOnly: false);
             if (!ok) { restoreStatus = null; restoreError = Lang.T(message); return; }
 
             await Cloud.SaveStateAsync();
@@ -652,7 +652,7 @@ public class SetupWizard : ComponentBase, IDisposable
             var template = priceChoice == "full" ? FullTemplate : Templates.BuiltInEmpty();
             if (template is not null)
             {
-                error = await Templates.ApplyAsync(template, new TemplateApplyOptions(), replaceAll: true);
+                error = await Templates.ApplyAsync(template, new TemplateApplyOptions(), newShop: true);
                 if (error != null) { step = 5; return; }
             }
 
