@@ -16,11 +16,17 @@ public static class AppServices
         services.AddSingleton<PowerService>();
         services.AddSingleton<PosSettingsService>();
         services.AddSingleton<PresetService>();
+        services.AddSingleton<WhatsAppService>();
         services.AddSingleton<AuthService>();
         services.AddSingleton<PrinterService>();
         services.AddSingleton<ScaleService>();
         services.AddSingleton<ScannerService>();
+        services.AddSingleton<BackupService>();
         services.AddSingleton<HoldService>();
+        services.AddSingleton<TemplateService>();
+        services.AddSingleton<CashService>();
+        services.AddSingleton<LicenceService>();
+        services.AddSingleton<SyncService>();
         return services;
     }
 }
