@@ -24,6 +24,7 @@ public static class AppServices
         services.AddSingleton<BackupService>();
         services.AddSingleton<HoldService>();
         services.AddSingleton<TemplateService>();
+        services.AddSingleton<OrderService>();
         services.AddSingleton<CashService>();
         services.AddSingleton<LicenceService>();
         services.AddSingleton<SyncService>();

@@ -63,7 +63,7 @@ public static class Database
         ("expenses", "id TEXT PRIMARY KEY", [
             "branch_code", Txt, "spent_at", Txt, "category", Txt, "description", Txt, "amount", Money,
             "from_drawer", Flag, "reference", Txt, "recorded_by", Txt, "voided_at", When, "voided_by", Txt,
-            "void_reason", Txt, .. Synced]),
+            "void_reason", Txt, "history_source", Txt, .. Synced]),
         ("closings", "id TEXT PRIMARY KEY", [
             "branch_code", Txt, "business_date", Txt, "closed_at", Txt, "closed_by", Txt,
             "opening_float", Money, "cash_sales", Money, "cash_expenses", Money, "expected_cash", Money,
