@@ -26,6 +26,7 @@ public static class AppServices
         services.AddSingleton<TemplateService>();
         services.AddSingleton<OrderService>();
         services.AddSingleton<CashService>();
+        services.AddSingleton<ReportService>();
         services.AddSingleton<LicenceService>();
         services.AddSingleton<SyncService>();
         return services;
