@@ -22,6 +22,7 @@ public static class AppServices
         services.AddSingleton<ScannerService>();
         services.AddSingleton<PdfService>();
         services.AddSingleton<HoldService>();
+        services.AddSingleton<DisplayService>();
         return services;
     }
 }

@@ -1,5 +1,6 @@
 namespace DorviNor.Desktop.Tests;
 
+[Collection("data folder")]
 public class HostServicesTests
 {
     [Fact]
@@ -8,5 +9,55 @@ public class HostServicesTests
         var error = await new PdfService().SaveScreenAsPdfAsync(Path.Combine(TestData.Root, "early.pdf"), 0.4, wide: true);
         Assert.Contains("not ready", error);
         Assert.False(File.Exists(Path.Combine(TestData.Root, "early.pdf")));
+    }
+
+    [Fact]
+    public void Getting_started_steps_mark_themselves_once_and_the_card_hides()
+    {
+        var changes = 0;
+        GettingStarted.Changed += () => changes++;
+        GettingStarted.StartForNewShop();
+        Assert.True(GettingStarted.Visible);
+        Assert.False(GettingStarted.IsDone("prices"));
+
+        GettingStarted.Mark("prices");
+        GettingStarted.Mark("prices");
+        Assert.True(GettingStarted.IsDone("prices"));
+        GettingStarted.Hide();
+        Assert.False(GettingStarted.Visible);
+        Assert.Equal(3, changes);
+    }
+
+    private sealed class Window(double width, double height) : IDisplayHost
+    {
+        public double Zoom;
+        public (double Width, double Height) WindowSize => (width, height);
+        public event Action WindowSizeChanged { add { } remove { } }
+        public void SetZoom(double factor) => Zoom = factor;
+        public bool CanTrySizes => false;
+        public void TrySize(int? width, int? height) { }
+    }
+
+    [Fact]
+    public async Task Display_preview_and_its_end_tell_the_page_the_values_to_show()
+    {
+        var pos = new PosSettingsService(new StoreSettingsService());
+        var saved = pos.CloneCurrent();
+        saved.SystemSetup.DeviceMode = DeviceMode.Automatic;
+        saved.SystemSetup.ScreenTheme = ScreenTheme.Light;
+        await pos.SaveAsync(saved);
+        var display = new DisplayService(pos);
+        var window = new Window(1920, 1080);
+        display.AttachHost(window);
+        var seen = new List<string>();
+        display.Changed += () => seen.Add(display.Mode + " " + display.Theme);
+
+        display.Preview(DeviceMode.Tablet);
+        display.PreviewTheme(ScreenTheme.Dark);
+        Assert.Equal(1.35, window.Zoom, 3);
+        display.EndPreview();
+
+        Assert.Equal(["tablet light", "tablet dark", "desktop light"], seen);
+        Assert.Equal(1.0, window.Zoom);
     }
 }
