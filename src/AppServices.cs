@@ -21,8 +21,10 @@ public static class AppServices
         services.AddSingleton<PrinterService>();
         services.AddSingleton<ScaleService>();
         services.AddSingleton<ScannerService>();
+        services.AddSingleton<PdfService>();
         services.AddSingleton<BackupService>();
         services.AddSingleton<HoldService>();
+        services.AddSingleton<DisplayService>();
         services.AddSingleton<TemplateService>();
         services.AddSingleton<OrderService>();
         services.AddSingleton<CashService>();
