@@ -20,6 +20,7 @@ public static class AppServices
         services.AddSingleton<PrinterService>();
         services.AddSingleton<ScaleService>();
         services.AddSingleton<ScannerService>();
+        services.AddSingleton<CorporateService>();
         services.AddSingleton<HoldService>();
         return services;
     }
