@@ -1,0 +1,109 @@
+using Bunit;
+using DorviNor.Desktop.Components;
+using DorviNor.Desktop.Components.SettingsPages;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace DorviNor.Desktop.Tests;
+
+[Collection("data folder")]
+public class CorporateTests
+{
+    private static readonly string Tag = Guid.NewGuid().ToString("N")[..8];
+
+    /// <summary>An estimate as the drop-off screen builds it: only the subtotal and discount.</summary>
+    private static CorporateDocument Estimate(CorporateAccount a, string number) => new()
+    {
+        Number = number, AccountId = a.Id, AccountName = a.Name, Phone = a.Phone, CreditDays = a.CreditDays,
+        CreatedBy = "Test", ReadyAt = DateTime.Today.AddDays(2),
+        Lines =
+        [
+            new() { Id = Guid.NewGuid(), ItemName = "Bedsheet", ServiceName = "Wash", Measure = 3, UnitPrice = 12.50m },
+            new() { Id = Guid.NewGuid(), ItemName = "Curtain", ServiceName = "Dry clean", Measure = 1, UnitPrice = 85m },
+        ],
+        Subtotal = 122.50m, Discount = 2.50m,
+    };
+
+    private static async Task<(CorporateService, CorporateAccount)> SetupAsync(string name)
+    {
+        var svc = new CorporateService();
+        var (accounts, settings) = svc.CloneSetup();
+        var acc = new CorporateAccount { Name = name + " " + Tag, Phone = "0123456789", CreditDays = 30 };
+        accounts.Add(acc);
+        settings.TaxEnabled = true;
+        settings.TaxPercent = 8;
+        settings.TaxLabel = "SST";
+        Assert.Null(await svc.SaveSetupAsync(accounts, settings));
+        return (svc, acc);
+    }
+
+    [Fact]
+    public async Task The_settings_page_adds_a_company_and_the_document_settings()
+    {
+        // From a shop with no corporate setup yet, so the tax switch starts off.
+        File.Delete(JsonFileStore.PathFor("corporate.json"));
+        File.Delete(JsonFileStore.PathFor("corporate.json.bak"));
+        using var ctx = TestHost.Context();
+        var page = ctx.Render<CorporateSettingsPage>();
+        page.Find("button.corp-add").Click();
+        page.Find("input[placeholder='e.g. Sunway Hotel Sdn Bhd']").Input("Hotel " + Tag);
+        page.FindAll(".corp-dialog .set-chips button").Single(b => b.TextContent == "14 days").Click();
+        page.Find(".corp-dialog button.ok").Click();
+        page.Find("input[placeholder='e.g. Maybank']").Input("Bank " + Tag);
+        page.FindAll(".storebranch-toggle").Single(t => t.TextContent.Contains("Charge tax")).Click();
+        await page.Find(".storebranch-save-button").ClickAsync(new());
+
+        var saved = new CorporateService();
+        Assert.Equal(14, saved.ActiveAccounts.Single(a => a.Name == "Hotel " + Tag).CreditDays);
+        Assert.Equal("Bank " + Tag, saved.Settings.BankName);
+        Assert.True(saved.Settings.TaxEnabled);
+    }
+
+    [Fact]
+    public async Task An_estimate_is_approved_invoiced_and_paid_and_another_cancelled()
+    {
+        var (svc, acc) = await SetupAsync("Steps");
+        Assert.Null(await svc.SaveEstimateAsync(Estimate(acc, "E1-" + Tag)));
+        Assert.Null(await svc.SaveEstimateAsync(Estimate(acc, "E2-" + Tag)));
+        var doc = svc.Find(" e1-" + Tag)!;
+        Assert.Equal((9.60m, 129.60m), (doc.Tax, doc.Total));
+
+        Assert.Null(await svc.ApproveAsync(doc.Number, "Boss", "PO-7"));
+        Assert.Null(await svc.ConvertToInvoiceAsync(doc.Number, "Boss"));
+        Assert.Equal(DateTime.Today.AddDays(30), svc.Find(doc.Number)!.InvoiceDueDate);
+        Assert.Null(await svc.MarkPaidAsync(doc.Number, "Boss", "Bank Transfer", "TX1"));
+        Assert.Null(await svc.CancelAsync("E2-" + Tag, "Boss", "Customer withdrew"));
+
+        var reread = new CorporateService();
+        Assert.Equal((CorporateDocStatus.Paid, 0m, "PO-7"), (reread.Find(doc.Number)!.Status, reread.Find(doc.Number)!.Balance, reread.Find(doc.Number)!.PurchaseOrderNo));
+        Assert.Equal(CorporateDocStatus.Cancelled, reread.Find("E2-" + Tag)!.Status);
+    }
+
+    [Fact]
+    public async Task Paying_an_estimate_or_a_cancelled_document_is_refused()
+    {
+        var (svc, acc) = await SetupAsync("Refused");
+        await svc.SaveEstimateAsync(Estimate(acc, "E3-" + Tag));
+        Assert.Equal("Only an unpaid invoice can be marked paid.", await svc.MarkPaidAsync("E3-" + Tag, "Boss", "Cash", ""));
+        await svc.CancelAsync("E3-" + Tag, "Boss", "Wrong company");
+        Assert.Equal("Only an estimate can become an invoice.", await svc.ConvertToInvoiceAsync("E3-" + Tag, "Boss"));
+        Assert.Equal(CorporateDocStatus.Cancelled, svc.Find("E3-" + Tag)!.Status);
+    }
+
+    [Fact]
+    public async Task The_document_view_shows_the_account_lines_totals_and_words()
+    {
+        var (svc, acc) = await SetupAsync("View");
+        await svc.SaveEstimateAsync(Estimate(acc, "E4-" + Tag));
+        using var ctx = TestHost.Context();
+        var view = ctx.Render<CorporateDocView>(p => p
+            .Add(v => v.Doc, svc.Find("E4-" + Tag)!)
+            .Add(v => v.Store, ctx.Services.GetRequiredService<StoreSettingsService>().Current)
+            .Add(v => v.Settings, svc.Settings));
+
+        var text = view.Find(".cdoc").TextContent;
+        Assert.Contains(acc.Name, text);
+        Assert.Contains("Curtain", text);
+        Assert.Contains("129.60", view.Find(".cdoc-totals .grand").TextContent);
+        Assert.Equal("RINGGIT MALAYSIA ONE HUNDRED AND TWENTY-NINE AND SEN SIXTY ONLY", view.Find(".cdoc-words strong").TextContent);
+    }
+}
