@@ -22,6 +22,7 @@ public static class AppServices
         services.AddSingleton<ScaleService>();
         services.AddSingleton<ScannerService>();
         services.AddSingleton<CorporateService>();
+        services.AddSingleton<PdfService>();
         services.AddSingleton<BackupService>();
         services.AddSingleton<HoldService>();
         services.AddSingleton<TemplateService>();
