@@ -10,7 +10,7 @@ namespace DorviNor.Desktop.Services;
 //  the SQLite database. Writes return null or a message for the counter.
 // ============================================================================
 
-public sealed class OrderService
+public sealed partial class OrderService
 {
     private const int InProcess = (int)OrderStatus.InProcess, Ready = (int)OrderStatus.Ready,
         Collected = (int)OrderStatus.Collected, Cancelled = (int)OrderStatus.Cancelled,
