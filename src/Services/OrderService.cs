@@ -270,10 +270,11 @@ public sealed class OrderService
             return Lang.T("This order has payments ({0}). Void the payment(s) first (manager / admin), then cancel the order.", Money.Show(current.PaidSaved));
 
         var id = order.Id.ToString();
-        // The storage grace period runs from Ready; a cancel or write-off keeps its date and reason.
+        // The storage grace period runs from Ready, so marking it Ready again does not restart it;
+        // a cancel or write-off keeps its date and reason.
         var set = status switch
         {
-            OrderStatus.Ready => "ready_at = $now",
+            OrderStatus.Ready => "ready_at = COALESCE(ready_at, $now)",
             OrderStatus.InProcess => "ready_at = NULL",
             _ => "cancelled_at = $now, cancel_reason = $reason",
         };
