@@ -274,7 +274,7 @@
     const letterRows = ["1234567890", "qwertyuiop", "asdfghjkl", "zxcvbnm@.-"];
     const numberRows = ["789", "456", "123", ".0"];
     let oskAllowed = true;      // the POS setting (dorvinorKeyboard.setEnabled)
-    let oskMode = "touch";      // the device setting: "off", "touch" or "always" (any pointer)
+    let oskMode = "touch";      // the device setting: "off", "touch" or "always" (any pointer too)
     let oskPanel = null, oskTarget = null, oskShift = false, lastPointer = "mouse", typedInto = null;
 
     function oskKey(label, action, wide) {
@@ -357,19 +357,16 @@
 
     // ----- Display mode, theme and keyboard mode -----------------------------------------
 
+    // DisplayService sends "desktop" or "tablet", "light" or "dark", and "touch", "always" or "off".
     window.dorvinorDevice = {
         set(mode, theme, keyboard) {
             const root = document.documentElement;
-            root.dataset.mode = String(mode || "desktop").toLowerCase();
-            // The theme may arrive as its name or as the enum's number (Light 0, Dark 1).
-            const dark = theme === 1 || String(theme).toLowerCase() === "dark";
+            root.dataset.mode = mode;
+            const dark = theme === "dark";
             root.dataset.theme = dark ? "dark" : "light";
             root.classList.toggle("theme-dark", dark);
             root.classList.toggle("theme-light", !dark);
-            // The keyboard may arrive as on/off or as a mode name.
-            const k = String(keyboard).toLowerCase();
-            oskMode = keyboard === false || k === "off" || k === "false" ? "off"
-                : k === "always" || k === "mouse" ? "always" : "touch";
+            oskMode = keyboard === "off" || keyboard === "always" ? keyboard : "touch";
             if (oskMode === "off") dorvinorKeyboard.hide();
         },
     };
