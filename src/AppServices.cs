@@ -13,6 +13,7 @@ public static class AppServices
     {
         services.AddSingleton<StoreSettingsService>();
         services.AddSingleton<CatalogueService>();
+        services.AddSingleton<ConnectivityService>();
         services.AddSingleton<PowerService>();
         services.AddSingleton<PosSettingsService>();
         services.AddSingleton<PresetService>();
@@ -31,6 +32,8 @@ public static class AppServices
         services.AddSingleton<ReportService>();
         services.AddSingleton<LicenceService>();
         services.AddSingleton<SyncService>();
+        services.AddSingleton<CloudBackupService>();
+        services.AddSingleton<UpdateService>();
         return services;
     }
 }
