@@ -6,7 +6,9 @@ using Velopack;
 
 namespace DorviNor.Desktop
 {
-    public partial class App : Application
+    // Internal, as is MainWindow: Blazor finds the screens by listing the assembly's public types,
+    // and a public WPF type there would make that listing load WPF.
+    internal partial class App : Application
     {
         // One copy only — so two never run at once against the same till
         // data. A second copy waits a short while for the first to end,

@@ -9,7 +9,7 @@ using DorviNor.Desktop.Services;
 
 namespace DorviNor.Desktop
 {
-    public partial class MainWindow : Window
+    internal partial class MainWindow : Window
     {
         public MainWindow()
         {
