@@ -1,3 +1,5 @@
+using System.IO.Compression;
+using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -216,5 +218,48 @@ public class OrdersTests
         using var conn = new SqliteConnection($"Data Source={copy};Pooling=False");
         conn.Open();
         Assert.Equal("ok", Database.Scalar(conn, "PRAGMA integrity_check"));
+    }
+
+    [Fact]
+    public async Task Old_history_comes_in_on_its_own_dates_and_a_second_import_replaces_it()
+    {
+        var orders = Get<OrderService>();
+        var source = "OldPos-" + Guid.NewGuid().ToString("N")[..6];
+        var number = "H-" + Guid.NewGuid().ToString("N")[..8];
+        var zip = Path.Combine(TestData.Root, source + ".zip");
+        using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
+        {
+            void Entry(string name, object row)
+            {
+                using var w = new StreamWriter(archive.CreateEntry(name).Open());
+                w.WriteLine(JsonSerializer.Serialize(row));
+            }
+            Entry("manifest.json", new HistoryManifest
+            {
+                Format = "dorvinor-history", Version = 1, Source = source,
+                Years = [new HistoryYear { Year = 2019, Orders = 1, Sales = "25.00", Received = "25.00", Expenses = "3.00" }],
+            });
+            Entry("orders.jsonl", new HistoryOrder { Number = number, CustomerName = "Old Customer", Status = "Collected", CreatedAt = "2019-03-04T10:00:00", Total = "25.00" });
+            Entry("lines.jsonl", new HistoryLine { Order = number, ItemName = "Shirt", Unit = "pcs", Measure = "5", UnitPrice = "5" });
+            Entry("payments.jsonl", new HistoryPayment { Order = number, Kind = "Cash", MethodName = "Cash", Amount = "25.00", PaidAt = "2019-03-05T10:00:00" });
+            Entry("expenses.jsonl", new HistoryExpense { SpentAt = "2019-03-04T12:00:00", Category = "Soap", Amount = "3.00" });
+        }
+        var file = Path.Combine(TestData.Root, source + HistoryPack.Extension);
+        BackupSeal.Seal(zip, file, new { Kind = "history" });
+        using var pack = HistoryPack.Open(file);
+
+        var (done, failed) = await orders.ImportHistoryAsync(pack, new Progress<int>());
+        Assert.Null(failed);
+        Assert.True(done!.AllMatch);
+        Assert.Equal(1, done.OrdersAdded);
+        var (again, _) = await orders.ImportHistoryAsync(pack, new Progress<int>());
+        Assert.Equal(1, again!.OrdersReplaced);
+        Assert.True(again.AllMatch);
+
+        Assert.Equal(1, await orders.HistoryOrderCountAsync(source));
+        var order = (await orders.GetAsync(number))!;
+        Assert.Equal(new DateTime(2019, 3, 4, 10, 0, 0), order.CreatedAt);
+        Assert.Equal(0m, order.Balance);
+        Assert.Equal(5, order.PieceCount);
     }
 }
