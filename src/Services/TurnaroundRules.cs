@@ -75,6 +75,6 @@ public static class TurnaroundRules
     public static string FormatMinutes(int minutes)
     {
         var t = DateTime.Today.AddMinutes(minutes);
-        return t.ToString(Dates.F("h:mm AM/AM"), CultureInfo.InvariantCulture);
+        return t.ToString(Dates.F("h:mm tt"), CultureInfo.InvariantCulture);
     }
 }

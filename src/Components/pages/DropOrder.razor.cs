@@ -422,6 +422,9 @@ public partial class DropOrder : ComponentBase
 
     private string CustomerDisplay => string.IsNullOrWhiteSpace(CustomerName) ? "Walk-In Customer" : CustomerName.Trim();
 
+    /// <summary>A customer is chosen once a name, a phone or a corporate account is set.</summary>
+    private bool HasCustomer => !string.IsNullOrWhiteSpace(CustomerName) || !string.IsNullOrWhiteSpace(CustomerPhone) || corporateAccount != null;
+
     private string DueDisplay => DueDate.ToString("ddd, dd MMM yyyy", CultureInfo.InvariantCulture) + " • " + FormatTime(DueTime);
 
     private int DefaultReadyDays => Pos.Current.Turnaround.ReadyDays;
