@@ -286,7 +286,7 @@ public class Closing : ComponentBase, IDisposable
         }
 
         var printError = Printer.HasPrinter
-            ? await Printer.PrintLinesAsync(ReportPrint.Closing(record, Store.Current, Printer.CharsPerLine), "DorviNor closing", throwOnFailure: false)
+            ? await Printer.PrintLinesAsync(ReportPrint.Closing(record, Store.Current, Printer.CharsPerLine), "DorviNor closing")
             : null;
 
         busy = false;
@@ -301,7 +301,7 @@ public class Closing : ComponentBase, IDisposable
     {
         if (saved == null) return;
         busy = true;
-        var error = await Printer.PrintLinesAsync(ReportPrint.Closing(saved, Store.Current, Printer.CharsPerLine), "DorviNor closing", throwOnFailure: false);
+        var error = await Printer.PrintLinesAsync(ReportPrint.Closing(saved, Store.Current, Printer.CharsPerLine), "DorviNor closing");
         busy = false;
         message = error == null ? T("Printed ✓") : T(error);
         messageBad = error != null;

@@ -512,7 +512,7 @@ public class Orders : ComponentBase, IDisposable
             o.CreatedBy);
 
         busy = true;
-        string? error = await Printer.PrintOrderAsync(data, label: false, reprint: true, stamp: "REPRINT");
+        string? error = await Printer.PrintOrderAsync(data, copyLabel: "REPRINT");
         busy = false;
         message = error ?? Lang.T("Receipt printed ✓"); messageBad = error is not null;
 
