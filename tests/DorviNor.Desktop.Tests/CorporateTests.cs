@@ -1,6 +1,8 @@
 using Bunit;
 using DorviNor.Desktop.Components;
 using DorviNor.Desktop.Components.SettingsPages;
+using DorviNor.Desktop.Components.pages;
+using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace DorviNor.Desktop.Tests;
@@ -58,24 +60,38 @@ public class CorporateTests
         Assert.True(saved.Settings.TaxEnabled);
     }
 
+    /// <summary>Taps an action on the selected document, fills its dialog and confirms it.</summary>
+    private static async Task StepAsync(IRenderedComponent<Corporate> page, string action, string text = "")
+    {
+        page.FindAll(".corp-actions button").Single(b => b.TextContent.Contains(action)).Click();
+        if (text.Length > 0) page.Find(".corp-dialog input").Input(text);
+        await page.Find(".corp-dialog-actions button:last-child").ClickAsync(new());
+        Assert.DoesNotContain("bad", page.Find(".corp-msg").ClassName);
+    }
+
     [Fact]
     public async Task An_estimate_is_approved_invoiced_and_paid_and_another_cancelled()
     {
         var (svc, acc) = await SetupAsync("Steps");
         Assert.Null(await svc.SaveEstimateAsync(Estimate(acc, "E1-" + Tag)));
         Assert.Null(await svc.SaveEstimateAsync(Estimate(acc, "E2-" + Tag)));
-        var doc = svc.Find(" e1-" + Tag)!;
-        Assert.Equal((9.60m, 129.60m), (doc.Tax, doc.Total));
+        using var ctx = TestHost.Context();
+        Assert.Null(await ctx.Services.GetRequiredService<AuthService>().CreateOwnerAsync("Owner " + Tag, "2580", "en"));
+        var nav = ctx.Services.GetRequiredService<NavigationManager>();
 
-        Assert.Null(await svc.ApproveAsync(doc.Number, "Boss", "PO-7"));
-        Assert.Null(await svc.ConvertToInvoiceAsync(doc.Number, "Boss"));
-        Assert.Equal(DateTime.Today.AddDays(30), svc.Find(doc.Number)!.InvoiceDueDate);
-        Assert.Null(await svc.MarkPaidAsync(doc.Number, "Boss", "Bank Transfer", "TX1"));
-        Assert.Null(await svc.CancelAsync("E2-" + Tag, "Boss", "Customer withdrew"));
+        nav.NavigateTo("/corporate?doc=E1-" + Tag);
+        var page = ctx.Render<Corporate>();
+        await StepAsync(page, "Approve", "PO-7");
+        await StepAsync(page, "Convert");
+        await StepAsync(page, "Mark Paid", "TX1");
+        nav.NavigateTo("/corporate?doc=E2-" + Tag);
+        page.Render();
+        await StepAsync(page, "Cancel", "Customer withdrew");
 
-        var reread = new CorporateService();
-        Assert.Equal((CorporateDocStatus.Paid, 0m, "PO-7"), (reread.Find(doc.Number)!.Status, reread.Find(doc.Number)!.Balance, reread.Find(doc.Number)!.PurchaseOrderNo));
-        Assert.Equal(CorporateDocStatus.Cancelled, reread.Find("E2-" + Tag)!.Status);
+        var paid = new CorporateService().Find("E1-" + Tag)!;
+        Assert.Equal((CorporateDocStatus.Paid, 129.60m, "PO-7", "TX1"), (paid.Status, paid.Paid, paid.PurchaseOrderNo, paid.PaymentReference));
+        Assert.Equal(DateTime.Today.AddDays(30), paid.InvoiceDueDate);
+        Assert.Equal(CorporateDocStatus.Cancelled, new CorporateService().Find("E2-" + Tag)!.Status);
     }
 
     [Fact]
@@ -105,5 +121,22 @@ public class CorporateTests
         Assert.Contains("Curtain", text);
         Assert.Contains("129.60", view.Find(".cdoc-totals .grand").TextContent);
         Assert.Equal("RINGGIT MALAYSIA ONE HUNDRED AND TWENTY-NINE AND SEN SIXTY ONLY", view.Find(".cdoc-words strong").TextContent);
+    }
+
+    [Fact]
+    public async Task The_pdf_page_renders_the_document_and_goes_back_with_the_result()
+    {
+        var (svc, acc) = await SetupAsync("Pdf");
+        await svc.SaveEstimateAsync(Estimate(acc, "E5/" + Tag));
+        using var ctx = TestHost.Context();
+        var back = new TaskCompletionSource<string>();
+        ctx.Services.GetRequiredService<NavigationManager>().LocationChanged += (_, e) => back.TrySetResult(e.Location);
+        var page = ctx.Render<CorporatePdf>(p => p.Add(c => c.Number, Uri.EscapeDataString("E5/" + Tag)));
+
+        Assert.Contains("ESTIMATE", page.Find("#cdoc-pdf").TextContent);
+        Assert.Contains(acc.Name, page.Find("#cdoc-pdf").TextContent);
+        // No WebView here: the page reports the service's own refusal and returns to the list.
+        Assert.EndsWith("/corporate?doc=E5%2F" + Tag + "&pdf=1", await back.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.False(ctx.Services.GetRequiredService<PdfService>().LastResult!.Ok);
     }
 }
