@@ -110,10 +110,13 @@ public class CorporateTests
     {
         var (svc, acc) = await SetupAsync("View");
         await svc.SaveEstimateAsync(Estimate(acc, "E4-" + Tag));
+        // The currency words come from the store settings; other tests may save another country's.
+        var store = new StoreSettings();
+        Money.Configure(store);
         using var ctx = TestHost.Context();
         var view = ctx.Render<CorporateDocView>(p => p
             .Add(v => v.Doc, svc.Find("E4-" + Tag)!)
-            .Add(v => v.Store, ctx.Services.GetRequiredService<StoreSettingsService>().Current)
+            .Add(v => v.Store, store)
             .Add(v => v.Settings, svc.Settings));
 
         var text = view.Find(".cdoc").TextContent;
