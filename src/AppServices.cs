@@ -21,6 +21,7 @@ public static class AppServices
         services.AddSingleton<PrinterService>();
         services.AddSingleton<ScaleService>();
         services.AddSingleton<ScannerService>();
+        services.AddSingleton<CorporateService>();
         services.AddSingleton<PdfService>();
         services.AddSingleton<BackupService>();
         services.AddSingleton<HoldService>();
