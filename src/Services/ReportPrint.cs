@@ -70,7 +70,7 @@ public static class ReportPrint
         if (doc.Tiles.Count > 0)
         {
             Sep(lines);
-            foreach (var t in doc.Tiles) Pair(lines, width, Plain(t.Label), Plain(t.Value), Bold: true);
+            foreach (var t in doc.Tiles) Pair(lines, width, Plain(t.Label), Plain(t.Value), bold: true);
         }
 
         foreach (var section in doc.Sections)
@@ -87,7 +87,7 @@ public static class ReportPrint
                 var total  = row.Style == RowStyle.Total;
                 if (cells.Length == 1)
                 {
-                    lines.Add(new ReceiptLine((struck ? "X " : "") + cells[0], ReceiptLineKind.Text, ReceiptAlign.Left, bold: total));
+                    lines.Add(new ReceiptLine((struck ? "X " : "") + cells[0], ReceiptLineKind.Text, ReceiptAlign.Left, Bold: total));
                     continue;
                 }
                 // The right-most non-empty value in a right-aligned column; otherwise the last cell.
@@ -187,7 +187,7 @@ public static class ReportPrint
     {
         var spaces = width - left.Length - right.Length;
         var text   = spaces >= 1 ? left + new string(' ', spaces) + right : Cut(left, Math.Max(0, width - right.Length - 1)) + " " + right;
-        lines.Add(new ReceiptLine(text, ReceiptLineKind.Text, ReceiptAlign.Left, bold: bold));
+        lines.Add(new ReceiptLine(text, ReceiptLineKind.Text, ReceiptAlign.Left, Bold: bold));
     }
 
     private static string Cut(string s, int max) => s.Length <= max ? s : s[..Math.Max(0, max)];

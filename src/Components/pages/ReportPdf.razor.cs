@@ -45,6 +45,8 @@ private const string PdfStyles = """
         .rpdf tr.total td { font-weight: 700; background: #f3f6fa; }
         .rpdf tr.muted td { color: #666; }
         .rpdf tr.struck td { color: #999; text-decoration: line-through; }
+        .rpdf tr.highlight td { font-weight: 700; background: #fff6d6; }
+        .rpdf tr.warning td { color: #b42318; }
         .rpdf .note { margin-top: 12px; color: #555; }
         .rpdf .foot { margin-top: 16px; color: #888; font-size: 10px; }
     </style>
@@ -90,6 +92,8 @@ private static string RowClass(ReportRow row) => row.Style switch
     RowStyle.Total => "total",
     RowStyle.Muted => "muted",
     RowStyle.Struck => "struck",
+    RowStyle.Highlight => "highlight",
+    RowStyle.Warning => "warning",
     _ => "",
 };
 

@@ -360,6 +360,8 @@ public class ReportView : ComponentBase, IDisposable
             RowStyle.Total => "total",
             RowStyle.Muted => "muted",
             RowStyle.Struck => "struck",
+            RowStyle.Highlight => "highlight",
+            RowStyle.Warning => "warning",
             _ => "",
         } + (row.Link is null ? "" : " link");
 
