@@ -2,6 +2,7 @@ using Bunit;
 using DorviNor.Desktop.Components;
 using DorviNor.Desktop.Components.SettingsPages;
 using DorviNor.Desktop.Components.pages;
+using DorviNor.Desktop.Components.Pages;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -42,6 +43,7 @@ public class CorporateTests
     public async Task The_settings_page_adds_a_company_and_the_document_settings()
     {
         // From a shop with no corporate setup yet, so the tax switch starts off.
+        Directory.CreateDirectory(JsonFileStore.DataFolder);
         File.Delete(JsonFileStore.PathFor("corporate.json"));
         File.Delete(JsonFileStore.PathFor("corporate.json.bak"));
         using var ctx = TestHost.Context();
@@ -58,6 +60,28 @@ public class CorporateTests
         Assert.Equal(14, saved.ActiveAccounts.Single(a => a.Name == "Hotel " + Tag).CreditDays);
         Assert.Equal("Bank " + Tag, saved.Settings.BankName);
         Assert.True(saved.Settings.TaxEnabled);
+    }
+
+    [Fact]
+    public async Task The_drop_off_screen_saves_an_order_for_the_account_as_an_estimate()
+    {
+        var (_, acc) = await SetupAsync("Drop");
+        using var ctx = await Counter.SignedInAsync();
+        var page = ctx.Open<DropOrder>("/drop");
+        await page.Click("Corporate customer");
+        await page.Click(acc.Name);
+        await page.ClickOn(".dxpos-typein-tile");
+        await page.Type(".dxpos-typein-name", "Banquet cloth");
+        foreach (var key in "50")
+            await page.InvokeAsync(() => page.FindAll(".dxpos-keypad button").First(b => b.TextContent == key.ToString()).Click());
+        await page.Click("Add to Order");
+        await page.ClickOn(".dxpos-estimate");
+        await page.ClickOn("button.confirm");
+
+        // Saved, the screen goes back to the dashboard.
+        Assert.Equal(ctx.Get<NavigationManager>().BaseUri, ctx.Get<NavigationManager>().Uri);
+        var doc = ctx.Get<CorporateService>().Data.Documents.Single(d => d.AccountId == acc.Id);
+        Assert.Equal((CorporateDocStatus.Estimate, "Banquet cloth", 4.00m, 54.00m), (doc.Status, doc.Lines.Single().ItemName, doc.Tax, doc.Total));
     }
 
     /// <summary>Taps an action on the selected document, fills its dialog and confirms it.</summary>
