@@ -21,8 +21,11 @@ public static class AppServices
         services.AddSingleton<PrinterService>();
         services.AddSingleton<ScaleService>();
         services.AddSingleton<ScannerService>();
+        services.AddSingleton<CorporateService>();
+        services.AddSingleton<PdfService>();
         services.AddSingleton<BackupService>();
         services.AddSingleton<HoldService>();
+        services.AddSingleton<DisplayService>();
         services.AddSingleton<TemplateService>();
         services.AddSingleton<OrderService>();
         services.AddSingleton<CashService>();
