@@ -24,7 +24,6 @@ public static class ReportExport
     /// saved, so an earlier copy still open in Excel or a PDF viewer is never overwritten.</summary>
     public static string PathFor(ReportDoc doc, string extension)
     {
-        Directory.CreateDirectory(Folder);
         // Characters Windows refuses in a file name become '-'.
         var name = new string(doc.Title.Select(ch => ch < ' ' || "\\/:*?\"<>|".Contains(ch) ? '-' : ch).ToArray()).Trim();
         if (name.Length > 80) name = name[..80].Trim();
