@@ -31,6 +31,13 @@ public class ReportsTests
             { SpentAt = day.AddHours(12), Category = "Detergent & chemicals", Description = "Soap", Amount = 12 }));
     }
 
+    /// <summary>204 Cash Expenses of a seeded day, built untranslated as the printer gets it.</summary>
+    private static async Task<ReportDoc> CashExpensesAsync(BunitContext ctx, DateTime day)
+    {
+        await SeedDayAsync(ctx, day);
+        return await ReportBook.BuildAsync(ctx.Get<ReportService>(), "204", day, day.AddDays(1), s => s, CultureInfo.InvariantCulture);
+    }
+
     private static IRenderedComponent<ReportView> Report(BunitContext ctx, string code, DateTime day, string more = "")
     {
         ctx.Get<NavigationManager>().NavigateTo($"/reports/{code}?range=custom&from={day:yyyy-MM-dd}&to={day.AddDays(1):yyyy-MM-dd}{more}");
@@ -115,9 +122,7 @@ public class ReportsTests
     public async Task Excel_saves_a_workbook_that_reads_back_with_the_reports_tables()
     {
         using var ctx = TestHost.Context();
-        var day = new DateTime(2034, 3, 17);
-        await SeedDayAsync(ctx, day);
-        var doc = await ReportBook.BuildAsync(ctx.Get<ReportService>(), "204", day, day.AddDays(1), s => s, CultureInfo.InvariantCulture);
+        var doc = await CashExpensesAsync(ctx, new DateTime(2034, 3, 17));
         var path = Path.Combine(TestData.Root, "report.xlsx");
 
         Assert.Null(ReportExport.SaveExcel(doc, path, "Test Shop"));
@@ -132,9 +137,7 @@ public class ReportsTests
     public async Task The_pdf_page_renders_the_report_then_goes_back_with_its_message()
     {
         using var ctx = TestHost.Context();
-        var day = new DateTime(2034, 3, 18);
-        await SeedDayAsync(ctx, day);
-        var doc = await ReportBook.BuildAsync(ctx.Get<ReportService>(), "204", day, day.AddDays(1), s => s, CultureInfo.InvariantCulture);
+        var doc = await CashExpensesAsync(ctx, new DateTime(2034, 3, 18));
         ReportExport.PendingPdf = (doc, "/reports/204?range=month");
         var back = new TaskCompletionSource<string>();
         ctx.Get<NavigationManager>().LocationChanged += (_, e) => back.TrySetResult(e.Location);
