@@ -43,6 +43,13 @@ internal static class Counter
         return cut.InvokeAsync(() => cut.FindAll("button").First(b => b.TextContent.Contains(words)).ClickAsync(new MouseEventArgs()));
     }
 
+    /// <summary>Presses the keypad key with exactly this text inside the given element.</summary>
+    public static Task Key<T>(this IRenderedComponent<T> cut, string keypad, char key) where T : IComponent
+    {
+        cut.WaitForElement(keypad);
+        return cut.InvokeAsync(() => cut.FindAll(keypad + " button").First(b => b.TextContent.Trim() == key.ToString()).ClickAsync(new MouseEventArgs()));
+    }
+
     public static Task ClickOn<T>(this IRenderedComponent<T> cut, string selector) where T : IComponent
     {
         cut.WaitForElement(selector);

@@ -53,7 +53,7 @@ public class DropOrderTests
         await cut.Type("input.dxpos-cust-search[maxlength='60']", name);
         await cut.Click("Next →");
         foreach (var key in Phone())
-            await cut.InvokeAsync(() => cut.FindAll(".dxpos-reg-keys button").First(b => b.TextContent.Trim() == key.ToString()).ClickAsync(new()));
+            await cut.Key(".dxpos-reg-keys", key);
         await cut.Click("Register & Start Order");
         await AddAsync(cut, "Shirt");
         await AddAsync(cut, "Trousers");
