@@ -55,6 +55,7 @@ public class OrdersPageTests
         await cut.Click("Ready date");
         await cut.Click(day.ToString("ddd dd MMM", Lang.Culture));
         await cut.InvokeAsync(() => cut.FindAll(".dx-stepper button")[1].ClickAsync(new()));
+        Assert.Matches("^(6:30 PM|18:30)$", cut.Find(".dx-stepper-value").TextContent);
         await cut.Click("Save");
 
         Assert.Equal(day.AddHours(18.5), (await ctx.Get<OrderService>().GetAsync(order.Number))!.DueAt);
