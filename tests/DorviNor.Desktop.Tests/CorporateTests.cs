@@ -1,6 +1,9 @@
 using Bunit;
 using DorviNor.Desktop.Components;
 using DorviNor.Desktop.Components.SettingsPages;
+using DorviNor.Desktop.Components.pages;
+using DorviNor.Desktop.Components.Pages;
+using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace DorviNor.Desktop.Tests;
@@ -40,6 +43,7 @@ public class CorporateTests
     public async Task The_settings_page_adds_a_company_and_the_document_settings()
     {
         // From a shop with no corporate setup yet, so the tax switch starts off.
+        Directory.CreateDirectory(JsonFileStore.DataFolder);
         File.Delete(JsonFileStore.PathFor("corporate.json"));
         File.Delete(JsonFileStore.PathFor("corporate.json.bak"));
         using var ctx = TestHost.Context();
@@ -59,23 +63,59 @@ public class CorporateTests
     }
 
     [Fact]
+    public async Task The_drop_off_screen_saves_an_order_for_the_account_as_an_estimate()
+    {
+        var (_, acc) = await SetupAsync("Drop");
+        using var ctx = await Counter.SignedInAsync();
+        var page = ctx.Open<DropOrder>("/drop");
+        await page.Click("Corporate customer");
+        await page.Click(acc.Name);
+        await page.ClickOn(".dxpos-typein-tile");
+        await page.Type(".dxpos-typein-name", "Banquet cloth");
+        foreach (var key in "50")
+            await page.InvokeAsync(() => page.FindAll(".dxpos-keypad button").First(b => b.TextContent == key.ToString()).Click());
+        await page.Click("Add to Order");
+        await page.ClickOn(".dxpos-estimate");
+        await page.ClickOn("button.confirm");
+
+        // Saved, the screen goes back to the dashboard.
+        Assert.Equal(ctx.Get<NavigationManager>().BaseUri, ctx.Get<NavigationManager>().Uri);
+        var doc = ctx.Get<CorporateService>().Data.Documents.Single(d => d.AccountId == acc.Id);
+        Assert.Equal((CorporateDocStatus.Estimate, "Banquet cloth", 4.00m, 54.00m), (doc.Status, doc.Lines.Single().ItemName, doc.Tax, doc.Total));
+    }
+
+    /// <summary>Taps an action on the selected document, fills its dialog and confirms it.</summary>
+    private static async Task StepAsync(IRenderedComponent<Corporate> page, string action, string text = "")
+    {
+        page.FindAll(".corp-actions button").Single(b => b.TextContent.Contains(action)).Click();
+        if (text.Length > 0) page.Find(".corp-dialog input").Input(text);
+        await page.Find(".corp-dialog-actions button:last-child").ClickAsync(new());
+        Assert.DoesNotContain("bad", page.Find(".corp-msg").ClassName);
+    }
+
+    [Fact]
     public async Task An_estimate_is_approved_invoiced_and_paid_and_another_cancelled()
     {
         var (svc, acc) = await SetupAsync("Steps");
         Assert.Null(await svc.SaveEstimateAsync(Estimate(acc, "E1-" + Tag)));
         Assert.Null(await svc.SaveEstimateAsync(Estimate(acc, "E2-" + Tag)));
-        var doc = svc.Find(" e1-" + Tag)!;
-        Assert.Equal((9.60m, 129.60m), (doc.Tax, doc.Total));
+        using var ctx = TestHost.Context();
+        Assert.Null(await ctx.Services.GetRequiredService<AuthService>().CreateOwnerAsync("Owner " + Tag, "2580", "en"));
+        var nav = ctx.Services.GetRequiredService<NavigationManager>();
 
-        Assert.Null(await svc.ApproveAsync(doc.Number, "Boss", "PO-7"));
-        Assert.Null(await svc.ConvertToInvoiceAsync(doc.Number, "Boss"));
-        Assert.Equal(DateTime.Today.AddDays(30), svc.Find(doc.Number)!.InvoiceDueDate);
-        Assert.Null(await svc.MarkPaidAsync(doc.Number, "Boss", "Bank Transfer", "TX1"));
-        Assert.Null(await svc.CancelAsync("E2-" + Tag, "Boss", "Customer withdrew"));
+        nav.NavigateTo("/corporate?doc=E1-" + Tag);
+        var page = ctx.Render<Corporate>();
+        await StepAsync(page, "Approve", "PO-7");
+        await StepAsync(page, "Convert");
+        await StepAsync(page, "Mark Paid", "TX1");
+        nav.NavigateTo("/corporate?doc=E2-" + Tag);
+        page.Render();
+        await StepAsync(page, "Cancel", "Customer withdrew");
 
-        var reread = new CorporateService();
-        Assert.Equal((CorporateDocStatus.Paid, 0m, "PO-7"), (reread.Find(doc.Number)!.Status, reread.Find(doc.Number)!.Balance, reread.Find(doc.Number)!.PurchaseOrderNo));
-        Assert.Equal(CorporateDocStatus.Cancelled, reread.Find("E2-" + Tag)!.Status);
+        var paid = new CorporateService().Find("E1-" + Tag)!;
+        Assert.Equal((CorporateDocStatus.Paid, 129.60m, "PO-7", "TX1"), (paid.Status, paid.Paid, paid.PurchaseOrderNo, paid.PaymentReference));
+        Assert.Equal(DateTime.Today.AddDays(30), paid.InvoiceDueDate);
+        Assert.Equal(CorporateDocStatus.Cancelled, new CorporateService().Find("E2-" + Tag)!.Status);
     }
 
     [Fact]
@@ -94,10 +134,13 @@ public class CorporateTests
     {
         var (svc, acc) = await SetupAsync("View");
         await svc.SaveEstimateAsync(Estimate(acc, "E4-" + Tag));
+        // The currency words come from the store settings; other tests may save another country's.
+        var store = new StoreSettings();
+        Money.Configure(store);
         using var ctx = TestHost.Context();
         var view = ctx.Render<CorporateDocView>(p => p
             .Add(v => v.Doc, svc.Find("E4-" + Tag)!)
-            .Add(v => v.Store, ctx.Services.GetRequiredService<StoreSettingsService>().Current)
+            .Add(v => v.Store, store)
             .Add(v => v.Settings, svc.Settings));
 
         var text = view.Find(".cdoc").TextContent;
@@ -105,5 +148,22 @@ public class CorporateTests
         Assert.Contains("Curtain", text);
         Assert.Contains("129.60", view.Find(".cdoc-totals .grand").TextContent);
         Assert.Equal("RINGGIT MALAYSIA ONE HUNDRED AND TWENTY-NINE AND SEN SIXTY ONLY", view.Find(".cdoc-words strong").TextContent);
+    }
+
+    [Fact]
+    public async Task The_pdf_page_renders_the_document_and_goes_back_with_the_result()
+    {
+        var (svc, acc) = await SetupAsync("Pdf");
+        await svc.SaveEstimateAsync(Estimate(acc, "E5/" + Tag));
+        using var ctx = TestHost.Context();
+        var back = new TaskCompletionSource<string>();
+        ctx.Services.GetRequiredService<NavigationManager>().LocationChanged += (_, e) => back.TrySetResult(e.Location);
+        var page = ctx.Render<CorporatePdf>(p => p.Add(c => c.Number, Uri.EscapeDataString("E5/" + Tag)));
+
+        Assert.Contains("ESTIMATE", page.Find("#cdoc-pdf").TextContent);
+        Assert.Contains(acc.Name, page.Find("#cdoc-pdf").TextContent);
+        // No WebView here: the page reports the service's own refusal and returns to the list.
+        Assert.EndsWith("/corporate?doc=E5%2F" + Tag + "&pdf=1", await back.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.False(ctx.Services.GetRequiredService<PdfService>().LastResult!.Ok);
     }
 }
