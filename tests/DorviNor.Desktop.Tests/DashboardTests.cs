@@ -13,7 +13,7 @@ public class DashboardTests
         var now = DateTime.Now;
         Assert.Null(await orders.SaveAsync(new SavedOrder
         {
-            Number = "DB-" + Guid.NewGuid().ToString("N")[..8], CustomerName = "Dashboard Test", CustomerPhone = "0123456780",
+            Number = "DB-" + Guid.NewGuid().ToString("N")[..8], CustomerName = "Dashboard " + Guid.NewGuid().ToString("N")[..6], CustomerPhone = "01" + Random.Shared.NextInt64(10_000_000, 99_999_999),
             CreatedAt = now, DueAt = now.AddDays(2), Subtotal = 30, Total = 30, CreatedBy = "tester",
             Lines =
             [

@@ -3,14 +3,18 @@ using Bunit;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 using DorviNor.Desktop.Components;
+using DorviNor.Desktop.Components.Layout;
 
 namespace DorviNor.Desktop.Tests;
 
 /// <summary>The shell from Main: setup, sign-in, the lock, the menu, search and the Dashboard.</summary>
 [Collection("data folder")]
-public class ShellTests
+public class ShellTests : IDisposable
 {
     private const string OwnerPin = "2580", CashierPin = "3691";
+
+    /// <summary>The language is the whole program's: the next test starts in English whatever this one chose.</summary>
+    public void Dispose() => Lang.Set("en");
 
     /// <summary>Each test starts from the files it needs: none for a new shop, or a shop with its users.</summary>
     private static async Task Shop(params (string Name, UserRole Role, string Pin)[] users)
@@ -35,16 +39,23 @@ public class ShellTests
 
     private static Task OwnerAndCashier() => Shop(("Owner", UserRole.Admin, OwnerPin), ("Cashier", UserRole.Cashier, CashierPin));
 
+    // A click can be handled after Click returns (while a render is under way, the clock's for
+    // one), so each step waits to see the last one on the screen.
     private static void TypePin(IRenderedComponent<Main> cut, string pin)
     {
-        foreach (var digit in pin)
-            cut.FindAll(".pin-key").First(k => k.TextContent == digit.ToString()).Click();
+        for (var i = 0; i <= pin.Length; i++)
+        {
+            var typed = i;
+            cut.WaitForAssertion(() => Assert.Equal(typed, cut.Find(".pin-dots").TextContent.Length));
+            if (typed < pin.Length) cut.FindAll(".pin-key").First(k => k.TextContent == pin[typed].ToString()).Click();
+        }
         cut.Find(".pin-submit").Click();
     }
 
     private static void SignIn(IRenderedComponent<Main> cut, string name, string pin)
     {
-        cut.FindAll(".login-user").First(b => b.TextContent.Contains(name)).Click();
+        Button(cut, name).Click();
+        cut.WaitForElement(".pin-pad");
         TypePin(cut, pin);
     }
 
@@ -59,10 +70,19 @@ public class ShellTests
         return (ctx, cut);
     }
 
-    private static IElement Button(IRenderedComponent<Main> cut, string text) =>
-        cut.FindAll("button").First(b => b.TextContent.Contains(text));
+    private static IElement Button(IRenderedComponent<Main> cut, string text)
+    {
+        cut.WaitForAssertion(() => Assert.Contains(cut.FindAll("button"), b => b.TextContent.Contains(text)));
+        return cut.FindAll("button").First(b => b.TextContent.Contains(text));
+    }
 
-    /// <summary>The wizard's Next; a click can be handled after Click returns, so it waits for the next step.</summary>
+    private static void Type(IRenderedComponent<Main> cut, string selector, string text)
+    {
+        cut.Find(selector).Input(text);
+        cut.WaitForAssertion(() => Assert.Equal(text, cut.Find(selector).GetAttribute("value")));
+    }
+
+    /// <summary>The wizard's Next, waiting for the next step.</summary>
     private static void Next(IRenderedComponent<Main> cut)
     {
         var step = cut.Find(".wiz-guide-step").TextContent;
@@ -79,13 +99,14 @@ public class ShellTests
 
         Next(cut);                                                      // English
         Next(cut);                                                      // Malaysia
-        cut.Find("input[placeholder^='e.g. Sparkle']").Input("Wizard Test Laundry");
+        Type(cut, "input[placeholder^='e.g. Sparkle']", "Wizard Test Laundry");
         Next(cut);
-        cut.Find("input[placeholder='e.g. Aiman']").Input("Aiman");
+        Type(cut, "input[placeholder='e.g. Aiman']", "Aiman");
         TypePin(cut, OwnerPin);
         TypePin(cut, OwnerPin);
         Next(cut);
         Button(cut, "Later").Click();
+        cut.WaitForAssertion(() => Assert.Contains("on", Button(cut, "Later").ClassList));
         Next(cut);
         // The newest list cannot be had here, so the built-in one is offered.
         cut.WaitForAssertion(() => Assert.Contains("items •", cut.Find(".wiz-price-count").TextContent), TimeSpan.FromSeconds(30));
@@ -123,9 +144,9 @@ public class ShellTests
         Assert.Contains("PIN 1234", cut.Markup);
 
         TypePin(cut, "1234");
-        Assert.Contains("Choose your own PIN", cut.Markup);
+        cut.WaitForAssertion(() => Assert.Contains("Choose your own PIN", cut.Markup));
         TypePin(cut, "1234");
-        Assert.Contains("Choose a PIN other than 1234.", cut.Markup);
+        cut.WaitForAssertion(() => Assert.Contains("Choose a PIN other than 1234.", cut.Markup));
         TypePin(cut, "4826");
         TypePin(cut, "4826");
 
@@ -142,7 +163,7 @@ public class ShellTests
 
         SignIn(cut, "Owner", "0000");
 
-        Assert.Equal("Wrong PIN.", cut.Find(".pin-error").TextContent);
+        cut.WaitForAssertion(() => Assert.Equal("Wrong PIN.", cut.Find(".pin-error").TextContent));
         Assert.Empty(cut.Find(".pin-dots").TextContent);
         Assert.False(ctx.Services.GetRequiredService<AuthService>().IsLoggedIn);
     }
@@ -168,13 +189,13 @@ public class ShellTests
 
         cut.Find(".side-nav-power").Click();
         Button(cut, "Exit DorviNor").Click();
-        cut.Find(".power-confirm-button").Click();
+        cut.WaitForElement(".power-confirm-button").Click();
 
         cut.WaitForAssertion(() => Assert.Contains("Owner", cut.Find(".approval-users").TextContent));
         TypePin(cut, CashierPin);
-        Assert.Equal("Wrong PIN.", cut.Find(".approval-box .pin-error").TextContent);
+        cut.WaitForAssertion(() => Assert.Equal("Wrong PIN.", cut.Find(".approval-box .pin-error").TextContent));
         cut.Find(".approval-box .dxpos-close").Click();
-        Assert.Empty(cut.FindAll(".approval-overlay"));
+        cut.WaitForAssertion(() => Assert.Empty(cut.FindAll(".approval-overlay")));
         Assert.True(ctx.Services.GetRequiredService<AuthService>().IsLoggedIn);
     }
 
@@ -199,7 +220,7 @@ public class ShellTests
         var now = DateTime.Now;
         var order = new SavedOrder
         {
-            Number = "SH-" + Random.Shared.Next(100_000, 999_999), CustomerName = "Search Test", CustomerPhone = "0123456789",
+            Number = "SH-" + Guid.NewGuid().ToString("N")[..8], CustomerName = "Search " + Guid.NewGuid().ToString("N")[..6], CustomerPhone = "01" + Random.Shared.NextInt64(10_000_000, 99_999_999),
             CreatedAt = now, DueAt = now.AddDays(2), Subtotal = 30, Total = 30, CreatedBy = "tester",
             Lines =
             [
@@ -219,10 +240,16 @@ public class ShellTests
         using var owned = ctx;
         var order = await SavedOrder(ctx.Services.GetRequiredService<OrderService>());
 
-        cut.Find(".gsearch-input").Focus();
-        cut.Find(".gsearch-input").Input("closing");
-        cut.WaitForAssertion(() => Assert.Contains("Daily Closing", cut.Find(".gsearch-results").TextContent));
-        cut.Find(".gsearch-input").Input(order.Number);
+        // Each event is awaited through the box's renders: focus once, typing twice (at once, and
+        // when the database search is done).
+        var search = cut.FindComponent<GlobalSearch>();
+        var renders = search.RenderCount;
+        search.Find(".gsearch-input").Focus();
+        search.WaitForState(() => search.RenderCount >= renders + 1);
+        search.Find(".gsearch-input").Input("closing");
+        search.WaitForState(() => search.RenderCount >= renders + 3);
+        Assert.Contains("Daily Closing", cut.Find(".gsearch-results").TextContent);
+        search.Find(".gsearch-input").Input(order.Number);
         cut.WaitForAssertion(() => Assert.Contains(order.Number, cut.Find(".gsearch-results").TextContent), TimeSpan.FromSeconds(5));
     }
 
@@ -248,9 +275,9 @@ public class ShellTests
 
         cut.Find(".side-nav-power").Click();
         Button(cut, "Log Off / Lock").Click();
-        cut.Find(".power-confirm-button").Click();
+        cut.WaitForElement(".power-confirm-button").Click();
 
-        Assert.Single(cut.FindAll(".login-screen"));
+        cut.WaitForAssertion(() => Assert.Single(cut.FindAll(".login-screen")));
         Assert.False(ctx.Services.GetRequiredService<AuthService>().IsLoggedIn);
     }
 
@@ -263,8 +290,7 @@ public class ShellTests
 
         Button(cut, "Bahasa Melayu").Click();
 
-        Assert.Contains("Pilih bahasa anda", cut.Markup);
+        cut.WaitForAssertion(() => Assert.Contains("Pilih bahasa anda", cut.Markup));
         Assert.Contains("Seterusnya →", cut.Find(".wiz-next").TextContent);
-        Lang.Set("en");
     }
 }
