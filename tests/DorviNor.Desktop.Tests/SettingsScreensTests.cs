@@ -1,0 +1,41 @@
+using Bunit;
+using DorviNor.Desktop.Components.SettingsPages;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace DorviNor.Desktop.Tests;
+
+/// <summary>One job per settings screen, through the screen and the services it saves to.</summary>
+[Collection("data folder")]
+public class SettingsScreensTests
+{
+    private static void Save<T>(IRenderedComponent<T> cut) where T : Microsoft.AspNetCore.Components.IComponent
+    {
+        cut.Find(".storebranch-save-button").Click();
+        cut.WaitForAssertion(() => Assert.Contains("Saved", cut.Find(".storebranch-status small").TextContent));
+    }
+
+    /// <summary>Presses + on the stepper of the settings row with this label.</summary>
+    private static void Plus<T>(IRenderedComponent<T> cut, string label) where T : Microsoft.AspNetCore.Components.IComponent =>
+        cut.FindAll(".set-row").First(r => r.QuerySelector("label")?.TextContent == label)
+            .QuerySelectorAll(".dx-stepper button")[1].Click();
+
+    [Fact]
+    public void Turnaround_sets_ready_days_the_express_charge_and_a_holiday()
+    {
+        using var ctx = TestHost.Context();
+        var pos = ctx.Services.GetRequiredService<PosSettingsService>();
+        var (days, upcharge) = (pos.Current.Turnaround.ReadyDays, pos.Current.Express.UpchargePercent);
+        var cut = ctx.Render<Turnaround>();
+
+        Plus(cut, "Ready after");
+        Plus(cut, "Upcharge");
+        cut.Find(".set-holiday-add input[type=date]").Change("2031-03-03");
+        cut.Find(".set-holiday-add input[type=text]").Input("Shop week i9");
+        cut.Find(".set-holiday-add button").Click();
+        Save(cut);
+
+        Assert.Equal(days + 1, pos.Current.Turnaround.ReadyDays);
+        Assert.Equal(upcharge + 5, pos.Current.Express.UpchargePercent);
+        Assert.Contains(pos.Current.Turnaround.Holidays, h => h.Date == new DateTime(2031, 3, 3) && h.Name == "Shop week i9");
+    }
+}
