@@ -38,4 +38,29 @@ public class SettingsScreensTests
         Assert.Equal(upcharge + 5, pos.Current.Express.UpchargePercent);
         Assert.Contains(pos.Current.Turnaround.Holidays, h => h.Date == new DateTime(2031, 3, 3) && h.Name == "Shop week i9");
     }
+
+    [Fact]
+    public async Task Store_and_branch_details_and_the_next_order_number_are_saved()
+    {
+        using var ctx = TestHost.Context();
+        var store = ctx.Services.GetRequiredService<StoreSettingsService>();
+        // A shop that has a name locks its identity on this screen; the other details stay editable.
+        var named = store.Current.Clone();
+        if (named.DisplayName.Length == 0) (named.DisplayName, named.BranchCode) = ("Shop i9", "SI");
+        Assert.Null(await store.SaveAsync(named));
+        var next = store.Current.NextOrderNumber + 1000;
+        var cut = ctx.Render<StoreBranch>();
+
+        Field(cut, "Phone").Input("03-5555 0199");
+        Field(cut, "Next Order Number").Input(next.ToString());
+        Field(cut, "Store Display Name").Input("Renamed i9");
+        Save(cut);
+
+        Assert.Equal("03-5555 0199", store.Current.Phone);
+        Assert.Equal(next, store.Current.NextOrderNumber);
+        Assert.Equal(named.DisplayName, store.Current.DisplayName);
+    }
+
+    private static AngleSharp.Dom.IElement Field<T>(IRenderedComponent<T> cut, string label) where T : Microsoft.AspNetCore.Components.IComponent =>
+        cut.FindAll(".storebranch-field").First(f => f.QuerySelector("label")!.TextContent.StartsWith(label)).QuerySelector("input, textarea")!;
 }
