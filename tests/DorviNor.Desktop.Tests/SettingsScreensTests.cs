@@ -61,6 +61,61 @@ public class SettingsScreensTests
         Assert.Equal(named.DisplayName, store.Current.DisplayName);
     }
 
+    [Fact]
+    public void Colours_and_brands_each_get_a_new_entry()
+    {
+        using var ctx = TestHost.Context();
+        var cut = ctx.Render<ColoursBrands>();
+
+        cut.Find(".cb-add").Click();
+        cut.Find(".editor-field input").Input("Teal i9");
+        cut.Find(".save-button").Click();
+        cut.WaitForAssertion(() => Assert.Empty(cut.FindAll(".settings-overlay")));
+        cut.FindAll(".cb-tab")[1].Click();
+        cut.Find(".cb-add").Click();
+        cut.Find(".editor-field input").Input("Brand i9");
+        cut.Find(".save-button").Click();
+
+        cut.WaitForAssertion(() => Assert.StartsWith("Saved", cut.Find(".settings-save-status small").TextContent));
+        var saved = JsonFileStore.Read<PresetData>("presets.json")!;
+        Assert.Contains(saved.Colours, c => c.Name == "Teal i9");
+        Assert.Contains(saved.Brands, b => b.Name == "Brand i9");
+    }
+
+    [Fact]
+    public void Discounts_get_a_new_button_and_the_storage_charge_is_switched()
+    {
+        using var ctx = TestHost.Context();
+        var pos = ctx.Services.GetRequiredService<PosSettingsService>();
+        var (storage, maxPercent) = (pos.Current.Storage.Enabled, pos.Current.Discounts.MaxPercent);
+        var cut = ctx.Render<DiscountsCharges>();
+
+        Plus(cut, "New button");
+        cut.Find(".set-add").Click();
+        Plus(cut, "Maximum discount");
+        cut.FindAll(".storebranch-toggle").First(t => t.TextContent.Contains("Storage charge")).Click();
+        Save(cut);
+
+        Assert.Contains(30m, pos.Current.Discounts.PresetPercents);
+        Assert.Equal(Math.Min(100m, maxPercent + 5), pos.Current.Discounts.MaxPercent);
+        Assert.NotEqual(storage, pos.Current.Storage.Enabled);
+    }
+
+    [Fact]
+    public void A_payment_method_is_added()
+    {
+        using var ctx = TestHost.Context();
+        var pos = ctx.Services.GetRequiredService<PosSettingsService>();
+        var cut = ctx.Render<PaymentMethods>();
+
+        cut.Find(".pm-add").Click();
+        cut.Find(".pm-dialog .editor-field input").Input("Wallet i9");
+        cut.Find(".pm-dialog .save-button").Click();
+        Save(cut);
+
+        Assert.Contains(pos.Current.Payments.Methods, m => m.Name == "Wallet i9" && m.Kind == PaymentMethod.EWallet);
+    }
+
     private static AngleSharp.Dom.IElement Field<T>(IRenderedComponent<T> cut, string label) where T : Microsoft.AspNetCore.Components.IComponent =>
         cut.FindAll(".storebranch-field").First(f => f.QuerySelector("label")!.TextContent.StartsWith(label)).QuerySelector("input, textarea")!;
 }
