@@ -116,6 +116,38 @@ public class SettingsScreensTests
         Assert.Contains(pos.Current.Payments.Methods, m => m.Name == "Wallet i9" && m.Kind == PaymentMethod.EWallet);
     }
 
+    [Fact]
+    public async Task Receipts_set_a_network_printer_at_127_0_0_1_print_a_test_and_save_the_layout()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        using var ctx = TestHost.Context();
+        var pos = ctx.Services.GetRequiredService<PosSettingsService>();
+        var cut = ctx.Render<ReceiptsPrinting>();
+
+        cut.FindAll(".set-chip").First(c => c.TextContent.Contains("Network")).Click();
+        Field(cut, "Printer IP address").Input("127.0.0.1");
+        Field(cut, "Port").Input(((System.Net.IPEndPoint)listener.LocalEndpoint).Port.ToString());
+        // The drawn receipt is WPF's; the printer's own letters are the path that runs here.
+        cut.FindAll(".storebranch-toggle").First(t => t.TextContent.Contains("Drawn receipt")).Click();
+        cut.FindAll(".set-chip").First(c => c.TextContent.Contains("58 mm")).Click();
+        var received = Task.Run(async () =>
+        {
+            using var client = await listener.AcceptTcpClientAsync();
+            using var data = new MemoryStream();
+            await client.GetStream().CopyToAsync(data);
+            return System.Text.Encoding.ASCII.GetString(data.ToArray());
+        });
+        cut.Find(".rp-actions .rp-primary").Click();
+
+        Assert.Contains("PRINTER TEST", await received.WaitAsync(TimeSpan.FromSeconds(20)));
+        cut.WaitForAssertion(() => Assert.StartsWith("Test sent", cut.Find(".storebranch-status small").TextContent));
+        Save(cut);
+        listener.Stop();
+        var r = pos.Current.Receipts;
+        Assert.Equal((PrinterConnection.Network, "127.0.0.1", 58, false), (r.Connection, r.NetworkAddress, r.PaperWidthMm, r.GraphicPrint));
+    }
+
     private static AngleSharp.Dom.IElement Field<T>(IRenderedComponent<T> cut, string label) where T : Microsoft.AspNetCore.Components.IComponent =>
         cut.FindAll(".storebranch-field").First(f => f.QuerySelector("label")!.TextContent.StartsWith(label)).QuerySelector("input, textarea")!;
 }
