@@ -148,6 +148,23 @@ public class SettingsScreensTests
         Assert.Equal((PrinterConnection.Network, "127.0.0.1", 58, false), (r.Connection, r.NetworkAddress, r.PaperWidthMm, r.GraphicPrint));
     }
 
+    [Fact]
+    public void WhatsApp_click_to_chat_with_an_edited_message()
+    {
+        using var ctx = TestHost.Context();
+        var pos = ctx.Services.GetRequiredService<PosSettingsService>();
+        var cut = ctx.Render<WhatsAppSettingsPage>();
+
+        cut.FindAll(".wa-mode").First(m => m.TextContent.Contains("Click-to-chat")).Click();
+        cut.FindAll(".wa-msg-tab")[1].Click();
+        cut.Find("textarea.wa-text").Input("Ready i9");
+        Save(cut);
+
+        var w = pos.Current.WhatsApp;
+        Assert.Equal(WhatsAppMode.ClickToChat, w.Mode);
+        Assert.Equal("Ready i9", w.Messages[1].Text);
+    }
+
     private static AngleSharp.Dom.IElement Field<T>(IRenderedComponent<T> cut, string label) where T : Microsoft.AspNetCore.Components.IComponent =>
         cut.FindAll(".storebranch-field").First(f => f.QuerySelector("label")!.TextContent.StartsWith(label)).QuerySelector("input, textarea")!;
 }
