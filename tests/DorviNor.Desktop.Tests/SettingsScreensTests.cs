@@ -165,6 +165,46 @@ public class SettingsScreensTests
         Assert.Equal("Ready i9", w.Messages[1].Text);
     }
 
+    [Fact]
+    public void The_subscription_page_leaves_for_settings_on_a_device_that_is_not_activated()
+    {
+        using var ctx = TestHost.Context();
+        var nav = ctx.Services.GetRequiredService<Microsoft.AspNetCore.Components.NavigationManager>();
+        ctx.Render<SubscriptionPage>();
+
+        Assert.Equal(LicenceState.NotActivated, ctx.Services.GetRequiredService<LicenceService>().State);
+        Assert.EndsWith("/settings", nav.Uri);
+    }
+
+    [Fact]
+    public async Task A_starter_template_fills_an_empty_price_list()
+    {
+        using var ctx = TestHost.Context();
+        await UseTestBackupFolder(ctx);
+        var catalogue = ctx.Services.GetRequiredService<CatalogueService>();
+        Assert.Null(await catalogue.ReplaceAllAsync([]));
+        var template = new ShopTemplate
+        {
+            Name = "Starter i9",
+            Catalogue = new() { Categories = [new() { Name = "Shirts i9", Items = [new() { Name = "Shirt i9", Services = [new() { Name = "Wash", Price = 4m }] }] }] },
+        };
+
+        var error = await ctx.Services.GetRequiredService<TemplateService>().ApplyAsync(template,
+            new TemplateApplyOptions { ColoursAndBrands = false, ShopRules = false, Payments = false, WhatsApp = false });
+
+        Assert.Null(error);
+        Assert.Equal(4m, catalogue.Current.Categories.Single().Items.Single(i => i.Name == "Shirt i9").Services.Single().Price);
+    }
+
+    /// <summary>Backups go to the test's own data folder, never the user's Documents.</summary>
+    private static async Task UseTestBackupFolder(BunitContext ctx)
+    {
+        var pos = ctx.Services.GetRequiredService<PosSettingsService>();
+        var settings = pos.CloneCurrent();
+        settings.SystemSetup.BackupFolder = Path.Combine(TestData.Root, "backups");
+        Assert.Null(await pos.SaveAsync(settings));
+    }
+
     private static AngleSharp.Dom.IElement Field<T>(IRenderedComponent<T> cut, string label) where T : Microsoft.AspNetCore.Components.IComponent =>
         cut.FindAll(".storebranch-field").First(f => f.QuerySelector("label")!.TextContent.StartsWith(label)).QuerySelector("input, textarea")!;
 }
