@@ -178,9 +178,9 @@ public class DataImport : ComponentBase, IDisposable
             // A missing backup does not block the import only when the backup service answers with
             // exactly this message, which an empty store gives before anything has been saved. Any
             // other failure stops here, before a single customer is written.
-            if (!safety.Ok && safety.Message != "Nothing to back up yet.")
+            if (!safety.ok && safety.message != "Nothing to back up yet.")
             {
-                resultText = Lang.T("The safety backup failed, so nothing was imported: {0}", safety.Message);
+                resultText = Lang.T("The safety backup failed, so nothing was imported: {0}", safety.message);
                 resultBad = true;
                 return;
             }
@@ -194,7 +194,7 @@ public class DataImport : ComponentBase, IDisposable
                 return;
             }
             resultText = Lang.T("Done ✓ {0} added, {1} updated, {2} left out. Safety backup: {3}",
-                result.Added, result.Updated, result.Skipped, Path.GetFileName(safety.Path ?? "—"));
+                result.Added, result.Updated, result.Skipped, Path.GetFileName(safety.path ?? "—"));
             resultBad = false;
             statusText = Lang.T("Imported ✓");
             statusKind = "ok";
