@@ -196,6 +196,22 @@ public class SettingsScreensTests
         Assert.Equal(4m, catalogue.Current.Categories.Single().Items.Single(i => i.Name == "Shirt i9").Services.Single().Price);
     }
 
+    [Fact]
+    public void Cash_page_saves_the_notes_to_count_and_the_first_day_float()
+    {
+        using var ctx = TestHost.Context();
+        var cut = ctx.Render<CashSettingsPage>();
+
+        Field(cut, "Notes & coins").Input("100, 50, 10, 0.50");
+        Field(cut, "Cash in the drawer").Input("321.50");
+        cut.Find(".corp-dialog-actions .ok").Click();
+
+        cut.WaitForAssertion(() => Assert.Equal("Saved ✓", cut.Find(".corp-msg").TextContent));
+        var cash = ctx.Services.GetRequiredService<CashService>().Settings;
+        Assert.Equal([100m, 50m, 10m, 0.5m], cash.Denominations);
+        Assert.Equal(321.50m, cash.FirstDayFloat);
+    }
+
     /// <summary>Backups go to the test's own data folder, never the user's Documents.</summary>
     private static async Task UseTestBackupFolder(BunitContext ctx)
     {
