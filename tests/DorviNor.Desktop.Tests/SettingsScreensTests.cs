@@ -67,19 +67,18 @@ public class SettingsScreensTests
         using var ctx = TestHost.Context();
         var cut = ctx.Render<ColoursBrands>();
 
+        PresetData Saved() => JsonFileStore.Read<PresetData>("presets.json")!;
         cut.Find(".cb-add").Click();
         cut.Find(".editor-field input").Input("Teal i9");
         cut.Find(".save-button").Click();
-        cut.WaitForAssertion(() => Assert.Empty(cut.FindAll(".settings-overlay")));
+        cut.WaitForAssertion(() => Assert.DoesNotContain("on this PC", cut.Find(".settings-save-status small").TextContent));
         cut.FindAll(".cb-tab")[1].Click();
         cut.Find(".cb-add").Click();
         cut.Find(".editor-field input").Input("Brand i9");
         cut.Find(".save-button").Click();
 
-        cut.WaitForAssertion(() => Assert.StartsWith("Saved", cut.Find(".settings-save-status small").TextContent));
-        var saved = JsonFileStore.Read<PresetData>("presets.json")!;
-        Assert.Contains(saved.Colours, c => c.Name == "Teal i9");
-        Assert.Contains(saved.Brands, b => b.Name == "Brand i9");
+        cut.WaitForAssertion(() => Assert.Contains(Saved().Brands, b => b.Name == "Brand i9"));
+        Assert.Contains(Saved().Colours, c => c.Name == "Teal i9");
     }
 
     [Fact]
@@ -210,6 +209,31 @@ public class SettingsScreensTests
         var cash = ctx.Services.GetRequiredService<CashService>().Settings;
         Assert.Equal([100m, 50m, 10m, 0.5m], cash.Denominations);
         Assert.Equal(321.50m, cash.FirstDayFloat);
+    }
+
+    [Fact]
+    public void Items_and_pricing_add_a_category_an_item_and_a_priced_service()
+    {
+        using var ctx = TestHost.Context();
+        var cut = ctx.Render<ItemsPricing>();
+
+        void Editor(string opener, string name, string? price = null)
+        {
+            cut.Find(opener).Click();
+            cut.Find(".settings-dialog .editor-field input[type=text]").Input(name);
+            if (price != null) cut.Find(".settings-dialog input[type=number]").Change(price);
+            cut.Find(".settings-dialog .save-button").Click();
+            cut.WaitForAssertion(() => Assert.Empty(cut.FindAll(".settings-dialog")));
+        }
+        Editor(".ip-cat-add", "Pleats i9");
+        Editor(".ip-tile-add", "Skirt i9");
+        Editor(".ip-add", "Press i9", "7.50");
+
+        // The screen saves 0.8 s after the last change.
+        ItemSetting Saved() => JsonFileStore.Read<CatalogueData>("catalogue.json")!.Categories.Single(c => c.Name == "Pleats i9").Items.Single();
+        cut.WaitForAssertion(() => Assert.Single(Saved().Services), TimeSpan.FromSeconds(5));
+        var item = Saved();
+        Assert.Equal(("Skirt i9", "Press i9", 7.50m), (item.Name, item.Services.Single().Name, item.Services.Single().Price));
     }
 
     /// <summary>Backups go to the test's own data folder, never the user's Documents.</summary>
