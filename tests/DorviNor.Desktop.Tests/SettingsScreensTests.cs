@@ -236,6 +236,34 @@ public class SettingsScreensTests
         Assert.Equal(("Skirt i9", "Press i9", 7.50m), (item.Name, item.Services.Single().Name, item.Services.Single().Price));
     }
 
+    [Fact]
+    public void Devices_set_the_scale_scanner_and_drawer_and_a_scale_without_a_port_is_refused()
+    {
+        using var ctx = TestHost.Context();
+        var pos = ctx.Services.GetRequiredService<PosSettingsService>();
+        var cut = ctx.Render<DevicesSettings>();
+        void Press(string text) => cut.FindAll("button").First(b => b.TextContent.Contains(text)).Click();
+
+        Press("Use a weighing scale");
+        Press("⚙");
+        Press("4800");
+        Press("Only when asked");
+        cut.Find(".storebranch-save-button").Click();
+        Assert.Equal("Choose the scale port, or switch the scale off.", cut.Find(".storebranch-status small").TextContent);
+
+        Press("Use a weighing scale");
+        Press("Slow / Bluetooth");
+        Press("6 letters");
+        Press("Receipt printer");
+        Press("Pin 5");
+        Save(cut);
+
+        var d = pos.Current.Devices;
+        Assert.Equal((false, 4800, ScaleMode.AskForWeight), (d.Scale.Enabled, d.Scale.BaudRate, d.Scale.Mode));
+        Assert.Equal((90, 6), (d.Scanner.MaxGapMs, d.Scanner.MinLength));
+        Assert.Equal((DrawerConnection.ReceiptPrinter, 5), (d.Drawer.Connection, d.Drawer.Pin));
+    }
+
     /// <summary>Backups go to the test's own data folder, never the user's Documents.</summary>
     private static async Task UseTestBackupFolder(BunitContext ctx)
     {
