@@ -13,6 +13,7 @@ public static class AppServices
     {
         services.AddSingleton<StoreSettingsService>();
         services.AddSingleton<CatalogueService>();
+        services.AddSingleton<ConnectivityService>();
         services.AddSingleton<PowerService>();
         services.AddSingleton<PosSettingsService>();
         services.AddSingleton<PresetService>();
@@ -32,6 +33,8 @@ public static class AppServices
         services.AddSingleton<ReportService>();
         services.AddSingleton<LicenceService>();
         services.AddSingleton<SyncService>();
+        services.AddSingleton<CloudBackupService>();
+        services.AddSingleton<UpdateService>();
         return services;
     }
 }
