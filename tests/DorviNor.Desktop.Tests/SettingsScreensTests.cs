@@ -264,6 +264,70 @@ public class SettingsScreensTests
         Assert.Equal((DrawerConnection.ReceiptPrinter, 5), (d.Drawer.Connection, d.Drawer.Pin));
     }
 
+    [Fact]
+    public async Task Back_up_now_shows_the_file_and_restoring_it_brings_the_data_back()
+    {
+        using var ctx = TestHost.Context();
+        await UseTestBackupFolder(ctx);
+        var store = ctx.Services.GetRequiredService<StoreSettingsService>();
+        var backup = ctx.Services.GetRequiredService<BackupService>();
+        var auth = ctx.Services.GetRequiredService<AuthService>();
+        var users = auth.CloneData();
+        var admin = new AppUser { Name = "Admin i9", Role = UserRole.Admin };
+        AuthService.SetPin(admin, "2580");
+        users.Users.Add(admin);
+        Assert.Null(await auth.SaveAsync(users));
+        Assert.Null(auth.Login(admin.Id, "2580"));
+        async Task Phone(string phone) { var s = store.Current.Clone(); s.Phone = phone; Assert.Null(await store.SaveAsync(s)); }
+        await Phone("03-1111 0001");
+        var cut = ctx.Render<SystemBackup>();
+        cut.WaitForAssertion(() => Assert.True(cut.RenderCount > 1)); // the backup list is read after the first render
+
+        cut.FindAll("button").First(b => b.TextContent.Contains("Back Up Now")).Click();
+        cut.WaitForAssertion(() => Assert.StartsWith("Backup saved", cut.Find(".storebranch-status small").TextContent));
+        var made = backup.List(backup.Folder)[0];
+        cut.WaitForAssertion(() => Assert.Equal(backup.List(backup.Folder).Count, cut.FindAll(".sys-backup").Count));
+        Assert.EndsWith(".wvbak", made.Path);
+        await Phone("03-2222 0002");
+        cut.Find(".sys-backup button").Click();
+        Assert.Contains("Restore this backup?", cut.Markup);
+        // The dialog's own Restore button restarts the program afterwards; the test calls what it calls.
+        var (ok, message) = await backup.RestoreAsync(made.Path, settingsOnly: false);
+
+        Assert.True(ok, message);
+        Assert.Equal("03-1111 0001", JsonFileStore.Read<StoreSettings>("store.json")!.Phone);
+    }
+
+    [Fact]
+    public async Task Reset_to_a_new_shop_backs_up_first_then_clears_the_data_folder()
+    {
+        using var ctx = TestHost.Context();
+        await UseTestBackupFolder(ctx);
+        var backup = ctx.Services.GetRequiredService<BackupService>();
+
+        var (ok, message) = await backup.ResetToNewShopAsync();
+
+        Assert.True(ok, message);
+        Assert.False(JsonFileStore.Exists("pos-settings.json"));
+        Assert.Contains(backup.List(Path.Combine(TestData.Root, "backups")), b => b.Kind == "before reset");
+        // Later tests in the run back up into the test folder again.
+        await UseTestBackupFolder(TestHost.Context());
+    }
+
+    [Fact]
+    public async Task Check_for_updates_on_a_copy_the_installer_did_not_put_on_says_so()
+    {
+        using var ctx = TestHost.Context();
+        var updates = ctx.Services.GetRequiredService<UpdateService>();
+        Velopack.VelopackApp.Build().Run(); // as App.OnStartup does first
+        updates.Start();
+
+        await updates.CheckAsync(manual: true);
+
+        Assert.Equal(UpdateStage.NotInstalled, updates.Stage);
+        Assert.Equal("This copy wasn't put on by the DorviNor installer, so it can't update itself.", updates.Note);
+    }
+
     /// <summary>Backups go to the test's own data folder, never the user's Documents.</summary>
     private static async Task UseTestBackupFolder(BunitContext ctx)
     {
