@@ -328,6 +328,54 @@ public class SettingsScreensTests
         Assert.Equal("This copy wasn't put on by the DorviNor installer, so it can't update itself.", updates.Note);
     }
 
+    [Fact]
+    public async Task Customer_import_reads_a_csv_and_a_small_xlsx_and_a_known_phone_is_updated_not_added()
+    {
+        using var ctx = TestHost.Context();
+        var orders = ctx.Services.GetRequiredService<OrderService>();
+        var store = ctx.Services.GetRequiredService<StoreSettingsService>();
+        var csv = Path.Combine(TestData.Root, "customers-i9.csv");
+        File.WriteAllText(csv, "Name,Phone\nAisyah i9,011-5550 1001\nBala i9,011-5550 1002\n");
+        var xlsx = Path.Combine(TestData.Root, "customers-i9.xlsx");
+        using (var zip = System.IO.Compression.ZipFile.Open(xlsx, System.IO.Compression.ZipArchiveMode.Create))
+        using (var w = new StreamWriter(zip.CreateEntry("xl/worksheets/sheet1.xml").Open()))
+        {
+            static string Row(string a, string b) => $"<row><c t=\"inlineStr\"><is><t>{a}</t></is></c><c t=\"inlineStr\"><is><t>{b}</t></is></c></row>";
+            w.Write("<worksheet xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\"><sheetData>"
+                + Row("Name", "Phone") + Row("Chong i9", "011-5550 1003") + Row("Aisyah Again i9", "011 5550 1001") + "</sheetData></worksheet>");
+        }
+
+        // The steps DataImport takes once its (Windows) file dialog has given a path.
+        async Task<CustomerImportResult> Import(string path)
+        {
+            var table = CustomerImport.Read(path);
+            var rows = CustomerImport.Build(table, CustomerImport.Guess(table), orders.PhoneKey,
+                await orders.CustomerPhoneKeysAsync(), store.Current.PhoneCountryCode);
+            var (result, error) = await orders.ImportCustomersAsync(rows);
+            Assert.Null(error);
+            return result!;
+        }
+
+        Assert.Equal(new CustomerImportResult(2, 0, 0), await Import(csv));
+        Assert.Equal(new CustomerImportResult(1, 1, 0), await Import(xlsx));
+        var known = await orders.CustomerPhoneKeysAsync();
+        Assert.Equal("Aisyah i9", known[orders.PhoneKey("0115550 1001")]);
+        Assert.Equal("Chong i9", known[orders.PhoneKey("01155501003")]);
+    }
+
+    [Fact]
+    public async Task A_backup_opened_as_a_history_file_is_refused_with_the_code_message()
+    {
+        using var ctx = TestHost.Context();
+        var (ok, message, path) = await ctx.Services.GetRequiredService<BackupService>()
+            .CreateAsync("", Path.Combine(TestData.Root, "history-i9"));
+        Assert.True(ok, message);
+
+        var refused = Assert.Throws<InvalidDataException>(() => HistoryPack.Open(path!));
+
+        Assert.Equal("This is a DorviNor backup, not a history file. Restore backups in System & Backup.", refused.Message);
+    }
+
     /// <summary>Backups go to the test's own data folder, never the user's Documents.</summary>
     private static async Task UseTestBackupFolder(BunitContext ctx)
     {
