@@ -4,9 +4,34 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace DorviNor.Desktop.Tests;
 
+/// <summary>
+/// The settings screens save the shop's shared settings files; each test puts them back as it found
+/// them, so the tests that run after it keep the settings they rely on.
+/// </summary>
+public abstract class KeepsSettingsFiles : IAsyncLifetime
+{
+    private static readonly string[] Files = ["pos-settings.json", "cash.json", "catalogue.json", "presets.json", "store.json", "users.json"];
+    private readonly Dictionary<string, string?> kept = new();
+
+    public Task InitializeAsync()
+    {
+        foreach (var file in Files)
+            kept[file] = File.Exists(JsonFileStore.PathFor(file)) ? File.ReadAllText(JsonFileStore.PathFor(file)) : null;
+        return Task.CompletedTask;
+    }
+
+    public Task DisposeAsync()
+    {
+        foreach (var (file, text) in kept)
+            if (text is null) File.Delete(JsonFileStore.PathFor(file));
+            else File.WriteAllText(JsonFileStore.PathFor(file), text);
+        return Task.CompletedTask;
+    }
+}
+
 /// <summary>One job per settings screen, through the screen and the services it saves to.</summary>
 [Collection("data folder")]
-public class SettingsScreensTests
+public class SettingsScreensTests : KeepsSettingsFiles
 {
     private static void Save<T>(IRenderedComponent<T> cut) where T : Microsoft.AspNetCore.Components.IComponent
     {
@@ -310,8 +335,6 @@ public class SettingsScreensTests
         Assert.True(ok, message);
         Assert.False(JsonFileStore.Exists("pos-settings.json"));
         Assert.Contains(backup.List(Path.Combine(TestData.Root, "backups")), b => b.Kind == "before reset");
-        // Later tests in the run back up into the test folder again.
-        await UseTestBackupFolder(TestHost.Context());
     }
 
     [Fact]

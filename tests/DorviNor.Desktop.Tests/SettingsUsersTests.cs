@@ -5,7 +5,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace DorviNor.Desktop.Tests;
 
 [Collection("data folder")]
-public class SettingsUsersTests
+public class SettingsUsersTests : KeepsSettingsFiles
 {
     [Fact]
     public void Add_a_cashier_with_a_PIN_and_take_a_permission_from_cashiers()
