@@ -116,6 +116,8 @@ public class DropOrderTests
         using var ctx = await CounterAsync();
         var order = await ctx.SeedOrderAsync("Edit " + Guid.NewGuid().ToString("N")[..8], DateTime.Today.AddDays(2));
         var cut = ctx.Open<DropOrder>("/drop?edit=" + order.Number);
+        // The ticket loads from the database after the first render; items go on after its own.
+        cut.WaitForAssertion(() => Assert.Contains("Save changes", cut.Markup));
 
         await AddAsync(cut, "Trousers");
         await cut.Click("Save changes");
