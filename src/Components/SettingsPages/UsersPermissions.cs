@@ -56,8 +56,6 @@ public class UsersPermissions : ComponentBase
         var bad = AuthService.ValidatePin(pin);
         if (bad != null) { (statusText, statusKind) = (bad, "error"); return; }
         AuthService.SetPin(user, pin);
-        // A PIN someone else chose is only for the first sign-in; the login screen then asks for a new one.
-        user.MustChangePin = true;
         pins.Remove(user.Id);
         statusText = Lang.T("PIN set for {0} — press Save", user.Name); statusKind = "";
     }
