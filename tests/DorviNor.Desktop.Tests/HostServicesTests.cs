@@ -5,7 +5,7 @@ using System.Net.Sockets;
 namespace DorviNor.Desktop.Tests;
 
 [Collection("data folder")]
-public class HostServicesTests
+public class HostServicesTests : KeepsSettingsFiles
 {
     [Fact]
     public async Task A_pdf_asked_for_before_the_screen_is_attached_gets_a_message_not_a_throw()
