@@ -149,7 +149,12 @@ public class SettingsScreensTests : KeepsSettingsFiles
         var pos = ctx.Services.GetRequiredService<PosSettingsService>();
         var cut = ctx.Render<ReceiptsPrinting>();
 
-        cut.FindAll(".set-chip").First(c => c.TextContent.Contains("Network")).Click();
+        // The screen may still be listing the installed printers; the chip is pressed until it shows.
+        cut.WaitForAssertion(() =>
+        {
+            cut.FindAll(".set-chip").First(c => c.TextContent.Contains("Network")).Click();
+            Field(cut, "Printer IP address");
+        });
         Field(cut, "Printer IP address").Input("127.0.0.1");
         Field(cut, "Port").Input(((System.Net.IPEndPoint)listener.LocalEndpoint).Port.ToString());
         // The drawn receipt is WPF's; the printer's own letters are the path that runs here.
