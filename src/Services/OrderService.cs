@@ -119,8 +119,8 @@ public sealed partial class OrderService
         if (query.To is { } to) { where.Add($"{dateColumn} < $to"); args.Add(("$to", Database.Text(to))); }
 
         using var cmd = Database.Command(conn,
-            $"SELECT * FROM orders WHERE {string.Join(" AND ", where)} ORDER BY created_at DESC LIMIT {Math.Max(0, query.Limit)}",
-            null, args.ToArray());
+            $"SELECT * FROM orders WHERE {string.Join(" AND ", where)} ORDER BY created_at DESC LIMIT $limit",
+            null, [.. args, ("$limit", Math.Max(0, query.Limit))]);
         using var r = cmd.ExecuteReader();
         var list = new List<SavedOrder>();
         while (r.Read()) list.Add(ReadOrder(r));
@@ -833,8 +833,8 @@ WHERE id = $id", tx,
             + "\n       IFNULL(SUM(CASE WHEN o.corporate_account_id = '' THEN CAST(o.balance AS REAL) ELSE 0 END), 0) AS owed,"
             + "\n       MAX(o.created_at) AS last_order"
             + $"\nFROM customers c LEFT JOIN orders o ON o.customer_id = c.id AND o.deleted = 0 AND o.status <> {Cancelled}"
-            + $"\nWHERE c.deleted = 0 AND {where} GROUP BY c.id ORDER BY c.name COLLATE NOCASE LIMIT {Math.Max(0, limit)}",
-            null, args);
+            + $"\nWHERE c.deleted = 0 AND {where} GROUP BY c.id ORDER BY c.name COLLATE NOCASE LIMIT $limit",
+            null, [.. args, ("$limit", Math.Max(0, limit))]);
         using var r = cmd.ExecuteReader();
         var list = new List<CustomerRecord>();
         while (r.Read())
