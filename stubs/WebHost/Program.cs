@@ -1,10 +1,15 @@
-// Stands in for the WPF window and WebView2, which do not run on Linux: registers the program's
-// services through the same list as MainWindow, runs MainWindow's start-up steps that are not WPF,
-// in its order, and serves the real Components.Main to a browser at http://127.0.0.1:5000.
+// Stands in for the WPF window and WebView2, which do not run on Linux: runs App's Velopack hook,
+// registers the program's services through the same list as MainWindow, runs MainWindow's start-up
+// steps that are not WPF, in its order, and serves the real Components.Main to a browser at http://127.0.0.1:5000.
 using DorviNor.Desktop;
 using DorviNor.Desktop.Services;
 using DorviNor.WebHost;
 using Microsoft.Extensions.FileProviders;
+using Velopack;
+
+// App's own first step: Velopack's install and update hooks, before anything else.
+try { VelopackApp.Build().Run(); }
+catch (Exception ex) { ErrorLog.Write("Velopack start", ex); }
 
 var builder = WebApplication.CreateBuilder(args);
 builder.WebHost.UseUrls(builder.Configuration["urls"] ?? "http://127.0.0.1:5000");
