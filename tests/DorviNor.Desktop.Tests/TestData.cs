@@ -15,6 +15,9 @@ public static class TestData
     {
         Directory.CreateDirectory(Root);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Root);
+        // The screens load from the database between renders; a slower machine than this one still
+        // gets time for them to settle before a wait gives up.
+        Bunit.BunitContext.DefaultWaitTimeout = TimeSpan.FromSeconds(10);
     }
 }
 
