@@ -362,6 +362,15 @@ public class Closing : ComponentBase, IDisposable
         builder.CloseElement();
         builder.CloseElement();
         builder.CloseElement();
+        builder.OpenElement(41, "div");
+        builder.AddAttribute(42, "class", "corp-head-actions");
+        builder.OpenElement(43, "button");
+        builder.AddAttribute(44, "type", "button");
+        builder.AddAttribute(45, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, OpenSettingsAsync));
+        builder.AddMarkupContent(46, "⚙ ");
+        builder.AddContent(47, T("Cash settings"));
+        builder.CloseElement();
+        builder.CloseElement();
         builder.CloseElement();
 
         builder.OpenElement(14, "div");

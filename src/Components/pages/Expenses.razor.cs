@@ -224,6 +224,15 @@ public class Expenses : ComponentBase, IDisposable
         builder.CloseElement();
         builder.CloseElement();
         builder.CloseElement();
+        builder.OpenElement(194, "div");
+        builder.AddAttribute(195, "class", "corp-head-actions");
+        builder.OpenElement(196, "button");
+        builder.AddAttribute(197, "type", "button");
+        builder.AddAttribute(198, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, OpenSettingsAsync));
+        builder.AddMarkupContent(199, "⚙ ");
+        builder.AddContent(200, Lang.T("Cash settings"));
+        builder.CloseElement();
+        builder.CloseElement();
         builder.CloseElement();
 
         builder.OpenElement(14, "main");
