@@ -8,7 +8,7 @@ namespace DorviNor.Desktop.Components.SettingsPages;
 
 /// <summary>
 /// Users & Permissions: the staff accounts, what Managers and Cashiers may do, the auto-lock,
-/// manager approval and the shop language. Edits a copy of the user store and saves it whole
+/// manager approval and the languages. Edits a copy of the user store and saves it whole
 /// through AuthService, which keeps at least one active Admin.
 /// </summary>
 [Route("/settings/users")]
@@ -56,6 +56,8 @@ public class UsersPermissions : ComponentBase
         var bad = AuthService.ValidatePin(pin);
         if (bad != null) { (statusText, statusKind) = (bad, "error"); return; }
         AuthService.SetPin(user, pin);
+        // A PIN someone else chose is only for the first sign-in; the login screen then asks for a new one.
+        user.MustChangePin = true;
         pins.Remove(user.Id);
         statusText = Lang.T("PIN set for {0} — press Save", user.Name); statusKind = "";
     }
@@ -194,6 +196,24 @@ public class UsersPermissions : ComponentBase
                 builder.AddContent(34, Permissions.RoleName(role));
                 builder.CloseElement();
             }
+            // The user's own language; blank follows the shop's default.
+            builder.OpenElement(95, "select");
+            builder.AddAttribute(96, "title", Lang.T("Language"));
+            builder.AddAttribute(97, "value", user.Language);
+            builder.AddAttribute(98, "onchange", EventCallback.Factory.CreateBinder(this, value => user.Language = value ?? "", user.Language));
+            builder.SetUpdatesAttributeName("value");
+            builder.OpenElement(99, "option");
+            builder.AddAttribute(100, "value", "");
+            builder.AddContent(101, Lang.T("Shop default"));
+            builder.CloseElement();
+            foreach (var option in Lang.All)
+            {
+                builder.OpenElement(102, "option");
+                builder.AddAttribute(103, "value", option.Code);
+                builder.AddContent(104, option.Name);
+                builder.CloseElement();
+            }
+            builder.CloseElement();
             Toggle(builder, 92, user.Active, Lang.T("Active"), () => user.Active = !user.Active);
             TextInput(builder, 91, "password", Lang.T("New PIN"), pins.GetValueOrDefault(user.Id, ""), value => pins[user.Id] = value ?? "");
             builder.OpenElement(35, "button");
