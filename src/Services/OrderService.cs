@@ -26,8 +26,8 @@ public sealed partial class OrderService
         ["inprocess"] = $"status = {InProcess}",
         ["ready"] = $"status = {Ready}",
         ["overdue"] = $"status = {InProcess} AND due_at < $now",
-        // Corporate orders are billed by invoice, so their balance is not owed at the counter.
-        ["unpaid"] = $"status <> {Cancelled} AND corporate_account_id = '' AND CAST(balance AS REAL) > 0",
+        // Corporate orders are billed by invoice, and a written-off balance is given up, so neither is owed at the counter.
+        ["unpaid"] = $"status NOT IN ({Cancelled}, {WrittenOff}) AND corporate_account_id = '' AND CAST(balance AS REAL) > 0",
         ["collected"] = $"status = {Collected}",
         ["collectedtoday"] = $"status = {Collected} AND collected_at >= $today",
         ["cancelled"] = $"status = {Cancelled}",
@@ -94,6 +94,17 @@ public sealed partial class OrderService
                     PaidAt = Database.Date(r, "paid_at"),
                 });
         return order;
+    });
+
+    /// <summary>An order's history: every save, payment, void, date change, reprint, message and status change, oldest first.</summary>
+    public Task<List<OrderEvent>> EventsAsync(Guid orderId) => ReadAsync("Reading an order's history", new List<OrderEvent>(), conn =>
+    {
+        using var cmd = Database.Command(conn, "SELECT * FROM order_events WHERE order_id = $id ORDER BY id", null, ("$id", orderId.ToString()));
+        using var r = cmd.ExecuteReader();
+        var events = new List<OrderEvent>();
+        while (r.Read())
+            events.Add(new OrderEvent(Database.Date(r, "at"), Database.Str(r, "kind"), Database.Str(r, "detail"), Database.Str(r, "by_user")));
+        return events;
     });
 
     /// <summary>Order headers (no lines or payments; PaidSaved filled), newest first.</summary>
@@ -830,7 +841,7 @@ WHERE id = $id", tx,
         using var cmd = Database.Command(conn,
             "SELECT c.*, COUNT(o.id) AS order_count,"
             + "\n       IFNULL(SUM(CAST(o.total AS REAL) + CAST(o.storage_fee AS REAL)), 0) AS spent,"
-            + "\n       IFNULL(SUM(CASE WHEN o.corporate_account_id = '' THEN CAST(o.balance AS REAL) ELSE 0 END), 0) AS owed,"
+            + $"\n       IFNULL(SUM(CASE WHEN o.corporate_account_id = '' AND o.status <> {WrittenOff} THEN CAST(o.balance AS REAL) ELSE 0 END), 0) AS owed,"
             + "\n       MAX(o.created_at) AS last_order"
             + $"\nFROM customers c LEFT JOIN orders o ON o.customer_id = c.id AND o.deleted = 0 AND o.status <> {Cancelled}"
             + $"\nWHERE c.deleted = 0 AND {where} GROUP BY c.id ORDER BY c.name COLLATE NOCASE LIMIT $limit",

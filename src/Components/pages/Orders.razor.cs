@@ -128,7 +128,7 @@ public class Orders : ComponentBase, IDisposable
     {
         message = "";
         selected = await OrderDb.GetAsync(number);
-        events = [];
+        events = selected is null ? [] : await OrderDb.EventsAsync(selected.Id);
     }
 
     private async Task ReloadSelectedAsync()
@@ -1198,6 +1198,27 @@ public class Orders : ComponentBase, IDisposable
             builder.CloseElement();
             builder.OpenElement(313, "strong");
             builder.AddContent(314, Money.Show(o.Balance));
+            builder.CloseElement();
+            builder.CloseElement();
+        }
+        builder.CloseElement();
+
+        // history, oldest first
+        builder.OpenElement(587, "div");
+        builder.AddAttribute(588, "class", "ord-history");
+        builder.OpenElement(589, "h3");
+        builder.AddContent(590, Lang.T("History"));
+        builder.CloseElement();
+        foreach (OrderEvent e in events)
+        {
+            builder.OpenElement(591, "div");
+            builder.OpenElement(592, "small");
+            builder.AddContent(593, Dates.DateAndTime(e.At));
+            builder.AddContent(594, string.IsNullOrWhiteSpace(e.By) ? "" : " • " + e.By);
+            builder.CloseElement();
+            builder.AddMarkupContent(595, " ");
+            builder.OpenElement(596, "span");
+            builder.AddContent(597, EventText(e));
             builder.CloseElement();
             builder.CloseElement();
         }
