@@ -84,31 +84,33 @@ public static class EscPos
                     break;
 
                 default:
-                    byte size = line.Size switch
-                    {
-                        ReceiptSize.Tall or ReceiptSize.Large => 1,  // 2x height
-                        ReceiptSize.Wide => 16,                      // 2x width
-                        ReceiptSize.Big or ReceiptSize.Huge => 17,   // 2x both
-                        _ => 0                                       // normal
-                    };
+                    byte size = SizeOf(line.Size);
                     // doubled width halves the characters per line
                     int chars = size >= 16 ? r.CharsPerLine / 2 : r.CharsPerLine;
 
                     // a RIGHT column ("Cash $5.00") fills the whole line, the
                     // way a till printer lines up the amounts
-                    IEnumerable<string> pieces;
-                    if (line.Right is not null)
-                        pieces = [ReceiptBuilder.Pair(line.Text ?? "", line.Right, chars)];
+                    IEnumerable<(string Text, byte Size)> pieces;
+                    if (line.Right is not null && line.RightSize is { } rightSize && SizeOf(rightSize) != size
+                        && (line.Text ?? "").Length + 1 + line.Right.Length > chars)
+                    {
+                        // the two sizes don't fit side by side: the right side gets a line of its own, in its
+                        // own size, so the order number is never cut
+                        byte right = SizeOf(rightSize);
+                        pieces = [(line.Text ?? "", size), (ReceiptBuilder.Pair("", line.Right, right >= 16 ? r.CharsPerLine / 2 : r.CharsPerLine), right)];
+                    }
+                    else if (line.Right is not null)
+                        pieces = [(ReceiptBuilder.Pair(line.Text ?? "", line.Right, chars), size)];
                     else if (line.Inverse)
-                        pieces = [line.Text ?? ""]; // wrapping an inverted bar would look slack
+                        pieces = [(line.Text ?? "", size)]; // wrapping an inverted bar would look slack
                     else
-                        pieces = ReceiptBuilder.Wrap(line.Text ?? "", chars);
+                        pieces = ReceiptBuilder.Wrap(line.Text ?? "", chars).Select(piece => (piece, size));
 
-                    foreach (var piece in pieces)
+                    foreach (var (piece, pieceSize) in pieces)
                     {
                         // EVERY text line sets its whole state - size, bold,
                         // inverse - so nothing leaks in from an earlier line
-                        byte[] gs21 = [GS, (byte)'!', size];
+                        byte[] gs21 = [GS, (byte)'!', pieceSize];
                         bytes.AddRange(gs21);
                         bytes.AddRange(new byte[] { ESC, (byte)'E', (byte)(line.Bold ? 1 : 0) });
                         bytes.AddRange(new byte[] { GS, (byte)'B', (byte)(line.Inverse ? 1 : 0) });
@@ -132,6 +134,15 @@ public static class EscPos
 
         return [.. bytes];
     }
+
+    /// <summary>The GS ! value for a receipt size.</summary>
+    private static byte SizeOf(ReceiptSize size) => size switch
+    {
+        ReceiptSize.Tall or ReceiptSize.Large => 1,  // 2x height
+        ReceiptSize.Wide => 16,                      // 2x width
+        ReceiptSize.Big or ReceiptSize.Huge => 17,   // 2x both
+        _ => 0                                       // normal
+    };
 
     /// <summary>
     /// ASCII-only plain text (no € symbol — some printers have no glyph for it).

@@ -135,7 +135,7 @@ public static class ReceiptBuilder
         Blank(gap: 6);
 
         // ── READY DATE / BARCODE ──
-        L("READY: " + d.ReadyAt.ToString(Dates.F("hh:mm tt"), Inv), ReceiptAlign.Center, R.BigReadyDate ? ReceiptSize.Big : ReceiptSize.Normal, bold: true, gap: 8);
+        L("READY: " + d.ReadyAt.ToString(Dates.F("dd MMM yyyy hh:mm tt"), Inv), ReceiptAlign.Center, R.BigReadyDate ? ReceiptSize.Big : ReceiptSize.Normal, bold: true, gap: 8);
         if (R.ShowBarcode)
             lines.Add(new ReceiptLine(d.OrderNumber, ReceiptLineKind.Barcode, ReceiptAlign.Center, ReceiptSize.Normal, Gap: 26));
         // ── TAG — a short configured instruction printed on the order itself.
