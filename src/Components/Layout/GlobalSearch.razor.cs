@@ -294,6 +294,7 @@ public class GlobalSearch : ComponentBase, IDisposable
         builder.AddAttribute(11, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, async e =>
         {
             query = e.Value?.ToString() ?? "";
+            open = true;
             await SearchDatabaseAsync();
         }));
         // Tells the renderer the input's value is updated by oninput, so a re-render does not

@@ -33,7 +33,7 @@ private async Task LoadAsync(){list=await Orders.SearchCustomersAsync(search,200
 private async Task SearchTypedAsync(){int version=++searchVersion;await Task.Delay(250);if(version!=searchVersion){return;}await LoadAsync();}
 private async Task SelectAsync(System.Guid id){message="";CustomerRecord? c=await Orders.GetCustomerAsync(id);if(c is null){return;}isNew=false;stats=c;form=Copy(c);history=await Orders.SearchAsync(new OrderQuery{Filter="all",CustomerId=id,Limit=300});}
 private void NewCustomer(){isNew=true;message="";stats=new CustomerRecord();form=new CustomerRecord();history=new List<SavedOrder>();}
-private async Task SaveAsync(){if(form is null){return;}saving=true;string? error=await Orders.SaveCustomerAsync(form);saving=false;message=error??Lang.T("Saved ✓");messageBad=error is not null;if(error is null){await SelectAsync(form.Id);}}
+private async Task SaveAsync(){if(form is null){return;}saving=true;string? error=await Orders.SaveCustomerAsync(form);saving=false;if(error is null){await SelectAsync(form.Id);}message=error??Lang.T("Saved ✓");messageBad=error is not null;}
 private async Task AskDeleteAsync(){if(form is null){return;}if(stats.OrderCount>0||history.Count>0){message=Lang.T("This customer has {0} order(s), so they are kept for the history and reports.",System.Math.Max(stats.OrderCount,history.Count));messageBad=true;return;}
 if(!await Auth.EnsureAsync(Permission.DeleteCustomer,"Delete a customer")){return;}confirmDelete=true;}
 private async Task DeleteAsync(){if(form is null){return;}saving=true;string? error=await Orders.DeleteCustomerAsync(form.Id);saving=false;confirmDelete=false;if(error is not null){message=error;messageBad=true;return;}form=null;message="";await LoadAsync();}

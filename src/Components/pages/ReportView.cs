@@ -89,13 +89,6 @@ public class ReportView : ComponentBase, IDisposable
             // unchanged, so a round trip keeps the same dates.
             toDay = to.Value;
         }
-        // A message left behind by an export is shown once.
-        if (ReportExport.LastMessage is { } saved)
-        {
-            message = saved;
-            messageBad = saved.StartsWith("⚠");
-            ReportExport.LastMessage = null;
-        }
         // Preset the party from the query string.
         foreach (var p in new Uri(Nav.Uri).Query.TrimStart('?').Split('&', StringSplitOptions.RemoveEmptyEntries))
         {
@@ -125,6 +118,13 @@ public class ReportView : ComponentBase, IDisposable
         // The route code is normalised through ReportBook.Find, so code holds whatever Find
         // returns rather than the raw route value.
         await OpenAsync(ReportBook.Find(Code).Code);
+        // A message left behind by an export is shown once, after OpenAsync has cleared the last one.
+        if (ReportExport.LastMessage is { } saved)
+        {
+            message = saved;
+            messageBad = saved.StartsWith("⚠");
+            ReportExport.LastMessage = null;
+        }
     }
 
     /// <summary>
