@@ -101,7 +101,7 @@ public sealed class WhatsAppService
             ["total"]     = c.Total.ToString("0.00", CultureInfo.InvariantCulture),
             ["paid"]      = c.Paid.ToString("0.00", CultureInfo.InvariantCulture),
             ["balance"]   = c.Balance.ToString("0.00", CultureInfo.InvariantCulture),
-            ["ready_date"]= c.ReadyAt.HasValue ? c.ReadyAt.Value.ToString(Dates.F("d"), CultureInfo.InvariantCulture) : "",
+            ["ready_date"]= c.ReadyAt.HasValue ? Dates.Date(c.ReadyAt.Value) : "",
             ["store"]     = store.DisplayName,
             ["whatsapp"]  = string.IsNullOrWhiteSpace(store.WhatsApp) ? store.Phone : store.WhatsApp,
             ["phone"]     = store.Phone,
