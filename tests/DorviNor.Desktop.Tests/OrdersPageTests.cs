@@ -88,6 +88,19 @@ public class OrdersPageTests
         await cut.ClickOn(".dxpos-overlay button.danger");
 
         Assert.Equal(OrderStatus.WrittenOff, (await ctx.Get<OrderService>().GetAsync(order.Number))!.Status);
+        // A written-off balance is given up: it is no longer owed at the counter.
+        Assert.Empty(await ctx.Get<OrderService>().SearchAsync(new OrderQuery { Filter = "unpaid", Text = order.Number }));
+    }
+
+    [Fact]
+    public async Task The_detail_panel_lists_the_orders_history_oldest_first()
+    {
+        using var ctx = await Counter.SignedInAsync();
+        var order = await ctx.SeedOrderAsync(Name(), DateTime.Today.AddDays(2), OrderStatus.Ready, paid: 5m);
+        var cut = ctx.Open<Orders>("/orders?number=" + order.Number);
+
+        cut.WaitForAssertion(() => Assert.Equal(["Order saved", "Payment • Cash 5.00", "Status • Ready"],
+            cut.FindAll(".ord-history span").Select(e => e.TextContent)));
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace DorviNor.Desktop.Tests;
 
@@ -52,6 +53,23 @@ public class RulesTests
         Assert.Contains("\u001bE\u0001\u001dB\0TOTAL", text);
         Assert.Contains("\u001dk\u0049\u0007{BA1001", text);
         Assert.EndsWith("\u001dV\u0042\0", text);
+    }
+
+    [Fact]
+    public void A_ticket_on_58_mm_paper_keeps_the_order_number_whole_and_prints_the_ready_date()
+    {
+        var pos = new PosSettings();
+        pos.Receipts.PaperWidthMm = 58;
+        pos.Receipts.CharsPerLine = 32;
+        var data = new ReceiptData("BA-10", "Ann", "0123456789", new DateTime(2026, 8, 1, 9, 0, 0), new DateTime(2026, 8, 5, 17, 0, 0),
+            [], 0, 0, 0, 0, 0, [], "Cashier");
+        var lines = ReceiptBuilder.Build(data, new StoreSettings(), pos, "CUSTOMER COPY");
+        var text = Encoding.ASCII.GetString(EscPos.ToBytes(lines, pos.Receipts));
+
+        Assert.Contains(lines, l => Regex.IsMatch(l.Text, "^READY: 05 Aug 2026 (05:00 PM|17:00)$"));
+        // At double width the two sides don't fit in 16 letters: the copy label goes on a line of its own, normal size.
+        Assert.Contains("\u001d!\u0011\u001bE\u0001\u001dB\0BA-10\u001dB", text);
+        Assert.Contains("\u001d!\0\u001bE\u0001\u001dB\0" + new string(' ', 19) + "CUSTOMER COPY", text);
     }
 
     [Fact]

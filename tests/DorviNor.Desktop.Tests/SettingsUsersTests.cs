@@ -8,7 +8,7 @@ namespace DorviNor.Desktop.Tests;
 public class SettingsUsersTests : KeepsSettingsFiles
 {
     [Fact]
-    public void Add_a_cashier_with_a_PIN_and_take_a_permission_from_cashiers()
+    public void A_cashier_given_a_PIN_must_choose_their_own_at_sign_in_and_a_permission_is_taken_from_cashiers()
     {
         using var ctx = TestHost.Context();
         var auth = ctx.Services.GetRequiredService<AuthService>();
@@ -16,7 +16,7 @@ public class SettingsUsersTests : KeepsSettingsFiles
         var cut = ctx.Render<UsersPermissions>();
 
         cut.Find(".pm-add").Click();
-        cut.FindAll(".set-user").Last().QuerySelector("input[type=text]")!.Input("Cashier i9");
+        cut.FindAll(".set-user").Last().QuerySelector("input[type=text]")!.Input("Mei Ling");
         cut.FindAll(".set-user").Last().QuerySelector("input[type=password]")!.Input("4821");
         cut.FindAll(".set-user").Last().QuerySelector(".set-pin-reset")!.Click();
         cut.FindAll(".set-permission").Single(p => p.QuerySelector("strong")!.TextContent == "Take payment")
@@ -24,9 +24,10 @@ public class SettingsUsersTests : KeepsSettingsFiles
         cut.Find(".storebranch-save-button").Click();
 
         cut.WaitForAssertion(() => Assert.Contains("Saved", cut.Find(".storebranch-status small").TextContent));
-        var user = auth.Data.Users.Single(u => u.Name == "Cashier i9");
+        var user = auth.Data.Users.Single(u => u.Name == "Mei Ling");
         Assert.Equal(UserRole.Cashier, user.Role);
         Assert.Null(auth.Login(user.Id, "4821"));
+        Assert.True(auth.Current!.MustChangePin);
         Assert.NotEqual(before, AuthService.RoleHas(auth.Data, UserRole.Cashier, Permission.TakePayment));
     }
 
