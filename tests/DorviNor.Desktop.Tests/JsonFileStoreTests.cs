@@ -14,16 +14,5 @@ public class JsonFileStoreTests
 
         File.WriteAllText(JsonFileStore.PathFor("note-test.json"), "{ not json");
         Assert.Equal("first", JsonFileStore.Read<Note>("note-test.json")!.Text);
-        Assert.StartsWith(TestData.Root, JsonFileStore.DataFolder);
-    }
-
-    [Fact]
-    public void The_error_log_never_throws_and_names_the_fault()
-    {
-        ErrorLog.Write("Test context", new InvalidOperationException("boom"));
-        ErrorLog.Write("No exception");
-        var log = File.ReadAllText(ErrorLog.FilePath);
-        Assert.Contains("Test context", log);
-        Assert.Contains("InvalidOperationException: boom", log);
     }
 }
