@@ -120,7 +120,7 @@ public class OrdersPageTests
     }
 
     [Fact]
-    public async Task The_whatsapp_button_takes_the_click_to_chat_path()
+    public async Task The_whatsapp_button_opens_a_chat_with_the_balance_and_notes_it_in_the_history()
     {
         using var ctx = await Counter.SignedInAsync();
         var whatsApp = ctx.Get<PosSettingsService>().Current.WhatsApp;
@@ -130,9 +130,20 @@ public class OrdersPageTests
         order.CustomerPhone = "0123456789";
         Assert.Null(await ctx.Get<OrderService>().SaveAsync(order));
         var cut = ctx.Open<Orders>("/orders?number=" + order.Number);
+        // The desktop's link opener, here one that only notes the link it is handed.
+        var bin = Directory.CreateDirectory(Path.Combine(TestData.Root, "opener-" + Guid.NewGuid().ToString("N")[..8])).FullName;
+        var opened = Path.Combine(bin, "opened.txt");
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" > '{opened}.part' && mv '{opened}.part' '{opened}'\n");
+        File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        try { await cut.Click("WhatsApp"); }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
 
-        await cut.Click("WhatsApp");
-
-        Assert.Matches("WhatsApp opened|Could not open WhatsApp", cut.Find(".corp-msg").TextContent);
+        Assert.Contains("WhatsApp opened", cut.Find(".corp-msg").TextContent);
+        Assert.Contains(await ctx.Get<OrderService>().EventsAsync(order.Id), e => e.Kind == "whatsapp" && e.Detail == "payment_reminder");
+        for (var i = 0; i < 100 && !File.Exists(opened); i++) await Task.Delay(100);
+        var link = File.ReadAllText(opened);
+        Assert.Matches(order.Number + "%20at%20.*%20balance%20of%20.*%2020\\.00", link);
     }
 }
