@@ -185,7 +185,8 @@ public class OrdersTests
                 old.Open();
                 using var cmd = old.CreateCommand();
                 cmd.CommandText = "CREATE TABLE orders (id TEXT PRIMARY KEY, number TEXT, total TEXT);"
-                    + $"INSERT INTO orders VALUES ('{Guid.NewGuid()}', 'OLD-1', '12.50')";
+                    + "INSERT INTO orders VALUES ($id, 'OLD-1', '12.50')";
+                cmd.Parameters.AddWithValue("$id", Guid.NewGuid().ToString());
                 cmd.ExecuteNonQuery();
             }
             var order = await orders.GetAsync("OLD-1");

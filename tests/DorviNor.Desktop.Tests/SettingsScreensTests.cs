@@ -55,13 +55,13 @@ public class SettingsScreensTests : KeepsSettingsFiles
         Plus(cut, "Ready after");
         Plus(cut, "Upcharge");
         cut.Find(".set-holiday-add input[type=date]").Change("2031-03-03");
-        cut.Find(".set-holiday-add input[type=text]").Input("Shop week i9");
+        cut.Find(".set-holiday-add input[type=text]").Input("Shop week");
         cut.Find(".set-holiday-add button").Click();
         Save(cut);
 
         Assert.Equal(days + 1, pos.Current.Turnaround.ReadyDays);
         Assert.Equal(upcharge + 5, pos.Current.Express.UpchargePercent);
-        Assert.Contains(pos.Current.Turnaround.Holidays, h => h.Date == new DateTime(2031, 3, 3) && h.Name == "Shop week i9");
+        Assert.Contains(pos.Current.Turnaround.Holidays, h => h.Date == new DateTime(2031, 3, 3) && h.Name == "Shop week");
     }
 
     [Fact]
@@ -71,14 +71,14 @@ public class SettingsScreensTests : KeepsSettingsFiles
         var store = ctx.Services.GetRequiredService<StoreSettingsService>();
         // A shop that has a name locks its identity on this screen; the other details stay editable.
         var named = store.Current.Clone();
-        if (named.DisplayName.Length == 0) (named.DisplayName, named.BranchCode) = ("Shop i9", "SI");
+        if (named.DisplayName.Length == 0) (named.DisplayName, named.BranchCode) = ("Bright Laundry", "BL");
         Assert.Null(await store.SaveAsync(named));
         var next = store.Current.NextOrderNumber + 1000;
         var cut = ctx.Render<StoreBranch>();
 
         Field(cut, "Phone").Input("03-5555 0199");
         Field(cut, "Next Order Number").Input(next.ToString());
-        Field(cut, "Store Display Name").Input("Renamed i9");
+        Field(cut, "Store Display Name").Input("Fresh Fold Laundry");
         Save(cut);
 
         Assert.Equal("03-5555 0199", store.Current.Phone);
@@ -94,16 +94,16 @@ public class SettingsScreensTests : KeepsSettingsFiles
 
         PresetData Saved() => JsonFileStore.Read<PresetData>("presets.json")!;
         cut.Find(".cb-add").Click();
-        cut.Find(".editor-field input").Input("Teal i9");
+        cut.Find(".editor-field input").Input("Sea Foam");
         cut.Find(".save-button").Click();
         cut.WaitForAssertion(() => Assert.DoesNotContain("on this PC", cut.Find(".settings-save-status small").TextContent));
         cut.FindAll(".cb-tab")[1].Click();
         cut.Find(".cb-add").Click();
-        cut.Find(".editor-field input").Input("Brand i9");
+        cut.Find(".editor-field input").Input("Kedai Jahit Aminah");
         cut.Find(".save-button").Click();
 
-        cut.WaitForAssertion(() => Assert.Contains(Saved().Brands, b => b.Name == "Brand i9"));
-        Assert.Contains(Saved().Colours, c => c.Name == "Teal i9");
+        cut.WaitForAssertion(() => Assert.Contains(Saved().Brands, b => b.Name == "Kedai Jahit Aminah"));
+        Assert.Contains(Saved().Colours, c => c.Name == "Sea Foam");
     }
 
     [Fact]
@@ -133,11 +133,11 @@ public class SettingsScreensTests : KeepsSettingsFiles
         var cut = ctx.Render<PaymentMethods>();
 
         cut.Find(".pm-add").Click();
-        cut.Find(".pm-dialog .editor-field input").Input("Wallet i9");
+        cut.Find(".pm-dialog .editor-field input").Input("MAE Wallet");
         cut.Find(".pm-dialog .save-button").Click();
         Save(cut);
 
-        Assert.Contains(pos.Current.Payments.Methods, m => m.Name == "Wallet i9" && m.Kind == PaymentMethod.EWallet);
+        Assert.Contains(pos.Current.Payments.Methods, m => m.Name == "MAE Wallet" && m.Kind == PaymentMethod.EWallet);
     }
 
     [Fact]
@@ -186,12 +186,12 @@ public class SettingsScreensTests : KeepsSettingsFiles
 
         cut.FindAll(".wa-mode").First(m => m.TextContent.Contains("Click-to-chat")).Click();
         cut.FindAll(".wa-msg-tab")[1].Click();
-        cut.Find("textarea.wa-text").Input("Ready i9");
+        cut.Find("textarea.wa-text").Input("Your order is ready to collect.");
         Save(cut);
 
         var w = pos.Current.WhatsApp;
         Assert.Equal(WhatsAppMode.ClickToChat, w.Mode);
-        Assert.Equal("Ready i9", w.Messages[1].Text);
+        Assert.Equal("Your order is ready to collect.", w.Messages[1].Text);
     }
 
     [Fact]
@@ -214,15 +214,15 @@ public class SettingsScreensTests : KeepsSettingsFiles
         Assert.Null(await catalogue.ReplaceAllAsync([]));
         var template = new ShopTemplate
         {
-            Name = "Starter i9",
-            Catalogue = new() { Categories = [new() { Name = "Shirts i9", Items = [new() { Name = "Shirt i9", Services = [new() { Name = "Wash", Price = 4m }] }] }] },
+            Name = "Starter list",
+            Catalogue = new() { Categories = [new() { Name = "Shirts", Items = [new() { Name = "Shirt", Services = [new() { Name = "Wash", Price = 4m }] }] }] },
         };
 
         var error = await ctx.Services.GetRequiredService<TemplateService>().ApplyAsync(template,
             new TemplateApplyOptions { ColoursAndBrands = false, ShopRules = false, Payments = false, WhatsApp = false });
 
         Assert.Null(error);
-        Assert.Equal(4m, catalogue.Current.Categories.Single().Items.Single(i => i.Name == "Shirt i9").Services.Single().Price);
+        Assert.Equal(4m, catalogue.Current.Categories.Single().Items.Single(i => i.Name == "Shirt").Services.Single().Price);
     }
 
     [Fact]
@@ -255,15 +255,15 @@ public class SettingsScreensTests : KeepsSettingsFiles
             cut.Find(".settings-dialog .save-button").Click();
             cut.WaitForAssertion(() => Assert.Empty(cut.FindAll(".settings-dialog")));
         }
-        Editor(".ip-cat-add", "Pleats i9");
-        Editor(".ip-tile-add", "Skirt i9");
-        Editor(".ip-add", "Press i9", "7.50");
+        Editor(".ip-cat-add", "Pleats");
+        Editor(".ip-tile-add", "Pleated skirt");
+        Editor(".ip-add", "Steam press", "7.50");
 
         // The screen saves 0.8 s after the last change.
-        ItemSetting Saved() => JsonFileStore.Read<CatalogueData>("catalogue.json")!.Categories.Single(c => c.Name == "Pleats i9").Items.Single();
+        ItemSetting Saved() => JsonFileStore.Read<CatalogueData>("catalogue.json")!.Categories.Single(c => c.Name == "Pleats").Items.Single();
         cut.WaitForAssertion(() => Assert.Single(Saved().Services), TimeSpan.FromSeconds(5));
         var item = Saved();
-        Assert.Equal(("Skirt i9", "Press i9", 7.50m), (item.Name, item.Services.Single().Name, item.Services.Single().Price));
+        Assert.Equal(("Pleated skirt", "Steam press", 7.50m), (item.Name, item.Services.Single().Name, item.Services.Single().Price));
     }
 
     [Fact]
@@ -303,7 +303,7 @@ public class SettingsScreensTests : KeepsSettingsFiles
         var backup = ctx.Services.GetRequiredService<BackupService>();
         var auth = ctx.Services.GetRequiredService<AuthService>();
         var users = auth.CloneData();
-        var admin = new AppUser { Name = "Admin i9", Role = UserRole.Admin };
+        var admin = new AppUser { Name = "Owner Siti", Role = UserRole.Admin };
         AuthService.SetPin(admin, "2580");
         users.Users.Add(admin);
         Assert.Null(await auth.SaveAsync(users));
@@ -362,15 +362,15 @@ public class SettingsScreensTests : KeepsSettingsFiles
         using var ctx = TestHost.Context();
         var orders = ctx.Services.GetRequiredService<OrderService>();
         var store = ctx.Services.GetRequiredService<StoreSettingsService>();
-        var csv = Path.Combine(TestData.Root, "customers-i9.csv");
-        File.WriteAllText(csv, "Name,Phone\nAisyah i9,011-5550 1001\nBala i9,011-5550 1002\n");
-        var xlsx = Path.Combine(TestData.Root, "customers-i9.xlsx");
+        var csv = Path.Combine(TestData.Root, "customers.csv");
+        File.WriteAllText(csv, "Name,Phone\nAisyah Rahman,011-5550 1001\nBala Krishnan,011-5550 1002\n");
+        var xlsx = Path.Combine(TestData.Root, "customers.xlsx");
         using (var zip = System.IO.Compression.ZipFile.Open(xlsx, System.IO.Compression.ZipArchiveMode.Create))
         using (var w = new StreamWriter(zip.CreateEntry("xl/worksheets/sheet1.xml").Open()))
         {
             static string Row(string a, string b) => $"<row><c t=\"inlineStr\"><is><t>{a}</t></is></c><c t=\"inlineStr\"><is><t>{b}</t></is></c></row>";
             w.Write("<worksheet xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\"><sheetData>"
-                + Row("Name", "Phone") + Row("Chong i9", "011-5550 1003") + Row("Aisyah Again i9", "011 5550 1001") + "</sheetData></worksheet>");
+                + Row("Name", "Phone") + Row("Chong Wei", "011-5550 1003") + Row("Aisyah binti Rahman", "011 5550 1001") + "</sheetData></worksheet>");
         }
 
         // The steps DataImport takes once its (Windows) file dialog has given a path.
@@ -387,8 +387,8 @@ public class SettingsScreensTests : KeepsSettingsFiles
         Assert.Equal(new CustomerImportResult(2, 0, 0), await Import(csv));
         Assert.Equal(new CustomerImportResult(1, 1, 0), await Import(xlsx));
         var known = await orders.CustomerPhoneKeysAsync();
-        Assert.Equal("Aisyah i9", known[orders.PhoneKey("0115550 1001")]);
-        Assert.Equal("Chong i9", known[orders.PhoneKey("01155501003")]);
+        Assert.Equal("Aisyah Rahman", known[orders.PhoneKey("0115550 1001")]);
+        Assert.Equal("Chong Wei", known[orders.PhoneKey("01155501003")]);
     }
 
     [Fact]
@@ -396,7 +396,7 @@ public class SettingsScreensTests : KeepsSettingsFiles
     {
         using var ctx = TestHost.Context();
         var (ok, message, path) = await ctx.Services.GetRequiredService<BackupService>()
-            .CreateAsync("", Path.Combine(TestData.Root, "history-i9"));
+            .CreateAsync("", Path.Combine(TestData.Root, "history"));
         Assert.True(ok, message);
 
         var refused = Assert.Throws<InvalidDataException>(() => HistoryPack.Open(path!));
