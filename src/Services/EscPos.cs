@@ -86,7 +86,8 @@ public static class EscPos
                 default:
                     byte size = SizeOf(line.Size);
                     // doubled width halves the characters per line
-                    int chars = size >= 16 ? r.CharsPerLine / 2 : r.CharsPerLine;
+                    int Width(byte s) => s >= 16 ? r.CharsPerLine / 2 : r.CharsPerLine;
+                    int chars = Width(size);
 
                     // a RIGHT column ("Cash $5.00") fills the whole line, the
                     // way a till printer lines up the amounts
@@ -97,7 +98,7 @@ public static class EscPos
                         // the two sizes don't fit side by side: the right side gets a line of its own, in its
                         // own size, so the order number is never cut
                         byte right = SizeOf(rightSize);
-                        pieces = [(line.Text ?? "", size), (ReceiptBuilder.Pair("", line.Right, right >= 16 ? r.CharsPerLine / 2 : r.CharsPerLine), right)];
+                        pieces = [(line.Text ?? "", size), (ReceiptBuilder.Pair("", line.Right, Width(right)), right)];
                     }
                     else if (line.Right is not null)
                         pieces = [(ReceiptBuilder.Pair(line.Text ?? "", line.Right, chars), size)];
