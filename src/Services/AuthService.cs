@@ -20,9 +20,10 @@ public sealed class AuthService
     private int _failedAttempts;
     private DateTime _lockedOutUntil = DateTime.MinValue;
 
-    /// <summary>Who approved the current elevation, and until when.</summary>
+    /// <summary>Who approved the current elevation, for which permissions, and until when.</summary>
     private AppUser? _approver;
     private DateTime _approvedUntil = DateTime.MinValue;
+    private readonly HashSet<Permission> _approvedPermissions = new();
 
     public UserStoreData Data { get; private set; } = null!;
     public string? LoadError { get; private set; }
@@ -155,7 +156,7 @@ public sealed class AuthService
         user.LastLoginAt = DateTime.Now;
         ClearApproval();
         Touch();
-        _ = SaveAsync(Data);
+        if (LoadError == null) _ = SaveAsync(Data);
         ApplyLanguage();
         Changed?.Invoke();
         return null;
@@ -239,7 +240,7 @@ public sealed class AuthService
     /// <summary>Does the current user hold this permission — on their own role, or
     /// through a still-fresh manager approval?</summary>
     public bool Can(Permission permission) =>
-        UserHas(Current, permission) || (DateTime.Now < _approvedUntil && UserHas(_approver, permission));
+        UserHas(Current, permission) || (DateTime.Now < _approvedUntil && _approvedPermissions.Contains(permission) && UserHas(_approver, permission));
 
     /// <summary>Used by screens to decide whether to act right away or ask first.</summary>
     public async Task<bool> EnsureAsync(Permission permission, string action)
@@ -272,6 +273,7 @@ public sealed class AuthService
         }
         _failedAttempts = 0;
         _approver = user;
+        _approvedPermissions.Add(request.Permission);
         _approvedUntil = DateTime.Now.Add(ElevationTime);
         return null;
     }
@@ -283,6 +285,7 @@ public sealed class AuthService
     private void ClearApproval()
     {
         _approver = null;
+        _approvedPermissions.Clear();
         _approvedUntil = DateTime.MinValue;
     }
 
@@ -329,7 +332,11 @@ public sealed class AuthService
         if (newPin == FirstPin) return Lang.T("Choose a PIN other than 1234.");
         SetPin(Current, newPin);
         Current.MustChangePin = false;
-        return await SaveAsync(Data);
+        // While users.json could not be read, Data is the stand-in store; writing it would replace
+        // every real account. The Users screen's Save is the deliberate way to do that.
+        if (LoadError == null) return await SaveAsync(Data);
+        Changed?.Invoke();
+        return null;
     }
 
     public UserStoreData CloneData() =>

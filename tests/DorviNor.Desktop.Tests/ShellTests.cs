@@ -155,6 +155,25 @@ public class ShellTests : IDisposable
     }
 
     [Fact]
+    public async Task Signing_in_while_users_json_cannot_be_read_leaves_the_file_as_it_is()
+    {
+        await Shop();
+        await JsonFileStore.WriteAsync("store.json", new StoreSettings { DisplayName = "Shell Test Laundry", BranchCode = "SH" });
+        File.WriteAllText(JsonFileStore.PathFor("users.json"), "{ damaged");
+        using var ctx = TestHost.Context();
+        var cut = ctx.Render<Main>();
+        Assert.Contains("Could not read users.json", cut.Markup);
+
+        TypePin(cut, "1234");
+        cut.WaitForAssertion(() => Assert.Contains("Choose your own PIN", cut.Markup));
+        TypePin(cut, "4826");
+        TypePin(cut, "4826");
+
+        cut.WaitForAssertion(() => Assert.Single(cut.FindAll(".dashboard")));
+        Assert.Equal("{ damaged", File.ReadAllText(JsonFileStore.PathFor("users.json")));
+    }
+
+    [Fact]
     public async Task A_wrong_PIN_shows_the_message_and_keeps_the_sign_in()
     {
         await OwnerAndCashier();
@@ -196,7 +215,14 @@ public class ShellTests : IDisposable
         cut.WaitForAssertion(() => Assert.Equal("Wrong PIN.", cut.Find(".approval-box .pin-error").TextContent));
         cut.Find(".approval-box .dxpos-close").Click();
         cut.WaitForAssertion(() => Assert.Empty(cut.FindAll(".approval-overlay")));
-        Assert.True(ctx.Services.GetRequiredService<AuthService>().IsLoggedIn);
+        var auth = ctx.Services.GetRequiredService<AuthService>();
+        Assert.True(auth.IsLoggedIn);
+
+        // The owner's approval covers the action asked for, not the rest of the owner's rights.
+        var owner = auth.ActiveUsers.First(u => u.Name == "Owner");
+        Assert.Null(auth.Approve(new ApprovalRequest(Permission.OpenCashDrawer, "Open the cash drawer", new()), owner.Id, OwnerPin));
+        Assert.True(auth.Can(Permission.OpenCashDrawer));
+        Assert.False(auth.Can(Permission.ManageUsers));
     }
 
     [Fact]
