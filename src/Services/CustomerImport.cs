@@ -327,7 +327,10 @@ public static class CustomerImport
                 if (nameCol >= 0) cols.Name.Add(nameCol);
             }
 
-            var phone = Enumerable.Range(0, columns).FirstOrDefault(i => Has(i, PhoneWords), -1);
+            // Headers that also carry a name word, like "Contact Name", are only used when no other
+            // header matches a phone word.
+            var phone = Enumerable.Range(0, columns).FirstOrDefault(i => Has(i, PhoneWords) && !Has(i, NameWords), -1);
+            if (phone < 0) phone = Enumerable.Range(0, columns).FirstOrDefault(i => Has(i, PhoneWords) && !cols.Name.Contains(i), -1);
             if (phone >= 0) cols.Phone.Add(phone);
             // The cast to int? makes "no match" come back as null instead of column 0.
             cols.Email = Enumerable.Range(0, columns).Cast<int?>().FirstOrDefault(i => Has(i!.Value, EmailWords));
