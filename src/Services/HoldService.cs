@@ -118,13 +118,17 @@ public sealed class HoldService
     /// </summary>
     public async Task<HeldOrder?> TakeAsync(string number)
     {
-        // Found outside the lock. The removal below goes by reference, so if the hold was replaced
-        // in the meantime, the removal takes out nothing.
+        // Checked outside the lock first, then looked up again under the lock, so a hold taken or
+        // replaced in the meantime is never handed back.
         var order = Find(number);
         if (order is null) return null;
         // The order is handed back only when the removal was saved. Otherwise the hold stays in
         // place, so it is never lost and never taken twice.
-        return await ChangeAsync(list => list.Remove(order)) is null ? order : null;
+        return await ChangeAsync(list =>
+        {
+            order = list.FirstOrDefault(o => string.Equals(o.Number, number, StringComparison.OrdinalIgnoreCase));
+            if (order is not null) list.Remove(order);
+        }) is null ? order : null;
     }
 
     public Task<string?> DeleteAsync(string number) =>
