@@ -81,7 +81,7 @@ public sealed class PresetService
         if (d.BrandGroups.Count == 0) d.BrandGroups.Add("Common");
 
         d.Brands = (d.Brands ?? new()).Where(b => b is not null && !string.IsNullOrWhiteSpace(b.Name))
-            .Select(b => d.BrandGroups.Contains(b.Group ?? "", StringComparer.OrdinalIgnoreCase) ? b : b with { Group = d.BrandGroups[0] })
+            .Select(b => d.BrandGroups.Contains((b.Group ?? "").Trim(), StringComparer.OrdinalIgnoreCase) ? b with { Group = b.Group!.Trim() } : b with { Group = d.BrandGroups[0] })
             .GroupBy(b => b.Name.Trim(), StringComparer.OrdinalIgnoreCase)
             .Select(g => g.First())
             .ToList();
