@@ -155,8 +155,9 @@ public sealed class ScaleService
                 }
             }
 
-            // Nothing stable; fall back to the last whole reading we did see.
-            if (TryParse(window, s, out var last, out var lastFrameStable) && last >= 0m)
+            // Nothing stable; fall back to the last whole reading we did see, or to the trailing
+            // piece when no whole frame came.
+            if (lastWeight is null && TryParse(window, s, out var last, out var lastFrameStable) && last >= 0m)
                 return Success(last, lastFrameStable, s, raw.ToString());
 
             if (lastWeight is decimal w)
