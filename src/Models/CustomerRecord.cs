@@ -3,7 +3,7 @@ using System;
 namespace DorviNor.Desktop.Models;
 
 /// <summary>A customer the cashier can pick at checkout instead of retyping
-/// the name (booking-system follow-up #41). Name + phone; email + address are
+/// the name. Name + phone; email + address are
 /// optional.</summary>
 public sealed class CustomerRecord
 {
@@ -16,7 +16,7 @@ public sealed class CustomerRecord
     public string Notes { get; set; } = "";
     public DateTime CreatedAt { get; set; } = DateTime.Now;
 
-    // booking-system follow-up #62 — stats off the order history.
+    // Stats off the order history.
     /// <summary>Most recent order under this customer — null when there are none.</summary>
     public DateTime? LastOrderAt { get; set; }
     public int OrderCount { get; set; }

@@ -4,7 +4,7 @@ using System.Globalization;
 namespace DorviNor.Desktop.Models;
 
 /// <summary>
-/// Country-aware date and time formatting. Booking-system follow-up #48 —
+/// Country-aware date and time formatting —
 /// dd/MM/yyyy and 12-hour AM/PM are Malaysia defaults; a country preset or the
 /// Currency / Tax panel can switch to MM/dd/yyyy and 24-hour in one place.
 /// Every display routes through this so the whole app changes together.

@@ -1,7 +1,7 @@
 namespace DorviNor.Desktop.Models;
 
 /// <summary>
-/// POS peripheral settings (booking-system follow-up #54) — barcode scanner
+/// POS peripheral settings — barcode scanner
 /// behaviour, the Bluetooth/serial weighing-scale protocol, and the cash
 /// drawer. Everything stays editable; the presets are starting points for a
 /// store's own equipment.

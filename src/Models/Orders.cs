@@ -59,7 +59,7 @@ public sealed class SavedOrder
     public decimal ExpressPercent { get; set; }
     public decimal StorageFee { get; set; }
     /// <summary>Net of discount and express. Excludes storage fees added at
-    /// collection — those get their own receipt (booking-system follow-up #47).</summary>
+    /// collection — those get their own receipt.</summary>
     public decimal Total { get; set; }
     public decimal Paid => Payments.Count > 0 ? Payments.Sum(p => p.Amount) : PaidSaved;
     public decimal GrandTotal => Total + StorageFee;
@@ -89,16 +89,16 @@ public sealed class SavedOrder
     public List<OrderPayment> Payments { get; set; } = new();
 }
 
-/// <summary>Audit trail entry — booking-system follow-up #63/#56: a price change, voucher,
+/// <summary>Audit trail entry: a price change, voucher,
 /// edit, reprint, collection, or cancellation on an order, with who and when.</summary>
 public sealed record OrderEvent(DateTime At, string Kind, string Detail, string By);
 
-/// <summary>booking-system follow-up #49 — one payment recorded against an order at the
+/// <summary>One payment recorded against an order at the
 /// till (or at collection).</summary>
 public sealed class OrderPayment
 {
     public Guid Id { get; set; } = Guid.NewGuid();
-    /// <summary>Which configured method was taken (booking-system follow-up #60) — the Id of a
+    /// <summary>Which configured method was taken — the Id of a
     /// PaymentMethodSetting. Empty on older saves.</summary>
     public string MethodId { get; set; } = "";
     public string MethodName { get; set; } = "";     // "Cash" | "Card" | "DuitNow QR" | "Online Transfer"

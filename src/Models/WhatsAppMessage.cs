@@ -56,7 +56,7 @@ public sealed class WhatsAppMessage
     /// <summary>Which values fill the template's {{1}},{{2}},... placeholders, in order, comma
     /// separated. Keys: customer, order, pieces, total, paid, balance, ready_date, store.</summary>
     public string TemplateParams { get; set; } = "customer,order";
-    /// <summary>Playbook step flag: auto-send based on WhatsApp Mode (Cloud = auto, click-to-chat = off).</summary>
+    /// <summary>Auto-send based on WhatsApp Mode (Cloud = auto, click-to-chat = off).</summary>
     public bool AutoSend { get; set; }
 
     // Built-in templates (cannot be deleted).
