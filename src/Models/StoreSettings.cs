@@ -24,7 +24,7 @@ public sealed class StoreSettings
     /// The next number to issue. LastIssuedOrderNumber starts at 0, meaning none has been issued
     /// yet.
     /// </summary>
-    public long NextOrderNumber { get; set; } = 100001;
+    public long NextOrderNumber { get; set; } = Services.StoreSettingsService.FirstOrderNumber;
 
     public string Address { get; set; } = "";
 

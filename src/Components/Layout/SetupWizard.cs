@@ -1082,7 +1082,7 @@ public class SetupWizard : ComponentBase, IDisposable
         builder.OpenElement(215, "small");
         builder.AddAttribute(216, "class", "set-help");
         builder.AddContent(217, Lang.T("Order numbers start with it, e.g. {0}",
-            StoreSettingsService.FormatOrderNumber(StoreSettingsService.CleanCode(store.BranchCode), 100001)));
+            StoreSettingsService.FormatOrderNumber(StoreSettingsService.CleanCode(store.BranchCode), StoreSettingsService.FirstOrderNumber)));
         builder.CloseElement();
         builder.CloseElement();
         builder.AddMarkupContent(218, "\n                        ");
@@ -1746,7 +1746,7 @@ public class SetupWizard : ComponentBase, IDisposable
         builder.AddContent(655, store.DisplayName);
         builder.CloseElement();
         builder.OpenElement(656, "small");
-        builder.AddContent(657, StoreSettingsService.FormatOrderNumber(StoreSettingsService.CleanCode(store.BranchCode), 100001));
+        builder.AddContent(657, StoreSettingsService.FormatOrderNumber(StoreSettingsService.CleanCode(store.BranchCode), StoreSettingsService.FirstOrderNumber));
         builder.AddContent(658, string.IsNullOrWhiteSpace(store.Address) ? "" : " • " + store.Address.Split('\n')[0]);
         builder.CloseElement();
         builder.AddMarkupContent(659, "<em>✎</em>");

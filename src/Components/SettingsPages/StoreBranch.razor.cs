@@ -114,8 +114,8 @@ namespace DorviNor.Desktop.Components.SettingsPages
             {
                 var prefix = StoreSettingsService.CleanCode(form.OrderPrefix);
                 if (prefix.Length == 0) prefix = StoreSettingsService.CleanCode(form.BranchCode);
-                var next = ParsedNextNumber ?? 100001L;
-                var display = next < 100001L ? 100001L : next;
+                var next = ParsedNextNumber ?? StoreSettingsService.FirstOrderNumber;
+                var display = next < StoreSettingsService.FirstOrderNumber ? StoreSettingsService.FirstOrderNumber : next;
                 return StoreSettingsService.FormatOrderNumber(prefix, display);
             }
         }
