@@ -21,49 +21,49 @@ public class TouchScroller : ComponentBase, IDisposable
     private DotNetObjectReference<TouchScroller>? self;
     private object? lastResetKey;
     private bool resetPending;
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        __builder.OpenElement(0, "div");
-        __builder.AddAttribute(1, "class", "dx-tscroll " + (Class ?? ""));
-        __builder.OpenElement(2, "div");
-        __builder.AddAttribute(3, "class", "dx-tscroll-body " + (BodyClass ?? ""));
-        __builder.AddElementReferenceCapture(4, (__value) => { body = __value; });
-        __builder.AddContent(5, ChildContent);
-        __builder.CloseElement();
+        builder.OpenElement(0, "div");
+        builder.AddAttribute(1, "class", "dx-tscroll " + (Class ?? ""));
+        builder.OpenElement(2, "div");
+        builder.AddAttribute(3, "class", "dx-tscroll-body " + (BodyClass ?? ""));
+        builder.AddElementReferenceCapture(4, element => { body = element; });
+        builder.AddContent(5, ChildContent);
+        builder.CloseElement();
     // The rail renders only when JS reports more than one page; total starts at 1, so the buttons
     // stay hidden until the first info call returns a larger count.
     if (total > 1) { 
-        __builder.OpenElement(6, "div");
-        __builder.AddAttribute(7, "class", "dx-tscroll-rail");
-        __builder.OpenElement(8, "button");
-        __builder.AddAttribute(9, "type", "button");
-        __builder.AddAttribute(10, "class", "dx-tscroll-btn");
+        builder.OpenElement(6, "div");
+        builder.AddAttribute(7, "class", "dx-tscroll-rail");
+        builder.OpenElement(8, "button");
+        builder.AddAttribute(9, "type", "button");
+        builder.AddAttribute(10, "class", "dx-tscroll-btn");
         // Page numbers are 1-based; with currentPage 1 of total 3, up is disabled and down is
         // enabled.
-        __builder.AddAttribute(11, "disabled", currentPage <= 1);
-        __builder.AddAttribute(12, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => Move(-1)));
-        __builder.AddMarkupContent(13, "▲");
-        __builder.CloseElement();
-        __builder.AddMarkupContent(14, "\n            ");
-        __builder.OpenElement(15, "span");
-        __builder.AddAttribute(16, "class", "dx-tscroll-page");
-        __builder.AddContent(17, currentPage);
-        __builder.OpenElement(18, "small");
-        __builder.AddContent(19, "/ ");
-        __builder.AddContent(20, total);
-        __builder.CloseElement();
-        __builder.CloseElement();
-        __builder.AddMarkupContent(21, "\n            ");
-        __builder.OpenElement(22, "button");
-        __builder.AddAttribute(23, "type", "button");
-        __builder.AddAttribute(24, "class", "dx-tscroll-btn");
-        __builder.AddAttribute(25, "disabled", currentPage >= total);
-        __builder.AddAttribute(26, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => Move(1)));
-        __builder.AddMarkupContent(27, "▼");
-        __builder.CloseElement();
-        __builder.CloseElement();
+        builder.AddAttribute(11, "disabled", currentPage <= 1);
+        builder.AddAttribute(12, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => Move(-1)));
+        builder.AddMarkupContent(13, "▲");
+        builder.CloseElement();
+        builder.AddMarkupContent(14, "\n            ");
+        builder.OpenElement(15, "span");
+        builder.AddAttribute(16, "class", "dx-tscroll-page");
+        builder.AddContent(17, currentPage);
+        builder.OpenElement(18, "small");
+        builder.AddContent(19, "/ ");
+        builder.AddContent(20, total);
+        builder.CloseElement();
+        builder.CloseElement();
+        builder.AddMarkupContent(21, "\n            ");
+        builder.OpenElement(22, "button");
+        builder.AddAttribute(23, "type", "button");
+        builder.AddAttribute(24, "class", "dx-tscroll-btn");
+        builder.AddAttribute(25, "disabled", currentPage >= total);
+        builder.AddAttribute(26, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => Move(1)));
+        builder.AddMarkupContent(27, "▼");
+        builder.CloseElement();
+        builder.CloseElement();
     } 
-        __builder.CloseElement();
+        builder.CloseElement();
     }
 
 #pragma warning disable 649

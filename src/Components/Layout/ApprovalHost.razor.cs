@@ -70,96 +70,96 @@ public class ApprovalHost : ComponentBase, IDisposable
         error = null;
     }
 
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         if (request is null) return;
 
-        __builder.OpenElement(0, "div");
-        __builder.AddAttribute(1, "class", "approval-overlay");
-        __builder.OpenElement(2, "div");
-        __builder.AddAttribute(3, "class", "approval-box");
+        builder.OpenElement(0, "div");
+        builder.AddAttribute(1, "class", "approval-overlay");
+        builder.OpenElement(2, "div");
+        builder.AddAttribute(3, "class", "approval-box");
 
         // Header: title, explanation and close button.
-        __builder.OpenElement(4, "div");
-        __builder.AddAttribute(5, "class", "approval-head");
-        __builder.OpenElement(6, "div");
-        __builder.OpenElement(7, "small");
-        __builder.AddMarkupContent(8, "🔒 ");
-        __builder.AddContent(9, Lang.T("Manager approval needed"));
-        __builder.CloseElement();
-        __builder.AddMarkupContent(10, "\n");
-        __builder.OpenElement(11, "h2");
-        __builder.AddContent(12, Lang.T(request.Action));
-        __builder.CloseElement();
-        __builder.AddMarkupContent(13, "\n");
-        __builder.OpenElement(14, "p");
+        builder.OpenElement(4, "div");
+        builder.AddAttribute(5, "class", "approval-head");
+        builder.OpenElement(6, "div");
+        builder.OpenElement(7, "small");
+        builder.AddMarkupContent(8, "🔒 ");
+        builder.AddContent(9, Lang.T("Manager approval needed"));
+        builder.CloseElement();
+        builder.AddMarkupContent(10, "\n");
+        builder.OpenElement(11, "h2");
+        builder.AddContent(12, Lang.T(request.Action));
+        builder.CloseElement();
+        builder.AddMarkupContent(13, "\n");
+        builder.OpenElement(14, "p");
         var who = Auth.Current?.Name ?? Lang.T("This user");
-        __builder.AddContent(15, Lang.T("{0} is not allowed to do this. A manager can approve it with their PIN.", who));
-        __builder.CloseElement();
-        __builder.CloseElement();
-        __builder.AddMarkupContent(16, "\n");
-        __builder.OpenElement(17, "button");
-        __builder.AddAttribute(18, "type", "button");
-        __builder.AddAttribute(19, "class", "dxpos-close");
-        __builder.AddAttribute(20, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Cancel));
-        __builder.AddMarkupContent(21, "×");
-        __builder.CloseElement();
-        __builder.CloseElement();
+        builder.AddContent(15, Lang.T("{0} is not allowed to do this. A manager can approve it with their PIN.", who));
+        builder.CloseElement();
+        builder.CloseElement();
+        builder.AddMarkupContent(16, "\n");
+        builder.OpenElement(17, "button");
+        builder.AddAttribute(18, "type", "button");
+        builder.AddAttribute(19, "class", "dxpos-close");
+        builder.AddAttribute(20, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Cancel));
+        builder.AddMarkupContent(21, "×");
+        builder.CloseElement();
+        builder.CloseElement();
 
         // With nobody able to approve, the only way out is OK, which cancels and resolves the
         // request as denied.
         if (approvers.Count == 0)
         {
-            __builder.OpenElement(22, "p");
-            __builder.AddAttribute(23, "class", "login-warning");
-            __builder.AddContent(24, Lang.T("Nobody is allowed to approve this. An Admin can change it in Settings → Users & Permissions."));
-            __builder.CloseElement();
-            __builder.AddMarkupContent(25, "\n");
-            __builder.OpenElement(26, "button");
-            __builder.AddAttribute(27, "type", "button");
-            __builder.AddAttribute(28, "class", "pin-ok");
-            __builder.AddAttribute(29, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Cancel));
-            __builder.AddContent(30, Lang.T("OK"));
-            __builder.CloseElement();
+            builder.OpenElement(22, "p");
+            builder.AddAttribute(23, "class", "login-warning");
+            builder.AddContent(24, Lang.T("Nobody is allowed to approve this. An Admin can change it in Settings → Users & Permissions."));
+            builder.CloseElement();
+            builder.AddMarkupContent(25, "\n");
+            builder.OpenElement(26, "button");
+            builder.AddAttribute(27, "type", "button");
+            builder.AddAttribute(28, "class", "pin-ok");
+            builder.AddAttribute(29, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Cancel));
+            builder.AddContent(30, Lang.T("OK"));
+            builder.CloseElement();
         }
         else
         {
-            __builder.OpenElement(31, "div");
-            __builder.AddAttribute(32, "class", "approval-users");
+            builder.OpenElement(31, "div");
+            builder.AddAttribute(32, "class", "approval-users");
             foreach (var user in approvers)
             {
                 // Copied to a local so each button's lambda selects its own user.
                 var candidate = user;
-                __builder.OpenElement(33, "button");
-                __builder.AddAttribute(34, "type", "button");
+                builder.OpenElement(33, "button");
+                builder.AddAttribute(34, "type", "button");
                 // The "on" class marks the currently selected approver.
-                __builder.AddAttribute(35, "class", approverId == candidate.Id ? "approval-user on" : "approval-user");
-                __builder.AddAttribute(36, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SelectApprover(candidate)));
-                __builder.OpenElement(37, "strong");
-                __builder.AddContent(38, candidate.Name);
-                __builder.CloseElement();
-                __builder.AddMarkupContent(39, "\n");
-                __builder.OpenElement(40, "small");
-                __builder.AddContent(41, Permissions.RoleName(candidate.Role));
-                __builder.CloseElement();
-                __builder.CloseElement();
+                builder.AddAttribute(35, "class", approverId == candidate.Id ? "approval-user on" : "approval-user");
+                builder.AddAttribute(36, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SelectApprover(candidate)));
+                builder.OpenElement(37, "strong");
+                builder.AddContent(38, candidate.Name);
+                builder.CloseElement();
+                builder.AddMarkupContent(39, "\n");
+                builder.OpenElement(40, "small");
+                builder.AddContent(41, Permissions.RoleName(candidate.Role));
+                builder.CloseElement();
+                builder.CloseElement();
             }
-            __builder.CloseElement();
-            __builder.AddMarkupContent(42, "\n");
+            builder.CloseElement();
+            builder.AddMarkupContent(42, "\n");
 
             // The hint follows the selection state so the cashier knows whether a name still has
             // to be tapped.
             var hint = approverId.Length == 0 ? Lang.T("Tap a name, then enter the PIN") : Lang.T("Enter PIN");
-            __builder.OpenComponent<PinPad>(43);
-            __builder.AddComponentParameter(44, "OnSubmit", EventCallback.Factory.Create<string>(this, Approve));
-            __builder.AddComponentParameter(45, "Error", error);
-            __builder.AddComponentParameter(46, "Hint", hint);
-            __builder.AddComponentParameter(47, "SubmitText", "✓ " + Lang.T("Approve"));
-            __builder.CloseComponent();
+            builder.OpenComponent<PinPad>(43);
+            builder.AddComponentParameter(44, "OnSubmit", EventCallback.Factory.Create<string>(this, Approve));
+            builder.AddComponentParameter(45, "Error", error);
+            builder.AddComponentParameter(46, "Hint", hint);
+            builder.AddComponentParameter(47, "SubmitText", "✓ " + Lang.T("Approve"));
+            builder.CloseComponent();
         }
 
-        __builder.CloseElement();
-        __builder.CloseElement();
+        builder.CloseElement();
+        builder.CloseElement();
     }
 
     /// <summary>
