@@ -131,27 +131,27 @@ public sealed class ScaleService
 
                 foreach (var frame in collected.Take(collected.Length - 1))
                 {
-                    if (!TryParse(frame, s, out var grams, out var stable)) continue;
+                    if (!TryParse(frame, s, out var kg, out var stable)) continue;
 
                     // A negative weight always fails, even if stable, so a tare problem is never
                     // recorded as a parcel weight.
-                    if (grams < 0m)
+                    if (kg < 0m)
                         return Fail("The scale shows a minus weight. Press ZERO / TARE on the scale and try again.", raw.ToString());
 
                     // In asking mode each answer is the scale's reply to a request, so the first
                     // readable frame is taken as final and marked stable.
                     if (s.Mode == ScaleMode.AskForWeight || stable)
-                        return Success(grams, stable || s.Mode == ScaleMode.AskForWeight, s, raw.ToString());
+                        return Success(kg, stable || s.Mode == ScaleMode.AskForWeight, s, raw.ToString());
 
                     // Counts consecutive equal readings; a different weight restarts the count at
                     // 1.
-                    sameCount = lastWeight == grams ? sameCount + 1 : 1;
-                    lastWeight = grams;
+                    sameCount = lastWeight == kg ? sameCount + 1 : 1;
+                    lastWeight = kg;
                     lastStable = stable;
 
                     // The same weight three times in a row counts as stable.
                     if (sameCount >= 3)
-                        return Success(grams, true, s, raw.ToString());
+                        return Success(kg, true, s, raw.ToString());
                 }
             }
 

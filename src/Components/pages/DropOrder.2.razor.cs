@@ -12,12 +12,12 @@ public partial class DropOrder : ComponentBase
 
     OrderLine? ExpressLine => OrderLines.FirstOrDefault(l => l.IsExpress);
 
-    bool IsAddedServiceCategory(string category) =>
+    bool IsExcludedFromExpress(string category) =>
         Pos.Current.Express.ExcludedCategories.Any(x => string.Equals(x, category ?? "", StringComparison.OrdinalIgnoreCase));
 
     /// The value express is worked out from — the ticket's own lines, express
     /// line excluded so that the charge never feeds into its own percentage.
-    decimal ExpressBase => OrderLines.Where(l => !l.IsExpress && !IsAddedServiceCategory(l.Category)).Sum(l => l.Total);
+    decimal ExpressBase => OrderLines.Where(l => !l.IsExpress && !IsExcludedFromExpress(l.Category)).Sum(l => l.Total);
 
     PaymentSettings PaySettings => Pos.Current.Payments;
 

@@ -1225,7 +1225,7 @@ public class Orders : ComponentBase, IDisposable
         builder.CloseElement();
     }
 
-    private void RenderDialog(RenderTreeBuilder builder, SavedOrder g)
+    private void RenderDialog(RenderTreeBuilder builder, SavedOrder order)
     {
         builder.OpenElement(315, "div");
         builder.AddAttribute(316, "class", "dxpos-overlay");
@@ -1235,20 +1235,20 @@ public class Orders : ComponentBase, IDisposable
         switch (dialog)
         {
             case "pay":
-                RenderPayDialog(builder, g);
+                RenderPayDialog(builder, order);
                 break;
             case "due":
-                RenderDueDialog(builder, g);
+                RenderDueDialog(builder, order);
                 break;
             case "writeoff":
-                RenderWriteOffDialog(builder, g);
+                RenderWriteOffDialog(builder, order);
                 break;
             case "void":
                 if (voiding is not null)
-                    RenderVoidDialog(builder, g, voiding);
+                    RenderVoidDialog(builder, order, voiding);
                 break;
             case "cancel":
-                RenderCancelDialog(builder, g);
+                RenderCancelDialog(builder, order);
                 break;
         }
 
@@ -1256,20 +1256,20 @@ public class Orders : ComponentBase, IDisposable
         builder.CloseElement();
     }
 
-    private void RenderPayDialog(RenderTreeBuilder builder, SavedOrder g)
+    private void RenderPayDialog(RenderTreeBuilder builder, SavedOrder order)
     {
         builder.OpenElement(319, "h2");
         builder.AddMarkupContent(320, "💳 ");
         builder.AddContent(321, Lang.T("Take Payment"));
         builder.AddMarkupContent(322, " — ");
-        builder.AddContent(323, g.Number);
+        builder.AddContent(323, order.Number);
         builder.CloseElement();
         builder.AddMarkupContent(324, " ");
         builder.OpenElement(325, "p");
         builder.AddContent(326, Lang.T("Balance due"));
         builder.AddContent(327, " ");
         builder.OpenElement(328, "strong");
-        builder.AddContent(329, Money.Show(g.Balance));
+        builder.AddContent(329, Money.Show(order.Balance));
         builder.CloseElement();
         builder.CloseElement();
         builder.AddMarkupContent(330, " ");
@@ -1308,7 +1308,7 @@ public class Orders : ComponentBase, IDisposable
             builder.AddAttribute(352, "oninput", EventCallback.Factory.CreateBinder(this, (string value) => payText = value, payText));
             builder.SetUpdatesAttributeName("value");
             builder.CloseElement();
-            if (IsCash && CashDue != g.Balance)
+            if (IsCash && CashDue != order.Balance)
             {
                 builder.OpenElement(353, "small");
                 builder.AddAttribute(354, "class", "set-help");
@@ -1379,18 +1379,18 @@ public class Orders : ComponentBase, IDisposable
         builder.CloseElement();
     }
 
-    private void RenderDueDialog(RenderTreeBuilder builder, SavedOrder g)
+    private void RenderDueDialog(RenderTreeBuilder builder, SavedOrder order)
     {
         builder.OpenElement(393, "h2");
         builder.AddMarkupContent(394, "📅 ");
-        builder.AddContent(395, Lang.T("Change ready date — {0}", g.Number));
+        builder.AddContent(395, Lang.T("Change ready date — {0}", order.Number));
         builder.CloseElement();
         builder.AddMarkupContent(396, " ");
         builder.OpenElement(397, "p");
         builder.AddContent(398, Lang.T("Now"));
         builder.AddContent(399, " ");
         builder.OpenElement(400, "strong");
-        builder.AddContent(401, g.DueAt.ToString(Dates.F(), Lang.Culture));
+        builder.AddContent(401, order.DueAt.ToString(Dates.F(), Lang.Culture));
         builder.CloseElement();
         builder.CloseElement();
         builder.AddMarkupContent(402, " ");
@@ -1480,15 +1480,15 @@ public class Orders : ComponentBase, IDisposable
         builder.CloseElement();
     }
 
-    private void RenderWriteOffDialog(RenderTreeBuilder builder, SavedOrder g)
+    private void RenderWriteOffDialog(RenderTreeBuilder builder, SavedOrder order)
     {
         builder.OpenElement(458, "h2");
         builder.AddMarkupContent(459, "🗃 ");
-        builder.AddContent(460, Lang.T("Write off {0}?", g.Number));
+        builder.AddContent(460, Lang.T("Write off {0}?", order.Number));
         builder.CloseElement();
         builder.AddMarkupContent(461, " ");
         builder.OpenElement(462, "p");
-        builder.AddContent(463, Lang.T("Not collected for {0} days. The order is closed as WRITTEN OFF — it leaves the waiting lists and the unpaid balance.", DaysWaiting(g)));
+        builder.AddContent(463, Lang.T("Not collected for {0} days. The order is closed as WRITTEN OFF — it leaves the waiting lists and the unpaid balance.", DaysWaiting(order)));
         builder.CloseElement();
         builder.AddMarkupContent(464, " ");
 
@@ -1499,7 +1499,7 @@ public class Orders : ComponentBase, IDisposable
         builder.AddContent(469, Lang.T("Paid"));
         builder.CloseElement();
         builder.OpenElement(470, "strong");
-        builder.AddContent(471, Money.Show(g.Paid));
+        builder.AddContent(471, Money.Show(order.Paid));
         builder.CloseElement();
         builder.OpenElement(472, "span");
         builder.AddContent(473, Lang.T("stays in the sales"));
@@ -1511,8 +1511,8 @@ public class Orders : ComponentBase, IDisposable
         builder.AddContent(477, Lang.T("Not paid"));
         builder.CloseElement();
         builder.OpenElement(478, "strong");
-        builder.AddAttribute(479, "class", g.Balance > 0 ? "bad" : "");
-        builder.AddContent(480, Money.Show(g.Balance));
+        builder.AddAttribute(479, "class", order.Balance > 0 ? "bad" : "");
+        builder.AddContent(480, Money.Show(order.Balance));
         builder.CloseElement();
         builder.OpenElement(481, "span");
         builder.AddContent(482, Lang.T("written off (loss)"));
@@ -1563,11 +1563,11 @@ public class Orders : ComponentBase, IDisposable
         builder.CloseElement();
     }
 
-    private void RenderVoidDialog(RenderTreeBuilder builder, SavedOrder g, OrderPayment payment)
+    private void RenderVoidDialog(RenderTreeBuilder builder, SavedOrder order, OrderPayment payment)
     {
         builder.OpenElement(511, "h2");
         builder.AddMarkupContent(512, "✕ ");
-        builder.AddContent(513, Lang.T("Void payment — {0}", g.Number));
+        builder.AddContent(513, Lang.T("Void payment — {0}", order.Number));
         builder.CloseElement();
         builder.AddMarkupContent(514, " ");
         builder.OpenElement(515, "p");
@@ -1595,7 +1595,7 @@ public class Orders : ComponentBase, IDisposable
         builder.OpenElement(532, "input");
         builder.AddAttribute(533, "type", "text");
         builder.AddAttribute(534, "maxlength", "80");
-        builder.AddAttribute(535, "placeholder", Lang.T("e.g. wrong amount, customer changed their mind"));
+        builder.AddAttribute(535, "placeholder", Lang.T("e.order. wrong amount, customer changed their mind"));
         builder.AddAttribute(536, "value", BindConverter.FormatValue(voidReason));
         builder.AddAttribute(537, "oninput", EventCallback.Factory.CreateBinder(this, (string value) => voidReason = value, voidReason));
         builder.SetUpdatesAttributeName("value");
@@ -1629,11 +1629,11 @@ public class Orders : ComponentBase, IDisposable
         builder.CloseElement();
     }
 
-    private void RenderCancelDialog(RenderTreeBuilder builder, SavedOrder g)
+    private void RenderCancelDialog(RenderTreeBuilder builder, SavedOrder order)
     {
         builder.OpenElement(555, "h2");
         builder.AddMarkupContent(556, "✕ ");
-        builder.AddContent(557, Lang.T("Cancel order {0}?", g.Number));
+        builder.AddContent(557, Lang.T("Cancel order {0}?", order.Number));
         builder.CloseElement();
         builder.AddMarkupContent(558, " ");
         builder.OpenElement(559, "p");
