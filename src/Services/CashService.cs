@@ -176,7 +176,7 @@ WHERE id = $id AND voided_at IS NULL",
                 // returned.
                 using var cmd = Database.Command(conn,
                     "SELECT * FROM expenses WHERE deleted = 0 AND spent_at >= $f AND spent_at < $t ORDER BY spent_at DESC",
-                    args: new[] { ("$f", (object)Database.Text(from)), ("$t", (object)Database.Text(to)) });
+                    args: new[] { ("$f", (object)Database.Text(from)), ("$t", Database.Text(to)) });
                 using var r = cmd.ExecuteReader();
                 var list = new List<ExpenseRecord>();
                 while (r.Read())
@@ -229,7 +229,7 @@ WHERE id = $id AND voided_at IS NULL",
                 // Earlier closings for the day are soft-deleted, not removed, and flagged for sync
                 // again.
                 Database.Exec(conn, "UPDATE closings SET deleted = 1, updated_at = $now, synced_at = NULL WHERE business_date = $d AND deleted = 0",
-                    tx, ("$now", (object)Database.Now), ("$d", day));
+                    tx, ("$now", Database.Now), ("$d", day));
                 Database.Exec(conn, @"INSERT INTO closings (id, branch_code, business_date, closed_at, closed_by, opening_float, cash_sales, cash_expenses,
     expected_cash, counted_cash, difference, float_kept, cash_to_bank, sales_total, received_total, orders_count,
     notes, details_json, updated_at, device_id)
@@ -294,7 +294,7 @@ VALUES ($id, $br, $d, $at, $by, $open, $sales, $exp, $expected, $counted, $diff,
             args: new[]
             {
                 ("$f", (object)from.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)),
-                ("$t", (object)to.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)),
+                ("$t", to.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)),
             });
 
     /// <summary>

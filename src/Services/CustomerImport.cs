@@ -242,7 +242,7 @@ public static class CustomerImport
                 var text = string.Join(" ", line.OrderBy(w => w.BoundingBox.Left).Select(w => w.Text)).Trim();
                 if (text.Length == 0) continue;
 
-                var match = PhoneInText.Matches(text).Cast<Match>().FirstOrDefault(x =>
+                var match = PhoneInText.Matches(text).FirstOrDefault(x =>
                 {
                     var digits = x.Value.Count(char.IsDigit);
                     // Only matches with 9 to 14 digits count as phones. This skips dates, amounts

@@ -382,7 +382,7 @@ public class Corporate : ComponentBase, IDisposable
         builder.AddComponentParameter(11, "BodyClass", "corp-list");
         // This changes whenever the filter or search text changes. That lets the scroller return
         // to the top for a new list and keep its place while rows only refresh.
-        builder.AddComponentParameter(12, "ResetKey", (object)(filter + search));
+        builder.AddComponentParameter(12, "ResetKey", filter + search);
         builder.AddComponentParameter(13, "ChildContent", (RenderFragment)ListRows);
         builder.CloseComponent();
         builder.CloseElement();

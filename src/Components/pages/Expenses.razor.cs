@@ -431,7 +431,7 @@ public class Expenses : ComponentBase, IDisposable
 
         builder.OpenComponent<TouchScroller>(131);
         builder.AddComponentParameter(132, "BodyClass", "corp-list");
-        builder.AddComponentParameter(133, "ResetKey", (object)day);
+        builder.AddComponentParameter(133, "ResetKey", day);
         builder.AddAttribute(134, "ChildContent", (RenderFragment)(rows =>
         {
             if (list.Count == 0)

@@ -121,7 +121,7 @@ protected override void BuildRenderTree(RenderTreeBuilder builder)
     builder.AddMarkupContent(52, "\n            ");
     builder.OpenComponent<TouchScroller>(53);
     builder.AddComponentParameter(54, "BodyClass", "rep-sub-grid");
-    builder.AddComponentParameter(55, "ResetKey", (object)group);
+    builder.AddComponentParameter(55, "ResetKey", group);
     builder.AddAttribute(56, "ChildContent", (RenderFragment)(subs =>
     {
         foreach (var info in ReportBook.All.Where(x => x.Group == group))
