@@ -111,8 +111,7 @@ public static class EscPos
                     {
                         // EVERY text line sets its whole state - size, bold,
                         // inverse - so nothing leaks in from an earlier line
-                        byte[] gs21 = [GS, (byte)'!', pieceSize];
-                        bytes.AddRange(gs21);
+                        bytes.AddRange(new byte[] { GS, (byte)'!', pieceSize });
                         bytes.AddRange(new byte[] { ESC, (byte)'E', (byte)(line.Bold ? 1 : 0) });
                         bytes.AddRange(new byte[] { GS, (byte)'B', (byte)(line.Inverse ? 1 : 0) });
                         bytes.AddRange(Ascii(piece));

@@ -190,7 +190,7 @@ public static class ReceiptBuilder
     /// </summary>
     public static List<ReceiptLine> GraphicTestPage(StoreSettings store, ReceiptSettings r)
     {
-        var lines = new List<ReceiptLine>
+        return new List<ReceiptLine>
         {
             new ReceiptLine(" DRAWN RECEIPT TEST ", ReceiptLineKind.Text, ReceiptAlign.Center, ReceiptSize.Large, Bold: true, Inverse: true),
             new ReceiptLine(store.DisplayName, ReceiptLineKind.Text, ReceiptAlign.Left, ReceiptSize.Large, Bold: true, Gap: 8),
@@ -201,7 +201,6 @@ public static class ReceiptBuilder
             new ReceiptLine("PU-100001", ReceiptLineKind.Barcode, ReceiptAlign.Center, ReceiptSize.Normal, Gap: 20),
             new ReceiptLine("", ReceiptLineKind.Separator, Gap: 10),
         };
-        return lines;
     }
 
     public static string Money(decimal value) => Models.Money.Symbol + value.ToString("#,##0.00", Inv);

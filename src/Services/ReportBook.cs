@@ -197,18 +197,8 @@ public static class ReportBook
             case "201": PaymentJournal(doc, b, await PaymentsOf(service, from, to)); break;
             case "202": PaymentDetails(doc, b, await PaymentsOf(service, from, to)); break;
             case "203": CashPayment(doc, b, await PaymentsOf(service, from, to)); break;
-            case "204":
-            {
-                var expenses = await service.Cash.ExpensesAsync(from, to);
-                CashExpenses(doc, b, expenses);
-                break;
-            }
-            case "206":
-            {
-                var voided = await service.Orders.VoidedPaymentsAsync(from, to);
-                VoidedPayments(doc, b, voided);
-                break;
-            }
+            case "204": CashExpenses(doc, b, await service.Cash.ExpensesAsync(from, to)); break;
+            case "206": VoidedPayments(doc, b, await service.Orders.VoidedPaymentsAsync(from, to)); break;
 
             // ── 30x · Ticket ───────────────────────────────────────────
             case "301":

@@ -169,7 +169,7 @@ public sealed class SyncService : IDisposable
     {
         try
         {
-            var count = await Task.Run(() =>
+            Pending = await Task.Run(() =>
             {
                 using var connection = Database.Open();
                 var total = 0;
@@ -179,7 +179,6 @@ public sealed class SyncService : IDisposable
                         ?? 0, System.Globalization.CultureInfo.InvariantCulture);
                 return total;
             });
-            Pending = count;
         }
         catch (Exception ex) { ErrorLog.Write("Counting records to send", ex); }
         Changed?.Invoke();

@@ -82,8 +82,7 @@ public sealed class WhatsAppService
         else if (!digits.StartsWith(countryCode) && digits.Length <= 10) digits = countryCode + digits; // 123456789 → 6123456789
 
         // 10–15 digits is the real E.164 range; below that it isn't a real number.
-        int len = digits.Length;
-        return len is >= 10 and <= 15 ? digits : "";
+        return digits.Length is >= 10 and <= 15 ? digits : "";
     }
 
     // ---------- message text ----------

@@ -384,12 +384,11 @@ public class CorporateSettingsPage : ComponentBase
         panel.AddAttribute(130, "class", "set-chips");
         foreach (var days in ValidDays)
         {
-            var dd = days;
             panel.OpenElement(131, "button");
             panel.AddAttribute(132, "type", "button");
-            panel.AddAttribute(133, "class", settings.EstimateValidDays == dd ? "set-chip on" : "set-chip");
-            panel.AddAttribute(134, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { settings.EstimateValidDays = dd; }));
-            panel.AddContent(135, dd);
+            panel.AddAttribute(133, "class", settings.EstimateValidDays == days ? "set-chip on" : "set-chip");
+            panel.AddAttribute(134, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { settings.EstimateValidDays = days; }));
+            panel.AddContent(135, days);
             panel.AddContent(136, " ");
             panel.AddContent(137, Lang.T("days"));
             panel.CloseElement();
@@ -698,12 +697,11 @@ public class CorporateSettingsPage : ComponentBase
         builder.AddAttribute(382, "class", "set-chips");
         foreach (var days in CreditOptions)
         {
-            var dd = days;
             builder.OpenElement(383, "button");
             builder.AddAttribute(384, "type", "button");
-            builder.AddAttribute(385, "class", account.CreditDays == dd ? "set-chip on" : "set-chip");
-            builder.AddAttribute(386, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { account.CreditDays = dd; }));
-            builder.AddContent(387, dd == 0 ? Lang.T("Cash") : $"{dd} " + Lang.T("days"));
+            builder.AddAttribute(385, "class", account.CreditDays == days ? "set-chip on" : "set-chip");
+            builder.AddAttribute(386, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { account.CreditDays = days; }));
+            builder.AddContent(387, days == 0 ? Lang.T("Cash") : $"{days} " + Lang.T("days"));
             builder.CloseElement();
         }
         builder.CloseElement();

@@ -62,8 +62,7 @@ public class ReceiptsPrinting : ComponentBase
         searching = true;
         networkFound = null;
         StateHasChanged();
-        var found = await PrinterService.FindNetworkPrintersAsync(R.NetworkPort > 0 ? R.NetworkPort : 9100);
-        networkFound = found;
+        networkFound = await PrinterService.FindNetworkPrintersAsync(R.NetworkPort > 0 ? R.NetworkPort : 9100);
         searching = false;
         if (networkFound.Count == 1 && string.IsNullOrWhiteSpace(R.NetworkAddress))
             R.NetworkAddress = networkFound[0];
@@ -514,8 +513,7 @@ public class ReceiptsPrinting : ComponentBase
         builder.AddAttribute(68, "class", "set-chips");
         foreach (int c in CharOptions)
         {
-            int cc = c;
-            AddChip(builder, 69, R.CharsPerLine == cc, cc, () => R.CharsPerLine = cc);
+            AddChip(builder, 69, R.CharsPerLine == c, c, () => R.CharsPerLine = c);
         }
         builder.CloseElement();
 
@@ -557,8 +555,7 @@ public class ReceiptsPrinting : ComponentBase
         builder.AddAttribute(92, "class", "set-chips");
         foreach (int f in FeedOptions)
         {
-            int ff = f;
-            AddChip(builder, 93, R.FeedLinesBeforeCut == ff, ff, () => R.FeedLinesBeforeCut = ff);
+            AddChip(builder, 93, R.FeedLinesBeforeCut == f, f, () => R.FeedLinesBeforeCut = f);
         }
         builder.CloseElement();
 
@@ -575,8 +572,7 @@ public class ReceiptsPrinting : ComponentBase
             builder.AddAttribute(100, "class", "set-chips");
             foreach (string f in FontOptions)
             {
-                string ff = f;
-                AddChip(builder, 101, string.Equals(R.FontName, ff, StringComparison.OrdinalIgnoreCase), ff, () => R.FontName = ff);
+                AddChip(builder, 101, string.Equals(R.FontName, f, StringComparison.OrdinalIgnoreCase), f, () => R.FontName = f);
             }
             builder.CloseElement();
         }
