@@ -510,7 +510,7 @@ public sealed class ReportService
     {
         try
         {
-            var all = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 using var c = Database.Open();
 
@@ -524,7 +524,7 @@ public sealed class ReportService
 
                 // All time uses LEFT JOIN so customers with no orders still appear with zeros.
                 // With a range, the inner join keeps only customers who ordered in it.
-                var keep = from == null ? "LEFT JOIN" : "JOIN";
+                var join = from == null ? "LEFT JOIN" : "JOIN";
 
                 const int statusCollected = (int)OrderStatus.Collected;
 
@@ -534,7 +534,7 @@ public sealed class ReportService
                     + $"\n       IFNULL(SUM(CAST(o.total AS REAL) + CAST(o.storage_fee AS REAL)), 0) AS spent,"
                     + $"\n       IFNULL(SUM(CASE WHEN o.status = {statusCollected} THEN 0 ELSE CAST(o.balance AS REAL) END), 0) AS balance,"
                     + "\n       MIN(o.created_at) AS first_at, MAX(o.created_at) AS last_at"
-                    + "\nFROM customers c" + $"\n{keep} orders o ON o.customer_id = c.id AND o.deleted = 0 AND o.status <> {statusCancelled}{window}"
+                    + "\nFROM customers c" + $"\n{join} orders o ON o.customer_id = c.id AND o.deleted = 0 AND o.status <> {statusCancelled}{window}"
                     + "\nWHERE c.deleted = 0"
                     + "\nGROUP BY c.id, c.name, c.phone, c.created_at",
                     null, ("$f", Database.Text(from ?? DateTime.MinValue)), ("$t", Database.Text(to ?? DateTime.MaxValue)));
@@ -554,8 +554,6 @@ public sealed class ReportService
                     });
                 return rows;
             });
-
-            return all;
         }
         catch (Exception ex) { ErrorLog.Write("Customer report", ex); LastError = ex.Message; return []; }
     }

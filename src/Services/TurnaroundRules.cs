@@ -30,9 +30,9 @@ public static class TurnaroundRules
     {
         var t = s.Turnaround;
         // Express and normal speed both honour the same cut-off.
-        var rushy   = express && s.Express.ChangesReadyDate;
-        var days    = rushy ? s.Express.ReadyDays    : t.ReadyDays;
-        var minutes = rushy ? s.Express.ReadyMinutes : t.ReadyMinutes;
+        var useExpressSpeed = express && s.Express.ChangesReadyDate;
+        var days    = useExpressSpeed ? s.Express.ReadyDays    : t.ReadyDays;
+        var minutes = useExpressSpeed ? s.Express.ReadyMinutes : t.ReadyMinutes;
 
         var day = droppedAt.Date;
 
@@ -43,14 +43,12 @@ public static class TurnaroundRules
         if (t.CountOpenDaysOnly && t.ClosedWeekdays.Count < 7)
         {
             // Step day by day, only counting days the shop is open.
-            var d = day;
             int counted = 0, safety = 0;
             while (counted < days && safety++ < 400)
             {
-                d = d.AddDays(1);
-                if (!IsClosed(t, d)) counted++;
+                day = day.AddDays(1);
+                if (!IsClosed(t, day)) counted++;
             }
-            day = d;
         }
         else
         {

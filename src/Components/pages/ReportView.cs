@@ -253,10 +253,10 @@ public class ReportView : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Not async despite its name. The document and the URL to return to are handed over through a
-    /// static slot, and the PDF page reads them.
+    /// The document and the URL to return to are handed over through a static slot, and the PDF
+    /// page reads them.
     /// </summary>
-    private void PdfAsync()
+    private void OpenPdf()
     {
         if (doc is null) return;
         ReportExport.PendingPdf = (doc, ReturnUrl());
@@ -433,7 +433,7 @@ public class ReportView : ComponentBase, IDisposable
         builder.OpenElement(33, "button");
         builder.AddAttribute(34, "type", "button");
         builder.AddAttribute(35, "disabled", busy || loading || doc is null);
-        builder.AddAttribute(36, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, PdfAsync));
+        builder.AddAttribute(36, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, OpenPdf));
         builder.AddMarkupContent(37, "📄 ");
         builder.AddContent(38, Lang.T("PDF"));
         builder.CloseElement();
@@ -700,7 +700,7 @@ public class ReportView : ComponentBase, IDisposable
             // The key changes with the report, range, idle days or dates, so TouchScroller resets
             // its scroll position for a new report. Party and detail are not part of the key, so
             // changing them keeps the scroll position.
-            builder.AddComponentParameter(181, "ResetKey", (object)(code + range + inactiveDays + fromDay.Ticks + toDay.Ticks));
+            builder.AddComponentParameter(181, "ResetKey", code + range + inactiveDays + fromDay.Ticks + toDay.Ticks);
             builder.AddAttribute(182, "ChildContent", (RenderFragment)(body =>
             {
                 body.OpenElement(183, "div");
