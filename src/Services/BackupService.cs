@@ -38,7 +38,7 @@ public sealed class BackupService : IDisposable
     static IEnumerable<FileInfo> BackupFiles(string folder)
     {
         var dir = new DirectoryInfo(folder);
-        return dir.GetFiles(Prefix + "*.wvbak")
+        return dir.GetFiles(Prefix + "*" + BackupSeal.Extension)
             .Concat(dir.GetFiles(Prefix + "*.zip"))
             .Concat(dir.GetFiles(OldPrefix + "*.zip"));
     }
@@ -150,13 +150,13 @@ public sealed class BackupService : IDisposable
                 // is no tag, for example "DorviNor-Backup  2025-01-01 0930" stays internal, not at
                 // the end.
                 var baseName = $"{Prefix} {branch} {DateTime.Now:yyyy-MM-dd HHmm}{tag}".Trim();
-                var target = Path.Combine(folder, baseName + ".wvbak");
+                var target = Path.Combine(folder, baseName + BackupSeal.Extension);
                 var suffix = 2;
                 while (File.Exists(target))   // two within a minute — keep both
                 {
                     // The second file within the same minute becomes "… 2.wvbak", then "… 3.wvbak"
                     // and so on, so no earlier file is overwritten.
-                    target = Path.Combine(folder, $"{baseName} {suffix}{".wvbak"}");
+                    target = Path.Combine(folder, $"{baseName} {suffix}{BackupSeal.Extension}");
                     suffix++;
                 }
 
@@ -293,7 +293,7 @@ public sealed class BackupService : IDisposable
         var branch = ""; var kind = "manual";
         var when = f.LastWriteTime;
 
-        if (f.Extension.Equals(".wvbak", StringComparison.OrdinalIgnoreCase))
+        if (f.Extension.Equals(BackupSeal.Extension, StringComparison.OrdinalIgnoreCase))
         {
             // A sealed backup keeps its details readable without opening it.
             using var details = BackupSeal.ReadHeader(f.FullName);

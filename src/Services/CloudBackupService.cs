@@ -160,7 +160,7 @@ public sealed class CloudBackupService : IDisposable
 
             var disposition = response.Content.Headers.ContentDisposition;
             var name = Path.GetFileName((disposition?.FileNameStar ?? disposition?.FileName ?? "").Trim('"'));
-            if (name.Length == 0) name = $"{BackupService.Prefix} cloud {DateTime.Now:yyyy-MM-dd HHmm}.wvbak";
+            if (name.Length == 0) name = $"{BackupService.Prefix} cloud {DateTime.Now:yyyy-MM-dd HHmm}{BackupSeal.Extension}";
             var folder = _backup.Folder;
             Directory.CreateDirectory(folder);
             var path = Path.Combine(folder, name);
