@@ -35,10 +35,12 @@ public class DropOrderTests
         await cut.ClickOn(".dxpos-service");
     }
 
+    /// <summary>The search also finds phones holding the digits of the name's random part, so the
+    /// order is picked out by its whole name.</summary>
     private static async Task<SavedOrder> SavedForAsync(BunitContext ctx, string name)
     {
         var orders = ctx.Get<OrderService>();
-        return (await orders.GetAsync((await orders.SearchAsync(new OrderQuery { Filter = "all", Text = name })).Single().Number))!;
+        return (await orders.GetAsync((await orders.SearchAsync(new OrderQuery { Filter = "all", Text = name })).Single(o => o.CustomerName == name).Number))!;
     }
 
     [Fact]
