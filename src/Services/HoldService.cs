@@ -126,7 +126,8 @@ public sealed class HoldService
         // place, so it is never lost and never taken twice.
         return await ChangeAsync(list =>
         {
-            order = list.FirstOrDefault(o => string.Equals(o.Number, number, StringComparison.OrdinalIgnoreCase));
+            // Under the lock the copy holds the same holds as _orders, so Find's answer is in it.
+            order = Find(number);
             if (order is not null) list.Remove(order);
         }) is null ? order : null;
     }
