@@ -81,13 +81,19 @@ public class DropOrderTests
         var cut = ctx.Open<DropOrder>($"/drop?phone={Phone()}&name={Uri.EscapeDataString(name)}");
 
         await AddAsync(cut, "Shirt");
+        // Express at a two-digit percentage keyed one digit after the other: 45% of 5.00.
+        await cut.ClickOn(".dxpos-top-express");
+        await cut.ClickOn(".dxpos-top-express");
+        await cut.Key(".dxpos-express-layout .dxpos-keypad", '4');
+        await cut.Key(".dxpos-express-layout .dxpos-keypad", '5');
+        await cut.ClickOn(".dxpos-express-actions .apply");
         await cut.ClickOn(".dxpos-payment");
         await cut.ClickOn(".dxpos-due-actions .confirm");
         await cut.Click("Pay Later");
         await cut.ClickOn(".dxpos-pay-confirm");
 
         var order = await SavedForAsync(ctx, name);
-        Assert.Equal(5m, order.Balance);
+        Assert.Equal(7.25m, order.Balance);
         Assert.Empty(order.Payments);
     }
 

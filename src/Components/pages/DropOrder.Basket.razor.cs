@@ -595,6 +595,7 @@ public partial class DropOrder : ComponentBase
     {
         expressDraft = expressPercent;
         expressBuffer = expressPercent.ToString("0.##", CultureInfo.InvariantCulture);
+        expressBufferFresh = true;
         showExpress = true;
     }
 
@@ -604,19 +605,24 @@ public partial class DropOrder : ComponentBase
     {
         expressDraft = percent;
         expressBuffer = percent.ToString("0.##", CultureInfo.InvariantCulture);
+        expressBufferFresh = true;
     }
 
     void ExpressKeypad(string key)
     {
         // The first stroke after a preset starts a fresh figure rather than extending it.
-        if (expressBuffer == expressDraft.ToString("0.##", CultureInfo.InvariantCulture) && !expressBuffer.EndsWith('.'))
+        if (expressBufferFresh)
+        {
             expressBuffer = "0";
+            expressBufferFresh = false;
+        }
         expressBuffer = AppendKey(expressBuffer, key);
         expressDraft = Math.Min(500m, ParseOrZero(expressBuffer));
     }
 
     void ExpressBackspace()
     {
+        expressBufferFresh = false;
         expressBuffer = Backspace(expressBuffer);
         expressDraft = ParseOrZero(expressBuffer);
     }

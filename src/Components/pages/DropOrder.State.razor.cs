@@ -103,6 +103,7 @@ public partial class DropOrder : ComponentBase
     // one-tap presets; expressBuffer holds the custom keypad entry.
     private decimal expressPercent = 100m;
     private string expressBuffer = "0";
+    private bool expressBufferFresh = true;              // true = the next key replaces expressBuffer
     /// <summary>
     /// 100 stands for no express charge, so the presets run from 25 to 200.
     /// </summary>
